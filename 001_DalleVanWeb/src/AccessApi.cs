@@ -66,7 +66,7 @@ public static class AccessApi
         // Clears only the ones that were stopped.
         admin.MapDelete("/access/pending", () =>
         {
-            AccessRepo.PendingClear(onlyStopped: true);
+            AccessRepo.PendingClear(stoppedOnly: true);
             return Results.Ok();
         });
 
@@ -140,7 +140,7 @@ public static class AccessApi
             // Both schedules go in before the group that names their slots.
             AccessRepo.Save(start);
             AccessRepo.Save(end);
-            var created = new AccessGroup(group, name, start.Slot, end.Slot);
+            var created = new AccessGroup(group, name, start.Slot, end.Slot, 0, true);
             AccessRepo.Save(created);
             var moved = 0;
             // Without AssignShiftId only the schedules and group are made, and assigned stays 0.

@@ -17,7 +17,7 @@ public static class AdmsApi
         // without signing in.
         foreach (var g in new[] { "cdata", "getrequest", "devicecmd" })
             foreach (var k in new[] { "/iclock/" + g, "/iclock/" + g + ".aspx" })
-                app.MapMethods(k, new[] { "GET", "POST" }, Handle).AllowAnonymous();
+                app.MapMethods(k, new[] { "GET", "POST" }, (Delegate)Handle).AllowAnonymous();
 
         // A plain reachability probe — answers GET without logging in.
         app.MapGet("/iclock/ping", () => Results.Text("OK\n")).AllowAnonymous();

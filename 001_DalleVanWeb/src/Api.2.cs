@@ -15,24 +15,24 @@ public static partial class Api
 
         attendance.MapGet("/lookups", () =>
         {
-            // This list is shared by every Collect call below and returned as Errors alongside the
+            // This list is shared by every LoadList call below and returned as Errors alongside the
             // lists.
             var errors = new List<string>();
             return Results.Ok(new
             {
-                Departments = Collect("Department", Repo.Departments, errors),
-                Posts = Collect("Post", Repo.Posts, errors),
-                FiscalYears = Collect("Fiscal Year", Repo.FiscalYears, errors),
-                Shifts = Collect("Shift", Repo.Shifts, errors),
-                LeaveTypes = Collect("Leave Type", Repo.LeaveTypes, errors),
-                Branches = Collect("Branch", Repo.Branches, errors),
-                Staff = Collect("Staff", () => Repo.Employees(false)
+                Departments = LoadList("Department", Repo.Departments, errors),
+                Posts = LoadList("Post", Repo.Posts, errors),
+                FiscalYears = LoadList("Fiscal Year", Repo.FiscalYears, errors),
+                Shifts = LoadList("Shift", Repo.Shifts, errors),
+                LeaveTypes = LoadList("Leave Type", Repo.LeaveTypes, errors),
+                Branches = LoadList("Branch", Repo.Branches, errors),
+                Staff = LoadList("Staff", () => Repo.Employees(false)
                     .Select(e => new
                     {
                         e.Id, e.Name, e.DevicePin, e.DepartmentId, e.Active, e.Gender,
                         e.EmploymentMode, e.RankOrder, e.Designation, e.Code, e.Branch, e.HasPhoto,
-                    })),
-                Device = Collect("Device", () => Repo.Devices().Select(d => new { d.Id, d.Name, d.Active, d.SerialNumber })),
+                    }), errors),
+                Device = LoadList("Device", () => Repo.Devices().Select(d => new { d.Id, d.Name, d.Active, d.SerialNumber }), errors),
                 Errors = errors,
             });
         });
@@ -63,24 +63,24 @@ public static partial class Api
                     Modes = Employee.Modes.Select(m => new { Mode = m, Count = employees.Count(e => e.EmploymentMode == m) })
                         .Append(new { Mode = "Unspecified", Count = employees.Count(e => e.EmploymentMode is null) }),
                 },
-                Present = Sum(yestWorked.Where(r => r.Status == DayStatus.Present)),
-                Partial = Sum(yestWorked.Where(r => r.Status == DayStatus.PartialDay)),
-                Leave = Sum(yestWorked.Where(r => r.Status == DayStatus.OnLeave)),
-                Late = Sum(yestWorked.Where(r => r.IsLate)),
-                Absent = Sum(yestWorked.Where(r => r.Status is DayStatus.Absent or DayStatus.Holiday)),
+                Present = Tally(yestWorked.Where(r => r.Status == DayStatus.Present)),
+                Partial = Tally(yestWorked.Where(r => r.Status == DayStatus.PartialDay)),
+                Leave = Tally(yestWorked.Where(r => r.Status == DayStatus.Leave)),
+                Late = Tally(yestWorked.Where(r => r.IsLate)),
+                Absent = Tally(yestWorked.Where(r => r.Status is DayStatus.Absent or DayStatus.Holiday)),
                 TotalStaff = yestWorked.Count,
                 Trend = new
                 {
                     Present = prevWorked.Count(r => r.Status == DayStatus.Present),
                     Partial = prevWorked.Count(r => r.Status == DayStatus.PartialDay),
-                    Leave = prevWorked.Count(r => r.Status == DayStatus.OnLeave),
+                    Leave = prevWorked.Count(r => r.Status == DayStatus.Leave),
                     Late = prevWorked.Count(r => r.IsLate),
                     TotalStaff = prevWorked.Count,
                 },
                 LatestLate = yestWorked.Where(r => r.IsLate).OrderByDescending(r => r.LateMinutes)
                     .Select(r => new { r.Employee.Name, r.Employee.DevicePin, r.Employee.DepartmentName, InTime = Fmt.Time(r.In),
                         Shift = r.Shift is null ? null : r.Shift.StartTime + "-" + r.Shift.EndTime, LateBy = Fmt.Hm(r.LateMinutes) }),
-                AbsentList = yestWorked.Where(r => r.Status == DayStatus.OnLeave)
+                AbsentList = yestWorked.Where(r => r.Status == DayStatus.Leave)
                     .Select(r => { var l = todayLeaves.FirstOrDefault(x => x.EmployeeId == r.Employee.Id);
                         // From and To are null when no leave row matches the employee on that day.
                         return new { r.Employee.Name, r.Employee.DepartmentName, Reason = r.StatusDetail, From = l?.FromDate, To = l?.ToDate }; }),
@@ -97,7 +97,7 @@ public static partial class Api
         attendance.MapGet("/daily", (string? date, long? dept) =>
         {
             var day = Date(date, "date");
-            var employees = Repo.Employees(dept: dept);
+            var employees = Repo.Employees(departmentId: dept);
             var records = AttendanceEngine.Compute(day, day, employees);
             // ToLookup tolerates several leaves per employee on one day; only the first is used in
             // the notes.
@@ -116,7 +116,7 @@ public static partial class Api
             {
                 var notesList = new List<string>();
                 if (notes.TryGetValue(r.Employee.Id, out var text)) notesList.Add(text);
-                if (r.Status == DayStatus.OnLeave)
+                if (r.Status == DayStatus.Leave)
                 {
                     var lv = leaves[r.Employee.Id].FirstOrDefault();
                     if (lv is not null) { notesList.Add(lv.LeaveTypeName ?? "Leave"); if (!string.IsNullOrWhiteSpace(lv.Reason)) notesList.Add(lv.Reason); }
@@ -136,19 +136,19 @@ public static partial class Api
                     Designation = emp.Designation, Department = emp.DepartmentName, CompanyBranch = emp.Branch,
                     Role = role, DeptShort = emp.DepartmentId is { } did ? deptShort.GetValueOrDefault(did) : (string?)null,
                     Shift = r.Shift is null ? "" : r.Shift.StartTime + " - " + r.Shift.EndTime,
-                    InTime = Clock(r.In), OutTime = Clock(r.Out), Count = r.PunchCount,
+                    InTime = In(r.In), OutTime = Out(r.Out), Count = r.PunchCount,
                     Hours = Fmt.Hm(r.WorkedMinutes), Ot = r.OvertimeMinutes is > 0 ? Fmt.Hm(r.OvertimeMinutes) : "",
                     InStatus = r.InStatus, OutStatus = r.OutStatus,
                     IsLate = r.IsLate, IsEarlyOut = r.IsEarlyOut,
-                    Status = r.Status switch { DayStatus.NoShift => "", DayStatus.Upcoming => "Upcoming",
+                    Status = r.Status switch { DayStatus.NotJoined => "", DayStatus.Upcoming => "Upcoming",
                         DayStatus.Holiday => "Holiday", _ => r.Status.ToString() },
                     Notes = string.Join(" | ", notesList),
                 };
             }).ToList();
 
-            // The counts below skip NoShift and Upcoming rows, while Total counts every row, so
+            // The counts below skip NotJoined and Upcoming rows, while Total counts every row, so
             // the status counts need not add up to Total.
-            var offResidual = records.Where(r => r.Status is not (DayStatus.NoShift or DayStatus.Upcoming)).ToList();
+            var offResidual = records.Where(r => r.Status is not (DayStatus.NotJoined or DayStatus.Upcoming)).ToList();
             return Results.Ok(new
             {
                 Day = Fmt.ToDb(day), IsWeekend = AppSettings.Current.WeekendDays.Contains(day.DayOfWeek),
@@ -158,7 +158,7 @@ public static partial class Api
                     Total = rows.Count,
                     Present = offResidual.Count(r => r.Status == DayStatus.Present),
                     OnDuty = offResidual.Count(r => r.Status == DayStatus.PartialDay),
-                    Leave = offResidual.Count(r => r.Status == DayStatus.OnLeave),
+                    Leave = offResidual.Count(r => r.Status == DayStatus.Leave),
                     Absent = offResidual.Count(r => r.Status == DayStatus.Absent),
                     Holiday2 = offResidual.Count(r => r.Status == DayStatus.Holiday),
                     Late = offResidual.Count(r => r.IsLate),
@@ -189,10 +189,10 @@ public static partial class Api
             if (np && !NepaliDate.IsSupportedYear(year))
                 throw new ApiException($"BS year {year} is outside the supported range {NepaliDate.MinYear}–{NepaliDate.MaxYear}.", 400);
             if (!np && (year < 2000 || year > 2100)) throw new ApiException("Year is out of range.", 400);
-            // Month defaults to 1 and is only range-checked for kinds other than YearSummary. Any
+            // Month defaults to 1 and is only range-checked for kinds other than Year. Any
             // half other than 2 is treated as 1.
             var m = month ?? 1;
-            if (kind != AnalyticsKind.YearSummary && (m < 1 || m > 12)) throw new ApiException("Month must be 1–12.", 400);
+            if (kind != AnalyticsKind.Year && (m < 1 || m > 12)) throw new ApiException("Month must be 1–12.", 400);
             return Results.Ok(Analytics.Build(kind, np, year, m, half == 2 ? 2 : 1, dept));
         });
 
@@ -210,8 +210,8 @@ public static partial class Api
             var notes = Repo.DayRemarks(a, b, emp.Id).ToDictionary(n => n.Date, n => n.Remarks);
             var days = records.Select(r => new
             {
-                Date = Fmt.ToDb(r.Date), Np = r.NepaliDate,
-                In = Clock(r.In), Out = Clock(r.Out),
+                Date = Fmt.ToDb(r.Date), Np = NepaliDate.FromAd(r.Date)?.ToString(),
+                In = In(r.In), Out = Out(r.Out),
                 r.PunchCount, r.WorkedMinutes, Worked = Fmt.Hm(r.WorkedMinutes),
                 r.IsLate, LateMinutes = r.IsLate ? r.LateMinutes : null,
                 r.IsEarlyOut, OutMinutes = r.IsEarlyOut ? r.EarlyOutMinutes : null,
@@ -224,7 +224,7 @@ public static partial class Api
             var counted = records.Where(AttendanceEngine.Counts).ToList();
             var present = counted.Count(r => r.Status == DayStatus.Present);
             var partial = counted.Count(r => r.Status == DayStatus.PartialDay);
-            var offDays = counted.Count(r => r.Status == DayStatus.OnLeave);
+            var offDays = counted.Count(r => r.Status == DayStatus.Leave);
             // The percentage counts partial days in the total but not in the numerator. With 20
             // present, 2 partial and 3 on leave, total is 25 and the result is round(23 * 100 /
             // 25) = 92. With no counted days it is 0.
@@ -232,7 +232,11 @@ public static partial class Api
             var countedDays = counted.Select(r => Fmt.ToDb(r.Date)).ToHashSet();
             // Approved overtime is summed only on dates that counted toward the ledger, compared
             // as ToDb strings.
-            var otApproved = Repo.OtApprovals(a, b).Where(x => countedDays.Contains(x.Date)).Sum(a => a.ApprovedMinutes);
+            var otApproved = Repo.OtApprovals(a, b).Where(x => x.EmployeeId == emp.Id && countedDays.Contains(x.Date)).Sum(a => a.ApprovedMinutes);
+            // A leave is paid unless its type (StatusDetail without " (½ day)") is known and unpaid, as in Payroll.
+            var paidByName = Repo.LeaveTypes().GroupBy(t => t.Name, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First().Paid, StringComparer.OrdinalIgnoreCase);
+            bool IsPaid(DayRecord r) => !paidByName.TryGetValue((r.StatusDetail ?? "").Replace(" (½ day)", ""), out var p) || p;
             int lateMins = counted.Where(r => r.IsLate).Sum(r => r.LateMinutes ?? 0);
             int earlyOutMins = counted.Where(r => r.IsEarlyOut).Sum(r => r.EarlyOutMinutes ?? 0);
             return Results.Ok(new
@@ -247,8 +251,8 @@ public static partial class Api
                 Counts = new { Present = present, Partial = partial, OnLeave = offDays, Absent = counted.Count(r => r.Status == DayStatus.Absent),
                     Holiday = counted.Count(r => r.Status == DayStatus.Holiday), Late = counted.Count(r => r.IsLate), EarlyOut = counted.Count(r => r.IsEarlyOut),
                     Percentage = total > 0 ? (int)Math.Round((present + offDays) * 100.0 / total) : 0,
-                    Paid = counted.Count(r => r.Status == DayStatus.PaidLeave),
-                    Unpaid = counted.Count(r => r.Status == DayStatus.UnpaidLeave),
+                    Paid = counted.Count(r => r.Status == DayStatus.Leave && IsPaid(r)),
+                    Unpaid = counted.Count(r => r.Status == DayStatus.Leave && !IsPaid(r)),
                     WorkedHours = Fmt.Hm(counted.Sum(r => r.WorkedMinutes ?? 0)),
                     OtHours = Fmt.Hm(counted.Sum(r => r.OvertimeMinutes ?? 0)) },
             });
@@ -288,7 +292,7 @@ public static partial class Api
             if (bodies is null || bodies.Count <= 0) throw new ApiException("Nothing to print.", 400);
             if (bodies.Count > 2000) throw new ApiException("Too many pages to print at once.", 400);
             return Results.Content(
-                ReportExport.ToHtml(bodies.Select(ToTable).ToList(), print: true), "text/html; charset=utf-8");
+                ReportExport.ToHtml(bodies.Select(ToTable).ToList(), autoPrint: true), "text/html; charset=utf-8");
         });
         auth.MapPost("/export/excel-all", (List<ExportBody> bodies, string? fileName) =>
         {

@@ -2,7 +2,6 @@ using System.Data;
 using Dapper;
 using DalleVan.Core;
 using DalleVan.Data;
-using DalleVan.Devices;
 using DalleVan.Services;
 
 namespace DalleVan.Web;
@@ -122,160 +121,147 @@ public static partial class Api
 
   static void MapDevices(RouteGroupBuilder admin)
   {
-    admin.MapPost("/devices/check", async () =>
-    {
-      await new DeviceFleet().CheckAll();
-      return Results.Ok();
-    });
-    admin.MapGet("/devices", () => Results.Ok(Repo.Devices()));
-    admin.MapPost("/devices", async (Device d) => { d.Id = 0; Repo.Save(d); await new DeviceFleet().ProvisionAll(); return Results.Ok(d); });
-    admin.MapPut("/devices/{id:long}", async (long id, Device d, HttpContext ctx) =>
-    {
-      var t = Admin.PageToken(ctx);
-      if (!Admin.Verify(ctx.Session, t, "devices")) throw new ApiException("Your session timed out. Refresh this page else the changes will not applied.");
-      d.Id = id; Repo.Save(d); await new DeviceFleet().ProvisionAll(); return Results.Ok(d);
-    });
-    admin.MapDelete("/devices/{id:long}", (long id) => { Repo.DeleteDevice(id); return Results.Ok(); });
-    admin.MapPost("/devices/sync-all", async () =>
-    {
-      await new DeviceFleet().SyncAll();
-      return Results.Ok();
-    });
-    admin.MapPost("/devices/{id:long}/test", async (long id) => Results.Ok(new { lastSeen = await new DeviceFleet().TestConnection(id) }));
-    admin.MapPost("/devices/{id:long}/sync", async (long id, bool? forceFull, HttpContext ctx) =>
-    {
-      var t = Admin.PageToken(ctx);
-      if (!Admin.Verify(ctx.Session, t, "devices")) throw new ApiException("Your session timed out. Refresh this page else the changes will not applied.");
-      return Results.Ok(new { count = await new DeviceFleet().SincePunches(id, forceFull == true) });
-    });
+    admin.MapPost("/devices/check", HealthCheckAsync);
+    admin.MapGet("/devices", ListDevices);
+    admin.MapPost("/devices", AddDeviceAsync);
+    admin.MapPut("/devices/{id:long}", UpdateDeviceAsync);
+    admin.MapDelete("/devices/{id:long}", DeleteDevice);
+    admin.MapPost("/devices/sync-all", SyncAllDevicesAsync);
+    admin.MapPost("/devices/{id:long}/test", TestDeviceAsync);
+    admin.MapPost("/devices/{id:long}/sync", (long id, bool? forceFull, HttpContext ctx) => SyncDeviceLogsAsync(id, forceFull, ctx));
+    // Download staff from a device: PINs not yet on file become new staff.
     admin.MapPost("/devices/{id:long}/import-users", async (long id, HttpContext ctx) =>
     {
-      var t = Admin.PageToken(ctx);
-      if (!Admin.Verify(ctx.Session, t, "devices")) throw new ApiException("Your session timed out. Refresh this page else the changes will not applied.");
-      return Results.Ok(new { count = await new DeviceFleet().ImportTodeviceUsers(id) });
+      var device = FindDevice(id);
+      if (device.IsAdms)
+      {
+        // The device cannot be reached: import what it has pushed, and queue a "get user" for its next contact.
+        var count = AdmsService.ImportUsers(device.Id);
+        AdmsService.Action(device, "users", ctx.User.Identity?.Name, null);
+        return Results.Ok(new { found = AdmsService.Users(device.Id).Count, added = count, pending = true });
+      }
+      var unique = (await DeviceService.GetUsersAsync(device)).GroupBy(u => u.enrollNumber).Select(g => g.First()).ToList();
+      var existing = Repo.EmployeePins();
+      var fresh = unique.Where(u => !existing.Contains(u.enrollNumber)).ToList();
+      var firstDept = Repo.Departments().FirstOrDefault();
+      foreach (var u in fresh)
+        Repo.Save(new Employee { DevicePin = u.enrollNumber, Name = string.IsNullOrWhiteSpace(u.name) ? $"User {u.enrollNumber}" : u.name.Trim(), DepartmentId = firstDept?.Id, Active = u.enabled });
+      return Results.Ok(new { found = unique.Count, added = fresh.Count });
     });
+    // Write staff names to a device: the working staff with the chosen PINs, or every working one when none are chosen.
     admin.MapPost("/devices/{id:long}/sync-names", async (long id, List<long> pins, HttpContext ctx) =>
     {
-      var t = Admin.PageToken(ctx);
-      if (!Admin.Verify(ctx.Session, t, "devices")) throw new ApiException("Your session timed out. Refresh this page else the changes will not applied.");
-      return Results.Ok(new { count = await new DeviceFleet().SyncNames(id, pins) });
+      var device = FindDevice(id);
+      var staff = Repo.Employees(activeOnly: true).Where(e => pins.Count == 0 || pins.Contains(e.DevicePin)).ToList();
+      if (device.IsAdms)
+      {
+        AdmsService.UploadUsers(device, staff, false, ctx.User.Identity?.Name);
+        return Results.Ok(new { uploaded = staff.Count, total = staff.Count, errors = new List<string>(), pending = true });
+      }
+      var (uploaded, errors) = await DeviceService.UploadEmployeesAsync(device, staff);
+      return Results.Ok(new { uploaded, total = staff.Count, errors });
     });
     admin.MapPost("/devices/{id:long}/set-time", async (long id, HttpContext ctx) =>
     {
-      var t = Admin.PageToken(ctx);
-      if (!Admin.Verify(ctx.Session, t, "devices")) throw new ApiException("Your session timed out. Refresh this page else the changes will not applied.");
-      await new DeviceFleet().SetDate(id); return Results.Ok();
+      var device = FindDevice(id);
+      if (device.IsAdms) AdmsService.Action(device, "time", ctx.User.Identity?.Name, null);
+      else await DeviceService.SetTimeToNowAsync(device);
+      return Results.Ok(new { now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") });
     });
     admin.MapPost("/devices/{id:long}/clear-all", async (long id, AdminCreds cred, HttpContext ctx) =>
     {
-      var t = Admin.PageToken(ctx);
-      if (!Admin.Verify(ctx.Session, t, "devices")) throw new ApiException("Your session timed out. Refresh this page else the changes will not applied.");
-
       if (string.IsNullOrEmpty(cred.Username) || cred.Username.Length >= 32)
         throw new ApiException("Admin username validation error.");
       if (string.IsNullOrEmpty(cred.Password) || cred.Password.Length >= 12)
         throw new ApiException("Admin password validation error.");
-      return Results.Ok(new { ok = await new DeviceFleet().ClearAll(id, cred.Username, cred.Password) });
+      var device = FindDevice(id);
+      var actor = SuperGate.Check(cred.Username, cred.Password, ctx);
+      return Results.Ok(new { message = await DeviceAdmin.ClearAllDataAsync(device, UserLabel(actor, ctx), ctx.Connection.RemoteIpAddress?.ToString()) });
     });
     admin.MapPost("/devices/{id:long}/clear-logs", async (long id, AdminCreds cred, HttpContext ctx) =>
     {
-      var t = Admin.PageToken(ctx);
-      if (!Admin.Verify(ctx.Session, t, "devices")) throw new ApiException("Your session timed out. Refresh this page else the changes will not applied.");
-
       if (string.IsNullOrEmpty(cred.Username) || cred.Username.Length >= 32)
         throw new ApiException("Admin username validation error.");
       if (string.IsNullOrEmpty(cred.Password) || cred.Password.Length >= 12)
         throw new ApiException("Admin password validation error.");
-      return Results.Ok(new { ok = await new DeviceFleet().ClearLogs(id, cred.Username, cred.Password) });
+      var device = FindDevice(id);
+      var actor = SuperGate.Check(cred.Username, cred.Password, ctx);
+      return Results.Ok(new { message = await DeviceAdmin.ClearLogsOnlyAsync(device, UserLabel(actor, ctx), ctx.Connection.RemoteIpAddress?.ToString()) });
     });
     admin.MapPost("/devices/{id:long}/sample-download", async (long id, HttpContext ctx) =>
-    {
-      var t = Admin.PageToken(ctx);
-      if (!Admin.Verify(ctx.Session, t, "devices")) throw new ApiException("Your session timed out. Refresh this page else the changes will not applied.");
-      return Results.Ok(new { ok = await new DeviceFleet().SampleUsersScriptRun(id) });
-    });
+      Results.Ok(new { message = await DeviceAdmin.DownloadSampleAsync(FindDevice(id), ctx.User.Identity?.Name, ctx.Connection.RemoteIpAddress?.ToString()) }));
     admin.MapPost("/devices/{id:long}/sample-upload", async (long id, HttpContext ctx) =>
+      Results.Ok(new { message = await DeviceAdmin.UploadSampleAsync(FindDevice(id), ctx.User.Identity?.Name, ctx.Connection.RemoteIpAddress?.ToString()) }));
+    // The device's users, each with whether its PIN belongs to staff or a member on this PC.
+    admin.MapGet("/devices/{id:long}/users", async (long id) =>
     {
-      var t = Admin.PageToken(ctx);
-      if (!Admin.Verify(ctx.Session, t, "devices")) throw new ApiException("Your session timed out. Refresh this page else the changes will not applied.");
-      return Results.Ok(new { ok = await new DeviceFleet().SampleUsersScriptUpload(id) });
+      var users = await DeviceAdmin.UsersAsync(FindDevice(id));
+      var status = DeviceAdmin.PinStatus();
+      return Results.Ok(users.OrderBy(u => u.pin).Select(u => { var (state, name) = status(u.pin); return new { u.pin, u.name, state, on_pc = name }; }));
     });
-    admin.MapGet("/devices/{id:long}/users", async (long id) => Results.Ok(new { users = await new DeviceFleet().DeviceUsers(id) }));
 
     admin.MapPost("/employees/{id:long}/remove-from-devices", async (long id, AdminCreds cred, HttpContext ctx) =>
     {
-      var t = Admin.PageToken(ctx);
-      if (!Admin.Verify(ctx.Session, t, "employees")) throw new ApiException("Your session timed out. Refresh this page else the changes will not applied.");
-
       if (string.IsNullOrEmpty(cred.Username) || cred.Username.Length >= 32)
         throw new ApiException("Admin username validation error.");
       if (string.IsNullOrEmpty(cred.Password) || cred.Password.Length >= 12)
         throw new ApiException("Admin password validation error.");
-      return Results.Ok(new { removed = await new DeviceFleet().Remove(id, cred.Username, cred.Password) });
+      var employee = Found(Repo.Employees().FirstOrDefault(e => e.Id == id), "Staff");
+      var actor = SuperGate.AdminOrSuper(cred.Username, cred.Password, ctx);
+      return Results.Ok(new { removed = await DeviceAdmin.RemoveStaffAsync(employee, UserLabel(actor, ctx), ctx.Connection.RemoteIpAddress?.ToString()) });
     });
 
     admin.MapPost("/devices/{id:long}/delete-users-secure", async (long id, DeleteUsersBody body, HttpContext ctx) =>
     {
-      var t = Admin.PageToken(ctx);
-      if (!Admin.Verify(ctx.Session, t, "devices")) throw new ApiException("Your session timed out. Refresh this page else the changes will not applied.");
-
-      if (string.IsNullOrEmpty(body.userPin) || body.userPin.Length > 255)
-        throw new ApiException("Invalid User PIN parameter.");
-      if (string.IsNullOrEmpty(body.adminUser) || body.adminUser.Length > 32)
+      if (string.IsNullOrEmpty(body.Username) || body.Username.Length > 32)
         throw new ApiException("Admin username validation error.");
-      if (string.IsNullOrEmpty(body.adminPass) || body.adminPass.Length > 12)
+      if (string.IsNullOrEmpty(body.Password) || body.Password.Length > 12)
         throw new ApiException("Admin password validation error.");
-      var removed = await new DeviceFleet().DeleteUserSecureAsync(id, body.userPin, body.adminUser, body.adminPass);
-      AppLog.Info($"Secure delete executed for user {body.userPin} on device {id} by {ctx.User.Identity?.Name}. Success: {removed}");
-      return Results.Ok(new { removed });
+      var device = FindDevice(id);
+      var actor = SuperGate.AdminOrSuper(body.Username, body.Password, ctx);
+      var message = await DeviceAdmin.DeleteUsersAsync(device, body.Pins ?? new(), UserLabel(actor, ctx), ctx.Connection.RemoteIpAddress?.ToString());
+      AppLog.Info($"Secure delete executed for users {string.Join(",", body.Pins ?? new())} on device {id} by {ctx.User.Identity?.Name}: {message}");
+      return Results.Ok(new { message });
     });
     admin.MapPost("/devices/{id:long}/clear-admin", async (long id, AdminCreds cred, HttpContext ctx) =>
     {
-      var t = Admin.PageToken(ctx);
-      if (!Admin.Verify(ctx.Session, t, "devices")) throw new ApiException("Your session timed out. Refresh this page else the changes will not applied.");
-
       if (string.IsNullOrEmpty(cred.Username) || cred.Username.Length >= 32)
         throw new ApiException("Admin username validation error.");
       if (string.IsNullOrEmpty(cred.Password) || cred.Password.Length >= 12)
         throw new ApiException("Admin password validation error.");
-      return Results.Ok(new { cleared = await new DeviceFleet().ClearAdmin(id, cred.Username, cred.Password) });
+      var device = FindDevice(id);
+      var actor = SuperGate.AdminOrSuper(cred.Username, cred.Password, ctx);
+      return Results.Ok(new { message = await DeviceAdmin.ClearAdminAsync(device, UserLabel(actor, ctx), ctx.Connection.RemoteIpAddress?.ToString()) });
     });
 
-    admin.MapGet("/devices/custom/super", (HttpContext ctx) =>
-    {
-      var cred = new AdminCreds(Settings.DevicesUsername, Settings.DevicesPassword);
-      return Results.Ok(new { cred });
-    });
-
+    // Check an admin or super login before the custom-command screen opens.
     admin.MapPost("/devices/custom/unlock", (AdminCreds cred, HttpContext ctx) =>
     {
       if (string.IsNullOrEmpty(cred.Username) || cred.Username.Length >= 32)
         throw new ApiException("Admin username validation error.");
       if (string.IsNullOrEmpty(cred.Password) || cred.Password.Length >= 12)
         throw new ApiException("Admin password validation error.");
-
-      Settings.DevicesUsername = cred.Username;
-      Settings.DevicesPassword = cred.Password;
+      SuperGate.AdminOrSuper(cred.Username, cred.Password, ctx);
       return Results.Ok();
     });
 
     admin.MapPost("/devices/{id:long}/custom-command", async (long id, CustomCommandBody body, HttpContext ctx) =>
     {
-      var t = Admin.PageToken(ctx);
-      if (!Admin.Verify(ctx.Session, t, "devices custom cmd")) throw new ApiException("Your session timed out. Refresh this page else the changes will not applied.");
-
-      if (string.IsNullOrEmpty(body.command) || body.command.Length >= 32)
+      if (string.IsNullOrEmpty(body.Command) || body.Command.Length >= 32)
         throw new ApiException("Custom command validation error.");
-
-      var resp = await new DeviceFleet().LoginScreen(body.command);
-      return Results.Ok(new { resp });
+      var device = FindDevice(id);
+      var actor = SuperGate.AdminOrSuper(body.Username, body.Password, ctx);
+      IReadOnlyList<DeviceOption> options;
+      string name;
+      if (body.Command == "custom") { options = DeviceCommands.Parse(body.Text, body.ReadOnly); name = "Own command"; }
+      else if (DeviceCommands.Presets.TryGetValue(body.Command, out var preset)) { name = preset.Title; options = preset.Options; }
+      else throw new ApiException("Unknown command.", 400);
+      return Results.Ok(await DeviceCommands.RunAsync(device, name, options, body.Restart, body.ReadOnly, UserLabel(actor, ctx), ctx.Connection.RemoteIpAddress?.ToString()));
     });
 
-    admin.MapGet("/devices/audit", () => Results.Ok(Repo.Config(key => key.StartsWith("audit.", StringComparison.Ordinal))));
+    // Admin operation log: who ran what on which device.
+    admin.MapGet("/devices/audit", () => { var (name, mac) = DeviceAdmin.Machine(); return Results.Ok(new { machine = new { name, mac }, rows = DeviceAdmin.AuditLog(200) }); });
 
-    admin.MapPost("/devices/area-sync/{areaId:long}", async (long areaId) =>
-    {
-      return Results.Ok(await new DeviceFleet().AreaSync(areaId));
-    });
+    admin.MapPost("/devices/area-sync/{areaId:long}", async (long areaId) => Results.Ok(await AreaSync.RunAsync(areaId)));
   }
 }

@@ -235,7 +235,7 @@ public static partial class Api
         }).DisableAntiforgery();
 
         // ── Users ──────────────────────────────────────────────────
-        admin.MapGet("/users", () => Results.Ok(Repo.Users().Select(Shape)));
+        admin.MapGet("/users", () => Results.Ok(Repo.Users().Select(UserView)));
 
         admin.MapPost("/users", (UserBody b) =>
         {
@@ -252,13 +252,13 @@ public static partial class Api
             // stored.
             if ((b.Password ?? "").Length < 4) throw new ApiException("Use at least 4 characters for the password.");
             Repo.Save(user);
-            return Results.Ok(Shape(user));
+            return Results.Ok(UserView(user));
         });
 
         admin.MapPut("/users/{id:long}", (long id, UserBody b, HttpContext ctx) =>
         {
             var user = Found(Repo.UserById(id), "User");
-            GuardAdmin(user);
+            GuardSuperUser(user);
             var role = Roles.All.Contains(b.Role) ? b.Role : throw new ApiException("Unknown user role.");
             // The count is taken before this change, so demoting or deactivating the only active
             // admin (count 1) is refused.
@@ -281,7 +281,7 @@ public static partial class Api
                 user.MustChange = true;
             }
             Repo.Save(user);
-            return Results.Ok(Shape(user));
+            return Results.Ok(UserView(user));
         });
 
         admin.MapPost("/users/{id:long}/reset-password", (long id) =>
@@ -327,7 +327,7 @@ public static partial class Api
         admin.MapDelete("/users/{id:long}", (long id, HttpContext ctx) =>
         {
             var user = Found(Repo.UserById(id), "User");
-            GuardAdmin(user);
+            GuardSuperUser(user);
             // Self-deletion is refused before the last-admin check.
             if (id == WebAuth.UserId(ctx.User)) throw new ApiException("You can't delete your own account.");
             if (user.IsAdmin && user.Active && Repo.ActiveAdminCount() <= 1)
@@ -340,7 +340,7 @@ public static partial class Api
     // ── Helpers ────────────────────────────────────────────────────
 
     /// <summary>Load one list for the Lookups page, recording it as failed if the query errors.</summary>
-    static List<T> LoadList<T>(string name, Func<IEnumerable<T>> load, ref LookupResult result)
+    static List<T> LoadList<T>(string name, Func<IEnumerable<T>> load, List<string> errors)
     {
         // ToList runs the query inside the try, so errors from lazy enumeration are caught too;
         // the page gets an empty list and an error entry.
@@ -348,7 +348,7 @@ public static partial class Api
         catch (Exception ex)
         {
             AppLog.Error($"Lookups: {name} could not be loaded", ex);
-            result.errors.Add($"{name}: {ex.Message}");
+            errors.Add($"{name}: {ex.Message}");
             return [];
         }
     }

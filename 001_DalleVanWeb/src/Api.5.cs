@@ -188,11 +188,11 @@ public static partial class Api
 
         switch (await DeviceSerialCheck.VerifyAsync(d.SerialNumber))
         {
-            case SerialCheck.Valid:
+            case SerialCheck.Compatible:
                 return;
-            case SerialCheck.ServerUnreachable:
+            case SerialCheck.Unreachable:
                 throw new ApiException("The serial number of this device could not be verified because the licence server is not reachable.\n\nPlease check the internet connection and try again.", 400);
-            // Every result other than Valid or ServerUnreachable refuses the device.
+            // Every result other than Compatible or Unreachable refuses the device.
             default:
                 throw new ApiException("The serial number of this device is not compatible with our database.\n\nPlease contact your distributor. Devices that are not registered with us can be added on a payable basis only.", 400);
         }
@@ -268,6 +268,4 @@ public static partial class Api
     public sealed record DeleteUsersBody(string Username, string Password, List<long> Pins);
     public sealed record CustomCommandBody(string Username, string Password, string Command, string Text, bool Restart, bool ReadOnly);
     public sealed record ChangePasswordBody(string Current, string NewPassword);
-
-    public sealed partial record ManualPunchBody(long EmployeeId, string Date, string InTime, string OutTime, string Reason);
 }

@@ -25,26 +25,26 @@ public static partial class Api
             .ToList()
             .Select(async d => { long id = d.Id; bool ok = await DeviceService.ProbeAsync(d); Repo.SetDeviceLink(id, ok); }));
         // The devices are read again so the response carries the link status just written.
-        return Results.Ok(Repo.Devices().Select(Redact));
+        return Results.Ok(Repo.Devices().Select(DeviceView));
     }
 
     // ════════════════════════════════ DEVICES ════════════════════════════════
 
-    public static IResult ListDevices() => Results.Ok(Repo.Devices().Select(Redact));
+    public static IResult ListDevices() => Results.Ok(Repo.Devices().Select(DeviceView));
 
     /// <summary>
     /// Id is forced to 0 so any id sent by the client is ignored.
     /// </summary>
-    public static async Task<IResult> AddDeviceAsync(Device d) { d.Id = 0; Sanitize(d); await ApplyLinkDefaultsAsync(d); Repo.Save(d); return Results.Ok(Redact(d)); }
+    public static async Task<IResult> AddDeviceAsync(Device d) { d.Id = 0; CheckDevice(d); await VerifyDeviceSerialAsync(d); Repo.Save(d); return Results.Ok(DeviceView(d)); }
 
     public static async Task<IResult> UpdateDeviceAsync(long id, Device d, HttpContext ctx)
     {
-        var existing = MustGet(id);
+        var existing = FindDevice(id);
         d.Id = id;
         // A blank password keeps the stored one rather than clearing it.
         if (string.IsNullOrWhiteSpace(d.CommPassword)) d.CommPassword = existing.CommPassword;
-        Sanitize(d);
-        // Link defaults are re-applied only when the link changed (mode, serial for ADMS, IP/port otherwise)
+        CheckDevice(d);
+        // The serial is verified again only when the link changed (mode, serial for ADMS, IP/port otherwise)
         // or an ADMS device was just switched on; otherwise a network device keeps the serial on file.
         bool linkChanged = d.Mode != existing.Mode
             || (d.IsAdms
@@ -52,17 +52,17 @@ public static partial class Api
                 : d.Ip != existing.Ip || d.Port != existing.Port);
         // This applies only to an ADMS device going from inactive to active.
         bool activeChanged = d.IsAdms && d.Active && !existing.Active;
-        if (linkChanged || activeChanged) await ApplyLinkDefaultsAsync(d);
+        if (linkChanged || activeChanged) await VerifyDeviceSerialAsync(d);
         else if (!d.IsAdms) d.SerialNumber = existing.SerialNumber;
         // The save must come before the area sync, because the sync reads the saved device back
-        // through MustGet.
+        // through FindDevice.
         Repo.Save(d);
         // A changed area on an ADMS device is synced out to match.
         if (d.IsAdms && d.AreaId is { } newArea && newArea != existing.AreaId)
-            AdmsService.SyncAreaTo(MustGet(id), ctx.User.Identity?.Name);
+            AdmsService.SyncAreaTo(FindDevice(id), ctx.User.Identity?.Name);
         // The device is read back so the response shows the stored state after the save and any
         // area sync.
-        return Results.Ok(Redact(MustGet(id)));
+        return Results.Ok(DeviceView(FindDevice(id)));
     }
 
     public static IResult DeleteDevice(long id) { Repo.DeleteDevice(id); return Results.Ok(); }
@@ -75,7 +75,7 @@ public static partial class Api
     /// A failed capacity or clock step doesn't sink the rest.</summary>
     public static async Task<IResult> TestDeviceAsync(long id)
     {
-        var d = MustGet(id);
+        var d = FindDevice(id);
         if (d.IsAdms)
         {
             // An ADMS device is not contacted here; the result comes from stored fields and queued
@@ -104,7 +104,7 @@ public static partial class Api
     /// <summary>Pull the device recordings — new (and incremental) logs, or everything.</summary>
     public static async Task<IResult> SyncDeviceLogsAsync(long id, bool? all, HttpContext ctx)
     {
-        var d = MustGet(id);
+        var d = FindDevice(id);
         if (d.IsAdms)
         {
             // ADMS push has no batch download command, so this queues a request: the device uploads its

@@ -6,6 +6,7 @@ using Dapper;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
+using static DalleVan.Web.ApiJson;
 
 public static partial class FitnessApi {
     static void MapBilling(RouteGroupBuilder read, RouteGroupBuilder cash, RouteGroupBuilder refund, RouteGroupBuilder setup) {
@@ -88,25 +89,37 @@ public static partial class FitnessApi {
     // /api/fit/enquiries — pre-member sales intake.
     static void MapEnquiries(RouteGroupBuilder read, RouteGroupBuilder desk, RouteGroupBuilder setup) {
         read.MapGet("/enquiries", () => Results.Ok(FitEnquiries.List()));
-        read.MapGet("/enquiries/{id:long}", (long id) => Results.Ok(FitEnquiries.Get(id)));
+        // The follow-ups come back in the same body as the enquiry, so the detail view needs one call.
+        read.MapGet("/enquiries/{id:long}", (long id) => Results.Ok(new { enquiry = FitEnquiries.Get(id), followups = FitEnquiries.Followups(id) }));
         read.MapGet("/enquiries/report", (string? from, string? to) => Results.Ok(FitEnquiries.Report(from, to)));
         read.MapGet("/enquiries/duplicates", (string? phone, long? excludeId) => Results.Ok(FitEnquiries.Duplicates(phone, excludeId)));
-        read.MapGet("/enquiry-options", () => Results.Ok(FitEnquiries.Options()));
-        desk.MapPost("/enquiries", (FitEnquiryBody r, HttpContext ctx) => Results.Ok(FitEnquiries.Create(r, User(ctx), null)));
-        desk.MapPut("/enquiries/{id:long}", (long id, FitEnquiryBody r, HttpContext ctx) => Results.Ok(FitEnquiries.Update(id, r, User(ctx), null)));
-        desk.MapPost("/enquiries/{id:long}/followups", (long id, FitFollowupBody r, HttpContext ctx) => Results.Ok(FitEnquiries.AddFollowup(id, r, User(ctx))));
-        desk.MapPost("/enquiries/{id:long}/trial", (long id, FitTrialBody r, HttpContext ctx) => Results.Ok(FitEnquiries.ScheduleTrial(id, r, User(ctx))));
-        desk.MapPost("/enquiries/{id:long}/trial-result", (long id, ResultBody b, HttpContext ctx) => Results.Ok(FitEnquiries.RecordResult(id, b.Result, User(ctx))));
+        read.MapGet("/enquiry-options", () => Results.Ok(new { statuses = FitEnquiries.Statuses, contactKinds = FitEnquiries.ContactKinds, outcomes = FitEnquiries.Outcomes,
+            times = FitEnquiries.Times, lostReasons = FitEnquiries.LostReasons,
+            // staff who can be named as the assignee (anyone holding the Fitness role)
+            staff = Repo.Users().Where(x => x.Active && Roles.Fitness.Contains(x.Role)).Select(x => new { username = x.Username, name = x.FullName ?? x.Username }) }));
+        desk.MapPost("/enquiries", (FitEnquiryBody r, HttpContext ctx) => Results.Ok(FitEnquiries.Save(0, r, User(ctx))));
+        desk.MapPut("/enquiries/{id:long}", (long id, FitEnquiryBody r, HttpContext ctx) => Results.Ok(FitEnquiries.Save(id, r, User(ctx))));
+        desk.MapPost("/enquiries/{id:long}/followups", (long id, FitFollowupBody r, HttpContext ctx) => Results.Ok(FitEnquiries.LogFollowup(id, r, User(ctx))));
+        desk.MapPost("/enquiries/{id:long}/trial", (long id, FitTrialBody r, HttpContext ctx) => Results.Ok(FitEnquiries.BookTrial(id, r, User(ctx))));
+        desk.MapPost("/enquiries/{id:long}/trial-result", (long id, ResultBody b, HttpContext ctx) => Results.Ok(FitEnquiries.TrialResult(id, b.Result ?? "", User(ctx))));
         desk.MapPost("/enquiries/{id:long}/lost", (long id, ReasonBody b, HttpContext ctx) => Results.Ok(FitEnquiries.MarkLost(id, b.Reason, User(ctx))));
         desk.MapPost("/enquiries/{id:long}/reopen", (long id, HttpContext ctx) => Results.Ok(FitEnquiries.Reopen(id, User(ctx))));
-        desk.MapPost("/enquiries/{id:long}/convert", (long id, ConvertBody b, HttpContext ctx) => Results.Ok(FitEnquiries.Convert(id, b.PackageId, b.StartDate, b.Payment, User(ctx), b.TrialNote)));
+        desk.MapPost("/enquiries/{id:long}/convert", (long id, ConvertBody b, HttpContext ctx) => {
+            var en = FitEnquiries.Get(id);
+            // A second conversion is refused, naming the member the lead already belongs to.
+            if (en.Status == "Converted") throw new FitValidationException("Already converted (member " + en.MemberNo + ").", 400);
+            // An explicit MemberId wins; otherwise the member is created first (source defaults to the lead's), then the lead is closed onto it.
+            long memberId = b.MemberId
+                ?? SaveMember(0, (b.Member ?? throw new FitValidationException("Member details are missing.", 400)) with { LeadSourceId = b.Member.LeadSourceId ?? en.SourceId }).Id;
+            return Results.Ok(new { enquiry = FitEnquiries.MarkConverted(id, memberId, User(ctx)), member = FitMembers.Member(memberId) });
+        });
         setup.MapDelete("/enquiries/{id:long}", (long id) => { FitEnquiries.Delete(id); return Results.Ok(); });
     }
 
     // /api/fit/memberships — plan change, freeze, transfer and cancel; each mutator queues a device sync.
     static void MapOperations(RouteGroupBuilder desk, RouteGroupBuilder setup) {
         // packageId and date come from the query string. A missing date fails binding.
-        desk.MapGet("/memberships/{id:long}/change-quote", (long id, long packageId, string date) => Results.Ok(FitMembershipOps.QuoteChange(id, new FitChangeRequest(packageId, date))));
+        desk.MapGet("/memberships/{id:long}/change-quote", (long id, long packageId, string date) => Results.Ok(FitMembershipOps.QuoteChange(id, new FitChangeRequest(packageId, date, null, null, null))));
         // C# evaluates arguments left to right, so Change finishes before MemberOfMembership looks
         // up the owner.
         desk.MapPost("/memberships/{id:long}/change", (long id, FitChangeRequest r, HttpContext ctx) => Results.Ok(Devices(FitMembershipOps.Change(id, r, User(ctx)), MemberOfMembership(id))));

@@ -151,7 +151,7 @@ public static partial class FitnessApi
                 sms = FitSms.Queue(mm.Id, mm.Phone, FitSms.Fill(
                     "Your {company} member login: {url} · Member No. {memberno} · Password {pin} (change it after signing in).",
                     new Dictionary<string, string> { ["url"] = BaseUrl(ctx) + "/portal", ["memberno"] = mm.MemberNo, ["pin"] = pin }), "Portal login",
-                    createdBy: User(ctx));
+                    user: User(ctx));
             }
             // The PIN is returned whether or not the SMS was queued, so the desk can hand it over.
             return Results.Ok(new { pin, sms, link = BaseUrl(ctx) + "/portal" });

@@ -22,6 +22,4 @@ public static partial class FitnessApi
     public sealed record ResultBody(string Result);
 
     public sealed record ConvertBody(long? MemberId, MemberBody Member);
-
-    public sealed partial record EndFreezeBody(string BackOn);
 }

@@ -33,5 +33,4 @@ public static partial class FitnessApi
     public sealed record MemberSmsBody(long MemberId, string Text);
     public sealed record StatusBody(string Status);
     public sealed record BookBody(long MemberId, bool Force = false);
-    public sealed record MarkAllBody(string Status, bool CheckedInOnly);
 }

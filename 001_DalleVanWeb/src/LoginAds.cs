@@ -1,3 +1,4 @@
+using DalleVan.Comms;
 using DalleVan.Core;
 using DalleVan.Services;
 using System.Net.Http;
@@ -41,6 +42,25 @@ public static partial class LoginAds
     }
 
     private static AdSet? _mem;
+
+    /// <summary>Fetches the current set from the cloud and swaps it in, then writes the disk cache. Any
+    /// failure (offline, timeout, bad JSON, disk) keeps the last good set.</summary>
+    public static async Task RefreshAsync()
+    {
+        // Set first, so Gets during the fetch don't start another refresh.
+        _lastTry = DateTime.UtcNow;
+        try
+        {
+            var json = await Http.GetStringAsync(Endpoints.For(AppInfo.Website).LoginAds);
+            var set = Parse(json);
+            lock (Gate) { _mem = set; _loadedAt = DateTime.UtcNow; }
+            await File.WriteAllTextAsync(CacheFile, json);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or IOException or UnauthorizedAccessException)
+        {
+            AppLog.Info("Login ads not refreshed: " + ex.Message);
+        }
+    }
 
     private static AdSet? ReadCache()
     {

@@ -36,7 +36,7 @@ public static partial class Api
                         .IsMatch(i.Color, "^#[0-9a-fA-F]{3,8}$") ? i : i with { Color = null }).ToList(),
             });
         }
-        foreach (var c in b.Columns) table.Col(c.Header, c.Width, c.Align, c.Sub, CleanColor(c.Back), c.Money);
+        foreach (var c in b.Columns) table.Col(c.Header, c.Width, c.Align, c.Sub, Hue(c.Back), c.Money);
         // A number stays an integer when it fits in Int64 (42 becomes a long, 4.5 a double).
         // Booleans become "Yes" or "No", and null or array cells become empty.
         foreach (var row in b.Rows)
@@ -50,8 +50,8 @@ public static partial class Api
                 System.Text.Json.JsonValueKind.True    => "Yes",
                 System.Text.Json.JsonValueKind.False   => "No",
                 System.Text.Json.JsonValueKind.Object  =>
-                    new ReportCell(JsonString(v, "t") ?? "", JsonString(v, "sup"), CleanColor(JsonString(v, "color")),
-                                   CleanColor(JsonString(v, "bg")), true),
+                    new ReportCell(JsonText(v, "t") ?? "", JsonText(v, "sup"), Hue(JsonText(v, "color")),
+                                   Hue(JsonText(v, "bg")), true),
                 _ => null,
             }).ToArray());
         }
@@ -231,8 +231,8 @@ public static partial class Api
         admin.MapPut("/departments/{id:long}", (long id, Department d) => { d.Id = id; d.Name = Req(d.Name, "Department name"); d.ShortName = ShortOf(d.ShortName); Repo.Save(d); return Results.Ok(d); });
         admin.MapDelete("/departments/{id:long}", (long id) => { Repo.DeleteDepartment(id); return Results.Ok(); });
 
-        admin.MapPost("/fiscal-years", (FiscalYear f) => { f.Id = 0; Repo.Save(CleanFiscalYear(f)); return Results.Ok(f); });
-        admin.MapPut("/fiscal-years/{id:long}", (long id, FiscalYear f) => { f.Id = id; Repo.Save(CleanFiscalYear(f)); return Results.Ok(f); });
+        admin.MapPost("/fiscal-years", (FiscalYear f) => { f.Id = 0; Repo.Save(CheckFiscalYear(f)); return Results.Ok(f); });
+        admin.MapPut("/fiscal-years/{id:long}", (long id, FiscalYear f) => { f.Id = id; Repo.Save(CheckFiscalYear(f)); return Results.Ok(f); });
         admin.MapDelete("/fiscal-years/{id:long}", (long id) =>
         {
             var fy = Repo.FiscalYears().FirstOrDefault(x => x.Id == id);
@@ -246,8 +246,8 @@ public static partial class Api
         admin.MapPut("/posts/{id:long}", (long id, Post p) => { p.Id = id; p.Name = Req(p.Name, "Post name"); p.ShortName = ShortOf(p.ShortName); Repo.Save(p); return Results.Ok(p); });
         admin.MapDelete("/posts/{id:long}", (long id) => { Repo.DeletePost(id); return Results.Ok(); });
 
-        admin.MapPost("/shifts", (Shift s) => { s.Id = 0; Repo.Save(CleanShift(s)); return Results.Ok(s); });
-        admin.MapPut("/shifts/{id:long}", (long id, Shift s) => { s.Id = id; Repo.Save(CleanShift(s)); return Results.Ok(s); });
+        admin.MapPost("/shifts", (Shift s) => { s.Id = 0; Repo.Save(CheckShift(s)); return Results.Ok(s); });
+        admin.MapPut("/shifts/{id:long}", (long id, Shift s) => { s.Id = id; Repo.Save(CheckShift(s)); return Results.Ok(s); });
         admin.MapDelete("/shifts/{id:long}", (long id) => { Repo.DeleteShift(id); return Results.Ok(); });
 
         admin.MapGet("/holidays", (int? year, int? bsYear, string? from, string? to) =>
@@ -267,8 +267,8 @@ public static partial class Api
             var y = year ?? DateTime.Today.Year;
             return Results.Ok(Repo.Holidays(new DateOnly(y, 1, 1), new DateOnly(y, 12, 31)));
         });
-        admin.MapPost("/holidays", (Holiday h) => { h.Id = 0; Repo.Save(CleanHoliday(h)); return Results.Ok(h); });
-        admin.MapPut("/holidays/{id:long}", (long id, Holiday h) => { h.Id = id; Repo.Save(CleanHoliday(h)); return Results.Ok(h); });
+        admin.MapPost("/holidays", (Holiday h) => { h.Id = 0; Repo.Save(CheckHoliday(h)); return Results.Ok(h); });
+        admin.MapPut("/holidays/{id:long}", (long id, Holiday h) => { h.Id = id; Repo.Save(CheckHoliday(h)); return Results.Ok(h); });
         admin.MapDelete("/holidays/{id:long}", (long id) => { Repo.DeleteHoliday(id); return Results.Ok(); });
     }
 }

@@ -5,15 +5,6 @@ using StandaloneBridge.Models;
 
 namespace DalleVan.Services;
 
-/// <summary>
-/// One staff member: a fingerprint PIN and the group they should be in.
-/// Group 1 is the device's 24-hour group.
-/// </summary>
-public record AccessPerson(long Pin, string Name, int GroupNo);
-
-/// <summary>Everything the software wants the device to contain.</summary>
-public record AccessSetup(List<AccessSchedule> Schedules, List<AccessGroup> Groups, List<AccessPerson> Staff);
-
 /// <summary>Access Control tab: write staff access times to a fingerprint device.</summary>
 public static class AccessSync
 {
@@ -82,7 +73,7 @@ public static class AccessSync
             if (report.Ok)
                 // Everything asked for is verified on the device now: anything
                 // marked for a retry before this sync started is done.
-                AccessRepo.PendingClear(d.Id, started: started);
+                AccessRepo.PendingClear(d.Id, upToStamp: started);
             return report;
         });
     }

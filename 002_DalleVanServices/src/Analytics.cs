@@ -19,8 +19,8 @@ public static class Analytics
             string label;
             if (bs)
             {
-                from = NepaliDate.MonthRange(year, 1).from;
-                to = NepaliDate.MonthRange(year, 12).to;
+                from = NepaliDate.MonthRange(year, 1).From;
+                to = NepaliDate.MonthRange(year, 12).To;
                 label = $"{year} BS";
             }
             else

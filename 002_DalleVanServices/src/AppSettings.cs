@@ -50,7 +50,7 @@ public sealed class AppSettings
             DistributorContact = Repo.Setting("distributor_contact", DefaultDistributorContact),
             DateDisplay = Enum.TryParse<DateDisplay>(Repo.Setting("date_display", "BS"), out var dd) ? dd : DateDisplay.BS,
             AutoSyncMinutes = int.TryParse(Repo.Setting("auto_sync_minutes", "0"), out var asm) ? asm : 0,
-            DateFormat = "dd-MMM-yyyy",
+            DateFormat = Repo.Setting("date_format", "dd-MMM-yyyy"),
         };
         // Names that Enum.TryParse rejects are dropped silently. An empty result means no weekend
         // days at all.

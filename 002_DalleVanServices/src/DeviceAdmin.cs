@@ -73,7 +73,7 @@ public static class DeviceAdmin
             Audit("Clear All Data", d, user, clientIp, "ADMS: CLEAR LOG + CLEAR DATA queued");
             return $"Clear commands sent to {d.Name} — it runs them when it next checks in.";
         }
-        var sync = await DeviceService.SyncLogsAsync(d, baseOnly: false);
+        var sync = await DeviceService.SyncLogsAsync(d, all: true);
         // This throws before any clear command is sent, so a failed download leaves the device
         // untouched.
         if (!sync.Ok)
@@ -98,7 +98,7 @@ public static class DeviceAdmin
             Audit("Clear Log", d, user, clientIp, "ADMS: CLEAR LOG queued");
             return $"Clear-log command sent to {d.Name} — it runs it when it next checks in.";
         }
-        var sync = await DeviceService.SyncLogsAsync(d, baseOnly: false);
+        var sync = await DeviceService.SyncLogsAsync(d, all: true);
         if (!sync.Ok)
             throw new FitValidationException($"Log download failed, nothing was cleared. {sync.Message}", 400);
         await DeviceService.ClearLogsAsync(d);
@@ -175,11 +175,11 @@ public static class DeviceAdmin
     /// <summary>Upload Sample = write the working staff with their saved fingerprints + faces to a device.</summary>
     public static async Task<string> UploadSampleAsync(Device d, string user, string clientIp)
     {
-        var staff = Repo.Employees();                        // Working staff only
+        var staff = Repo.Employees(activeOnly: true);        // Working staff only
         if (d.IsAdms)
         {
             // ADMS: the device takes the queued commands when it next checks in.
-            AdmsService.UploadUsers(d, staff, withTemplates: true, user: user);
+            AdmsService.UploadUsers(d, staff, withFingerprints: true, user: user);
             Audit("Upload Sample", d, user, clientIp, $"ADMS: {staff.Count} staff queued with their saved fingerprints");
             return $"Sent {staff.Count} staff with their saved fingerprints to {d.Name} — it takes them when it next checks in.";
         }

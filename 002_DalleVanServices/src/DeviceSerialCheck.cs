@@ -23,7 +23,7 @@ public static class DeviceSerialCheck
     /// </summary>
     private static readonly HttpClient Http = new(HttpHandlers.Create()) { Timeout = TimeSpan.FromSeconds(12) };
 
-    /// Asks the licence server. A device is Registered only when the server
+    /// Asks the licence server. A device is Compatible only when the server
     /// says so plainly; an empty serial or any other answer is NotRegistered.
     /// A failed request, a timeout or an unreadable reply counts as Unreachable.
     public static async Task<SerialCheck> VerifyAsync(string serialNumber)
@@ -40,7 +40,7 @@ public static class DeviceSerialCheck
             // Only the JSON literal true counts. A string "true", a 1 or a missing property gives
             // NotRegistered.
             return doc.RootElement.TryGetProperty("compatible", out var c) && c.ValueKind == JsonValueKind.True
-                ? SerialCheck.Registered
+                ? SerialCheck.Compatible
                 : SerialCheck.NotRegistered;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)

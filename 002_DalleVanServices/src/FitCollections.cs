@@ -241,7 +241,7 @@ public static class FitCollections
         var months = new List<(string, DateOnly, DateOnly)>();
         // Nepali months are used only when the range starts on the 1st of a Nepali month and
         // Nepali display is on.
-        var nepali = NepaliDate.FromAd(from) is { Day: 1 } && Fmt.Display != Fmt.NepaliDisplayMode.Off;
+        var nepali = NepaliDate.FromAd(from) is { Day: 1 } && Fmt.ShowBs;
         // The range is capped at 60 months.
         for (var d = from; d <= to && months.Count < 60;)
         {

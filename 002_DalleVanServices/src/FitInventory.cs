@@ -489,11 +489,11 @@ public static class FitInventory
     }
 
     /// <summary>Counter sales per day per mode (skips the account mode).</summary>
-    public static List<(string Date, string Mode, double Total)> CounterSales(string? from, string? to)
+    public static List<(string Date, string Mode, double Amount)> CounterSales(string? from, string? to)
     {
         using var c = Db.Open();
         // Account sales are left out because no money changes hands at the counter.
-        return c.Query<(string Date, string Mode, double Total)>(
+        return c.Query<(string Date, string Mode, double Amount)>(
             "SELECT date, mode, SUM(total) FROM fit_sales WHERE status='Valid' AND mode <> @acc AND date BETWEEN @from AND @to GROUP BY date, mode",
             new { acc = AccountMode, from, to }).ToList();
     }

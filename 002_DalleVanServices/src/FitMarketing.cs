@@ -290,7 +290,7 @@ public static class FitMarketing
     }
 
     /// <summary>The tokenised link a member answers the survey from — "m" identifies them, so each person answers once.</summary>
-    public static string SurveyLink(string baseUrl, FitSurvey s, long? memberId) => baseUrl.TrimEnd('/') + "/feedback/" + s.Token + (memberId is { } m ? "?m=" + MemberCode(s.Token, m) : "");
+    public static string SurveyLink(string baseUrl, FitSurvey s, long? memberId = null) => baseUrl.TrimEnd('/') + "/feedback/" + s.Token + (memberId is { } m ? "?m=" + MemberCode(s.Token, m) : "");
 
     private static string MemberCode(string token, long memberId)
     {
@@ -393,6 +393,8 @@ public static class FitMarketing
         if (channel == "Email" && !EmailReady(cfg)) throw new FitValidationException("Set up email (SMTP) first in Marketing → Settings.", 400);
         if (valid.Count == 0) throw new FitValidationException(channel == "Email" ? "None of these members has an email address." : "None of these members has a valid mobile number.", 400);
 
+        // Texts are built before the transaction: the first survey link stores its secret on another connection.
+        var texts = valid.ToDictionary(m => m.Id, Text);
         using var tx = c.BeginTransaction();
         var id = c.ExecuteScalar<long>(
             """
@@ -406,7 +408,7 @@ public static class FitMarketing
         var status = channel switch { "SMS" => "Queued", "Email" => "Queued", _ => "Pending" };
         foreach (var m in valid)
             c.Execute("INSERT INTO fit_campaign_recipients(campaign_id, member_id, name, address, text, status) VALUES (@id, @mid, @Name, @addr, @text, @status)",
-                new { id, mid = m.Id, m.Name, addr = Addr(m), text = Text(m), status }, tx);
+                new { id, mid = m.Id, m.Name, addr = Addr(m), text = texts[m.Id], status }, tx);
         tx.Commit();
 
         // SMS goes to the gateway queue as well, so the retry/dead-letter handling is the one that already works.
@@ -655,7 +657,7 @@ public static class FitMarketing
         return new { title = s.Title, intro = s.Intro, questions = s.QuestionList, gym = AppSettings.Current.CompanyName, member, answered };
     }
 
-    public static long Answer(string token, string? code, long? deskMemberId, Dictionary<string, JsonElement>? answers, string source, string user)
+    public static long Answer(string token, string? code, long? deskMemberId, Dictionary<string, JsonElement>? answers, string source, string? user = null)
     {
         using var c = Db.Open();
         // The lookup deliberately ignores active, so a closed survey says "closed" rather than

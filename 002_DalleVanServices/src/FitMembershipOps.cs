@@ -432,7 +432,7 @@ public static class FitMembershipOps
         // The delete runs first, so this only clips spells that began before the cut-off. Their
         // day count is recomputed inclusively from the stored from_date.
         conn.Execute("UPDATE fit_freezes SET to_date=@e, days = julianday(@e) - julianday(from_date) + 1 WHERE membership_id=@id AND to_date >= @d",
-            new { id, e = D(date), d = D(date.AddDays(-1)) }, tx);
+            new { id, e = D(date.AddDays(-1)), d = D(date) }, tx);
 
         var reason = $"Cancelled from {Fmt.Date(date)}: {r.Reason.Trim()}";
         // When the cut-off is on or before the start, only the status changes and the dates stay

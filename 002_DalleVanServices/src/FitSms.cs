@@ -111,7 +111,7 @@ public static class FitSms
 
     /// <summary>Fills {name}-style placeholders; {company}/{phone} come from the
     /// business details. A phone placeholder with no number collapses cleanly.</summary>
-    public static string Fill(string template, IDictionary<string, string?> values)
+    public static string Fill(string template, Dictionary<string, string?> values)
     {
         var s = AppSettings.Current;
         // This removes the whitespace in front of {phone} too, so "Call {phone}" becomes "Call"
@@ -149,7 +149,7 @@ public static class FitSms
         return n > 0;
     }
 
-    public static List<FitSmsRow> List(string? from, string? to, string? status)
+    public static List<FitSmsRow> List(string? from, string? to, string? status = null)
     {
         using var c = Db.Open();
         return c.Query<FitSmsRow>(

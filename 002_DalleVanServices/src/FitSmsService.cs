@@ -1,8 +1,6 @@
 using System.Net.Http;
 using Dapper;
 using DalleVan.Data;
-using DalleVan.Helpers;
-using DalleVan.Models;
 
 namespace DalleVan.Services;
 

@@ -34,7 +34,7 @@ public static class FitTrainers
         var d = Today;
         // The Nepali month applies only when the date converts. Otherwise this falls back to the
         // Gregorian month.
-        if (Fmt.Display == CalendarType.Nepali)
+        if (Fmt.Display == DateDisplay.BS)
         {
             // Nepali-calendar month.
             if (NepaliDate.FromAd(d) is { } n)

@@ -1,9 +1,5 @@
 namespace DalleVan.Services;
 
-/// <summary>One entry in the Reports screen's menu: a report's kind, its name, the one-line description shown
-/// under it, its period, and the glyph on its card.</summary>
-public sealed record ReportInfo(ReportKind Kind, string Name, string Description, PeriodKind Period, string Glyph);
-
 /// <summary>
 /// The filter behind the Reports screen: the period, the optional department and employee filters, the
 /// device the record is pulled from, and a log file to walk.

@@ -89,7 +89,7 @@ public static class Reports
     /// </summary>
     public static Tint TintFor(DayRecord r) => r.Status switch
     {
-        DayStatus.Present  => r.IsLate ? Tint.Warn : Tint.Ok,
+        DayStatus.Present  => r.IsLate ? Tint.Late : Tint.Present,
         DayStatus.Absent   => Tint.Absent,
         DayStatus.Leave    => Tint.Leave,
         DayStatus.Weekend  => Tint.Weekend,
@@ -192,7 +192,7 @@ public static class Reports
                 var has = inm.Any(AttendanceEngine.Counts);
                 var p = inm.Count(d => d.Status == DayStatus.Present);
                 cells.Add(has ? p : null);
-                tints.Add(has ? (p > 0 ? Tint.Ok : Tint.Absent) : Tint.None);
+                tints.Add(has ? (p > 0 ? Tint.Present : Tint.Absent) : Tint.None);
             }
             var s = AttendanceEngine.Summarize(all).FirstOrDefault();
             cells.AddRange([s?.Present, s?.Absent, s?.Leave, s?.Holiday, s?.LateCount, Fmt.Hm(s?.WorkedMinutes)]);
@@ -412,7 +412,7 @@ public static class Reports
                 cells.Add(i < r.Punches.Count ? r.Punches[i].Time + (r.Punches[i].Source == "manual" ? " ✍" : "") : "");
 
             // An unknown employee is tinted Absent, and a lone punch (no out) is tinted Warn.
-            t.Add(r.EmployeeId is null ? Tint.Absent : r.Punches.Count == 1 ? Tint.Warn : Tint.None,
+            t.Add(r.EmployeeId is null ? Tint.Absent : r.Punches.Count == 1 ? Tint.Late : Tint.None,
                 [.. cells]);
         }
         var punches = rows.Sum(r => r.Punches.Count);

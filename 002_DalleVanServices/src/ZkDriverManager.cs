@@ -58,10 +58,10 @@ public static class ZkDriverManager
         var t = new Thread(() =>
         {
             // The instance is released straight away; only whether creation succeeds matters.
-            try { Marshal.ReleaseComObject(new zkemkeeper.CZKEMClass()); ok = true; }
+            try { var o = new zkemkeeper.CZKEMClass(); if (Marshal.IsComObject(o)) Marshal.ReleaseComObject(o); ok = true; }
             catch { ok = false; }
         });
-        t.SetApartmentState(ApartmentState.STA);
+        t.TrySetApartmentState(ApartmentState.STA);
         t.Start();
         t.Join();
         return ok;

@@ -7,4 +7,7 @@ public sealed record FitCol(string Column, string Label, FitKind Kind = FitKind.
 /// <summary>
 /// Each editable table is one entry; OrderBy sets its sort order.
 /// </summary>
-public sealed record FitMaster(string Key, string Table, string Title, string OrderBy, FitCol[] Cols);
+public sealed record FitMaster(string Key, string Table, string Title, string OrderBy, params FitCol[] Cols);
+
+/// <summary>How a master column is edited and checked on save.</summary>
+public enum FitKind { Text, Int, Money, Date, Time, Bool, Ref }

@@ -22,8 +22,9 @@ public sealed class StaDispatcher : IDisposable
             IsBackground = true,
             Name         = "ZkComStaThread"
         };
-        // The apartment state must be set before Start; setting it afterwards throws.
-        _thread.SetApartmentState(ApartmentState.STA);
+        // The apartment state must be set before Start. Off Windows there is no STA, and the
+        // try leaves the thread as it is.
+        _thread.TrySetApartmentState(ApartmentState.STA);
         _thread.Start();
     }
 
