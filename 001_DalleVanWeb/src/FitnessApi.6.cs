@@ -248,30 +248,6 @@ public static partial class FitnessApi
         return m;
     }
 
-    /// <summary>An invoice as the screens show it, with whether it is overdue.</summary>
-    internal static object AsOrg(FitInvoice i) => new
-    {
-        i.Id,
-        invoiceNo = i.InvoiceNo,
-        memberId = i.MemberId,
-        memberName = i.MemberName,
-        memberNo = i.MemberNo,
-        membershipId = i.MembershipId,
-        date = i.Date,
-        dueDate = i.DueDate,
-        total = i.Total,
-        paid = i.Paid,
-        balance = i.Balance,
-        state = i.State,
-        notes = i.Notes,
-        createdBy = i.CreatedBy,
-        creditNoteNo = i.CreditNoteNo,
-        cancelledAt = i.CancelledAt,
-        cancelledBy = i.CancelledBy,
-        cancelReason = i.CancelReason,
-        overdue = i.State is "Unpaid" or "Partial" && DateOnly.Parse(i.DueDate) < Today,
-    };
-
     /// <summary>An empty optional field from a form is no value, not an empty one.</summary>
     internal static string? Opt(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 

@@ -36,6 +36,8 @@ public static class Program
         if (OperatingSystem.IsWindows()) DataDirSecurity.Lock(AppPaths.DataDir);
 
         var b = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, WebRootPath = AppPaths.WebRoot });
+        // AppLog records the program's own events; ASP.NET's per-request lines only clutter the console.
+        b.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         AddServices(b);
         // ADMS devices may push to one more port; a change takes effect on restart.
         if (AdmsSettings.Load().ExtraPort is { } extra)

@@ -25,7 +25,7 @@ public class FitnessTests
     public void Cash_shop_sale_counts_in_the_days_drawer()
     {
         TestData.FreshDb();
-        var id = (long)Product("""{"name":"Water","category":"Drinks","unit":"bottle","price":40,"active":true}""")["id"]!;
+        var id = (long)Product("""{"name":"Water","category":"Drinks","unit":"bottle","price":40,"trackStock":false,"active":true}""")["id"]!;
         FitInventory.Sell(new FitSaleBody(null, "Walk-in", "Cash", "", 0, [new FitSaleLineBody(id, 3)]), "desk", false);
         var day = FitCollections.Day(DateTime.Now.ToString("yyyy-MM-dd"));
         Assert.Equal(120, day.Shop);
