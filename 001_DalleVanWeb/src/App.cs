@@ -7,6 +7,7 @@ using System.Security.Principal;
 namespace DalleVan.Web;
 
 /// <summary>Locks down the data folder so only SYSTEM and Administrators can read or change it.</summary>
+[System.Runtime.Versioning.SupportedOSPlatform("windows")]
 public static class DataDirSecurity
 {
     private static readonly SecurityIdentifier SystemSid = new(WellKnownSidType.LocalSystemSid, null);

@@ -67,6 +67,8 @@ public static class Program
             .AddPolicy("fitnessCoach", p => p.RequireRole(Roles.FitnessCoach))
             .AddPolicy(PortalApi.Policy, p => p.AddAuthenticationSchemes(PortalApi.Scheme).RequireClaim("ehl:member"));
         b.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Converters.Add(new JsonStringEnumConverter()));
+        // A body or query value that can't be read throws, so the error handler answers it as { error } too.
+        b.Services.Configure<RouteHandlerOptions>(o => o.ThrowOnBadRequest = true);
         b.Services.AddHostedService<AutoSyncService>();
         b.Services.AddHostedService<AccessSendService>();
         b.Services.AddHostedService<LicenseService>();

@@ -14,10 +14,8 @@ namespace DalleVan.Web;
 /// </summary>
 public static class Updates
 {
-    private const string DefaultFeed = "https://github.com/example-publisher/dallevan-releases/releases/latest/download/latest.json";
-    /// <summary>The release feed: under the cloud base URL when DALLEVAN_CLOUD is set, else the fixed one.</summary>
-    private static string Feed => string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(AppInfo.CloudVariable))
-        ? DefaultFeed : AppInfo.Website + "/releases/latest/download/latest.json";
+    /// <summary>The release feed, under the cloud base URL (the DALLEVAN_CLOUD setting).</summary>
+    private static string Feed => AppInfo.Website + "/releases/latest/download/latest.json";
     private const string TaskName = "dalleVan Updater";
     private static readonly HttpClient Http = new(new SocketsHttpHandler
     {
