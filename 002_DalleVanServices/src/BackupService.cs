@@ -28,17 +28,21 @@ public static class BackupService
     /// <summary>Replaces the live database with the backup at <paramref name="source"/> (after validating it).</summary>
     public static void Restore(string source)
     {
-        // Validate first: it must be a readable SQLite file with our tables.
-        using (var check = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = source, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString()))
+        // Validate first: it must be a readable SQLite file with our tables; a file SQLite can't read has none.
+        var tables = 0;
+        try
         {
+            using var check = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = source, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
             check.Open();
             using var cmd = check.CreateCommand();
             cmd.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name IN ('employees','punches','settings')";
-            // All three table names must exist; a file missing any of them is refused before the
-            // live file is touched.
-            if (Convert.ToInt32(cmd.ExecuteScalar()) != 3)
-                throw new InvalidOperationException("The selected file is not an dalleVan backup.");
+            tables = Convert.ToInt32(cmd.ExecuteScalar());
         }
+        catch (SqliteException) { }
+        // All three table names must exist; a file missing any of them is refused before the
+        // live file is touched.
+        if (tables != 3)
+            throw new InvalidOperationException("The selected file is not an dalleVan backup.");
 
         // Pooled connections hold the file open; clearing them lets the checkpoint and the copy
         // run.

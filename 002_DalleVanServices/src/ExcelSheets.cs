@@ -52,6 +52,8 @@ public static class StaffExcel
             // are reported and skipped, and nothing is saved for them.
             if (!long.TryParse(S(1), out var pin) || pin <= 0) { errors.Add($"Row {r}: invalid Device ID \"{S(1)}\""); continue; }
             if (string.IsNullOrEmpty(S(2))) { errors.Add($"Row {r}: name is empty"); continue; }
+            // Staff and fitness members share the device ID space, as on the staff form.
+            if (Repo.MemberNameByPin(pin) is { } member) { errors.Add($"Row {r}: Device ID {pin} is used by fitness member {member}"); continue; }
 
             // Rows are matched to existing staff by device PIN, so re-importing updates people
             // instead of duplicating them. An Id of 0 marks a record not yet saved.

@@ -134,7 +134,8 @@ public static class FitSms
     {
         var num = NormalizePhone(phone);
         using var c = Db.Open();
-        // n is 0 when INSERT OR IGNORE skipped the row because of a conflicting constraint.
+        // n is 0 when INSERT OR IGNORE skipped the row because of a conflicting constraint; an
+        // Invalid row is kept for the log but isn't queued.
         var n = c.Execute(
             """
             INSERT OR IGNORE INTO fit_sms(member_id, phone, text, kind, ref_kind, ref_id, status, parts, created_by, response)
@@ -146,7 +147,7 @@ public static class FitSms
                 status = num is null ? "Invalid" : "Queued", parts = Parts(text), user,
                 resp = num is null ? "Not a Nepali mobile number" : null,
             });
-        return n > 0;
+        return n > 0 && num is not null;
     }
 
     public static List<FitSmsRow> List(string? from, string? to, string? status = null)
@@ -328,8 +329,8 @@ public static class FitSms
                 if (Queue(r.MemberId, r.Phone, r.Message, "Renewal reminder", "rem", r.Id.ToString(), "system"))
                 {
                     queued++;
-                    // The reminder is closed only when Queue wrote a row, so skipped duplicates
-                    // leave hand-handled reminders untouched.
+                    // The reminder is closed only when Queue queued the message, so skipped
+                    // duplicates and unusable numbers leave the reminder to the desk.
                     c.Execute("UPDATE fit_reminders SET status='Done', channel='SMS (auto)', done_by='system', done_at=datetime('now','localtime') WHERE id=@Id", r);
                 }
 

@@ -164,8 +164,13 @@ public static partial class Payroll
         return r?.NewBasic ?? history.OrderBy(r => r.EffectiveFrom).ThenBy(r => r.Id).First().OldBasic;
     }
 
-    private static void InsertRev(IDbConnection c, IDbTransaction tx, PaySalaryRev r) => c.Execute(
-        "INSERT INTO payroll_salary_history(employee_id,effective_from,old_basic,new_basic,change_type,change_value,approved_by,recommended_by,reason,created_by)\n                    VALUES (@EmployeeId,@EffectiveFrom,@OldBasic,@NewBasic,@ChangeType,@ChangeValue,@ApprovedBy,@RecommendedBy,@Reason,@CreatedBy)", r, tx);
+    /// <summary>Writes a round and sets its new id on it, so the round returned to the caller can be deleted.</summary>
+    private static void InsertRev(IDbConnection c, IDbTransaction tx, PaySalaryRev r)
+    {
+        c.Execute(
+            "INSERT INTO payroll_salary_history(employee_id,effective_from,old_basic,new_basic,change_type,change_value,approved_by,recommended_by,reason,created_by)\n                    VALUES (@EmployeeId,@EffectiveFrom,@OldBasic,@NewBasic,@ChangeType,@ChangeValue,@ApprovedBy,@RecommendedBy,@Reason,@CreatedBy)", r, tx);
+        r.Id = c.ExecuteScalar<long>("SELECT last_insert_rowid()", transaction: tx);
+    }
 
     /// <summary>
     /// Writes today's basic from the history into payroll_staff. A revision dated in the future

@@ -1,8 +1,8 @@
 namespace DalleVan.Services;
 
 /// <summary>
-/// The filter behind the Reports screen: the period, the optional department and employee filters, the
-/// device the record is pulled from, and a log file to walk.
+/// The filter behind the Reports screen: the period, the optional department and employee filters, and the
+/// Device Wise report's device and punch-count filters.
 /// </summary>
 public sealed record ReportFilter(
     DateOnly From, DateOnly To,
@@ -13,11 +13,11 @@ public sealed record ReportFilter(
     /// set; carried alongside <c>From</c>/<c>To</c>.</summary>
     public IReadOnlyList<(string Label, DateOnly From, DateOnly To)> Months { get; init; } = [];
 
-    /// <summary>The device the record is pulled from, for the reports that draw on one.</summary>
-    public string DeviceKey { get; init; }
+    /// <summary>The device key (its id, or "manual") the Device Wise report keeps; empty means every device.</summary>
+    public string? DeviceKey { get; init; }
 
-    /// <summary>A log file to walk instead of the device.</summary>
-    public string Logs { get; init; }
+    /// <summary>Device Wise rows to keep: "multi" (more than one punch), "single" (one punch), else all.</summary>
+    public string? Logs { get; init; }
 
     /// <summary>
     /// When set, narrows the employees a report covers to those it matches.

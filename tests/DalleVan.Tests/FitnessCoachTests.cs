@@ -1,0 +1,139 @@
+using System.Text.Json;
+using Dapper;
+using DalleVan.Data;
+using DalleVan.Services;
+using Xunit;
+
+namespace DalleVan.Tests;
+
+/// <summary>Trainers and PT, SMS, expenses and P&amp;L, plans and progress, classes — through the services as the /api/fit handlers call them.</summary>
+public class FitnessCoachTests(StandInCloud standIn) : IClassFixture<StandInCloud>
+{
+    static readonly string Today = DateTime.Today.ToString("yyyy-MM-dd");
+    static long Master(string key, string json) => (long)FitMasters.Save(key, 0, JsonDocument.Parse(json).RootElement)["id"]!;
+    static long Member(string name, string phone = "9841000001")
+    {
+        var m = new FitMember { Name = name, Phone = phone, JoinDate = Today };
+        FitMembers.Save(m);
+        return m.Id;
+    }
+    /// <summary>A 1-month package of the given types, price 5000 with 1000 admission.</summary>
+    static long Package(string name, params long[] types) => Master("packages",
+        $$"""{"name":"{{name}}","durationValue":1,"durationUnit":"Month","category":"Individual","members":1,"timing":"Any time","price":5000,"admissionFee":1000,"typeIds":[{{string.Join(",", types)}}],"active":true}""");
+    static FitMembership Join(long member, long package, long? trainer = null, double extra = 0) =>
+        FitMembers.Assign(new FitAssignRequest(member, package, "", trainer, null, null, "", extra, ""), true, DateOnly.FromDateTime(DateTime.Today), "desk");
+    static FitPayment Receive(long member, double amount, string mode = "Cash") =>
+        FitBilling.Receive(new FitPayRequest(member, amount, "", mode, "", "", null, ""), "desk");
+
+    [Fact]
+    public void Commission_follows_the_rules_and_a_payout_is_booked_as_an_expense()
+    {
+        TestData.FreshDb();
+        FitTrainers.SaveRules(new FitCommissionRules(10, 5, 20, 300));
+        var t = Master("trainers", """{"name":"Ram","active":true}""");
+        var gym = Package("Gym monthly", 1);
+        var a = Member("Sita");
+        Join(a, gym, t, extra: 1000);                       // bill 5000 - 1000 + 1000 admission = 5000; package share (4000/5000)
+        Receive(a, 5000);
+        var pt = Master("packages", """{"name":"PT","durationValue":1,"durationUnit":"Month","category":"Individual","members":1,"timing":"Any time","price":2000,"typeIds":[11],"active":true}""");
+        var b = Member("Gita", "9841000002");
+        Join(b, pt, t);
+        Receive(b, 2000);
+        FitTrainers.Log(0, new FitPtBody(b, t, "", "07:00", 60, "Legs", "", null!), "ram", t);
+
+        var c = FitTrainers.Commission(Today, Today).Single();
+        Assert.Equal((4000, 400.0), (c.NewBase, c.NewCommission));   // 10 % of the package share after discount
+        Assert.Equal((2000, 400.0), (c.PtSaleBase, c.PtSaleCommission)); // PT package at 20 %
+        Assert.Equal((1, 300.0), (c.Sessions, c.SessionCommission));
+        Assert.Equal(1100, c.Balance);
+
+        Assert.Throws<FitValidationException>(() => FitTrainers.Pay(new FitPayoutBody(t, Today, Today, 1100.01, "", "Cash", ""), "boss"));
+        FitTrainers.Pay(new FitPayoutBody(t, Today, Today, 600, "", "Cash", ""), "boss");
+        Assert.Equal(500, FitTrainers.Commission(Today, Today).Single().Balance);
+        var e = FitExpenses.List(Today, Today).Single();
+        Assert.Equal(("Commission", "Trainer Commission", 600.0), (e.Source, e.CategoryName, e.Amount));
+
+        FitCollections.Close(new FitCloseRequest(Today, 5000 + 2000 - 600, null, null), "boss");
+        Assert.Throws<FitValidationException>(() => FitTrainers.Pay(new FitPayoutBody(t, Today, Today, 100, "", "Cash", ""), "boss"));
+        Assert.Single(FitExpenses.List(Today, Today));      // nothing half-written on a closed day
+        FitTrainers.Pay(new FitPayoutBody(t, Today, Today, 100, "", "Bank Transfer", ""), "boss");
+        FitCollections.Reopen(Today, "boss");
+        var bank = ((IEnumerable<dynamic>)FitTrainers.Payouts(t)).First();
+        FitTrainers.DeletePayout((long)bank.id);
+        Assert.Single(FitExpenses.List(Today, Today));
+        Assert.Equal(500, FitTrainers.Commission(Today, Today).Single().Balance);
+    }
+
+    static FitSmsConfig Gateway(string url, string from = "00:00", string to = "23:59") =>
+        new() { Provider = "Custom", CustomUrl = url + "?to={to}&from={from}&token={token}&text={text}", QuietFrom = from, QuietTo = to, SendHour = 0, AutoBirthday = true };
+
+    [Fact]
+    public async Task Sms_queue_goes_through_the_custom_gateway_with_retries_and_sending_hours()
+    {
+        TestData.FreshDb();
+        var (was, log) = (Console.Out, new StringWriter());
+        Console.SetOut(log);
+        FitSms.SaveConfig(Gateway(standIn.Url + "/sms"));
+        var m = new FitMember { Name = "Hari", Phone = "+977 984-1000009", Dob = DateTime.Today.AddYears(-30).ToString("yyyy-MM-dd"), JoinDate = Today };
+        FitMembers.Save(m);
+        Assert.Equal(1, FitSms.RunDaily(DateTime.Now));           // birthday, once a day
+        Assert.Equal(0, FitSms.RunDaily(DateTime.Now));
+        Assert.False(FitSms.Queue(m.Id, "12345", "hi", "Manual"));  // stored Invalid, never sent
+        Assert.Equal((1, 0), await FitSms.ProcessQueueAsync());
+        Assert.Contains("to 9841000009: Happy Birthday Hari!", log.ToString());
+        Assert.StartsWith("HTTP 200", FitSms.List(null, null, "Sent").Single().Response);
+
+        var now = DateTime.Now;
+        FitSms.SaveConfig(Gateway(standIn.Url + "/sms", now.AddHours(2).ToString("HH:mm"), now.AddHours(3).ToString("HH:mm")));
+        FitSms.Queue(m.Id, m.Phone, "Quiet", "Manual");
+        Assert.Equal((0, 0), await FitSms.ProcessQueueAsync());     // outside the sending hours
+        FitSms.SaveConfig(Gateway(standIn.Url + "/nowhere"));        // the gateway answers 404
+        for (var i = 0; i < 3; i++) Assert.Equal((0, 1), await FitSms.ProcessQueueAsync());
+        var failed = FitSms.List(null, null, "Failed").Single();
+        Assert.Equal(3, failed.Attempts);
+        Assert.Equal((0, 0), await FitSms.ProcessQueueAsync());
+        Assert.Equal(1, FitSms.Retry([failed.Id]));
+        FitSms.SaveConfig(Gateway(standIn.Url + "/sms"));
+        Assert.Equal((1, 0), await FitSms.ProcessQueueAsync(ignoreHours: true));
+        FitSms.Queue(m.Id, m.Phone, "Never mind", "Manual");
+        Assert.Equal(1, FitSms.Cancel(FitSms.List(null, null, "Queued").Select(r => r.Id).ToList()));
+        Console.SetOut(was);
+    }
+
+    static byte[] Jpeg(int w, int h)
+    {
+        using var bmp = new System.Drawing.Bitmap(w, h);
+        var ms = new MemoryStream();
+        bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+        return ms.ToArray();
+    }
+
+    [Fact]
+    public void Expenses_are_numbered_voided_and_summed_by_month_and_group_in_the_pnl()
+    {
+        TestData.FreshDb();
+        var first = DateTime.Today.AddDays(1 - DateTime.Today.Day).AddMonths(-1).ToString("yyyy-MM-dd");
+        var rent = FitExpenses.Save(0, new FitExpenseBody(first, 1, 30000, "cash", "Landlord", "", ""), "acc");
+        var power = FitExpenses.Save(0, new FitExpenseBody("", 2, 4000, "Bank Transfer", "NEA", "", ""), "acc");
+        var sms = FitExpenses.Save(0, new FitExpenseBody("", 12, 999, "Cash", "", "", ""), "acc");
+        Assert.EndsWith("-0003", sms.VoucherNo);
+        Assert.Equal(("Cash", rent.VoucherNo), (rent.Mode, FitExpenses.Save(rent.Id, new FitExpenseBody(first, 1, 25000, "Cash", "", "", ""), "acc").VoucherNo));
+        Assert.Throws<FitValidationException>(() => FitExpenses.Void(sms.Id, " ", "boss"));
+        Assert.Equal("Void", FitExpenses.Void(sms.Id, "typo", "boss").Status);
+
+        var m = Member("Sita");
+        Join(m, Package("Gym", 1));
+        Receive(m, 6000);
+        var pnl = JsonSerializer.SerializeToElement(FitExpenses.Pnl(first, Today));
+        Assert.Equal((6000.0, 29000.0, -23000.0), (pnl.GetProperty("collected").GetDouble(), pnl.GetProperty("expenses").GetDouble(), pnl.GetProperty("net").GetDouble()));
+        var months = pnl.GetProperty("months").EnumerateArray().Select(x => (x.GetProperty("Income").GetDouble(), x.GetProperty("Expenses").GetDouble())).ToList();
+        Assert.Equal([(0.0, 25000.0), (6000.0, 4000.0)], months);
+        Assert.Equal(29000, pnl.GetProperty("byGroup").EnumerateArray().Single(g => g.GetProperty("Name").GetString() == "Premises").GetProperty("Amount").GetDouble());
+
+        FitExpenses.SetDoc(power.Id, new MemoryStream("%PDF-1.4 bill"u8.ToArray()));
+        Assert.EndsWith(".pdf", FitExpenses.DocFile(power.Id));
+        FitExpenses.SetDoc(power.Id, new MemoryStream(Jpeg(40, 30)));
+        Assert.EndsWith(".png", FitExpenses.DocFile(power.Id));
+        Assert.ThrowsAny<ArgumentException>(() => FitExpenses.SetDoc(power.Id, new MemoryStream("not a bill"u8.ToArray())));
+    }
+}
