@@ -136,4 +136,93 @@ public class FitnessCoachTests(StandInCloud standIn) : IClassFixture<StandInClou
         Assert.EndsWith(".png", FitExpenses.DocFile(power.Id));
         Assert.ThrowsAny<ArgumentException>(() => FitExpenses.SetDoc(power.Id, new MemoryStream("not a bill"u8.ToArray())));
     }
+
+    /// <summary>A JPEG of w×h carrying EXIF orientation 6 (shot rotated 90° clockwise).</summary>
+    static byte[] RotatedJpeg(int w, int h)
+    {
+        byte[] exif = [0xFF, 0xE1, 0, 34, .. "Exif\0\0"u8, .. "MM\0*\0\0\0\x08"u8, 0, 1, 0x01, 0x12, 0, 3, 0, 0, 0, 1, 0, 6, 0, 0, 0, 0, 0, 0];
+        var j = Jpeg(w, h);
+        return [.. j[..2], .. exif, .. j[2..]];
+    }
+
+    [Fact]
+    public void Plans_measurements_goals_and_photos()
+    {
+        TestData.FreshDb();
+        var t = Master("trainers", """{"name":"Ram","active":true}""");
+        var m = Member("Sita");
+        Join(m, Package("Gym", 1), t);
+        var other = Member("Gita", "9841000002");
+        FitPlanItemBody Ex(long id, int day) => new(day, id, 3, "10", null, 60, null, null, null, null, null, null);
+        var tpl = FitPlans.SaveTemplate(0, new("workout", "Starter", null, "beginner", ["Push", "Pull"], null, null, null, null, null, null, null, null, null, null, [Ex(1, 1), Ex(7, 2)]), "ram");
+        Assert.Equal(("Workout", "Beginner", 2), (tpl.Kind, tpl.Level, tpl.ItemCount));
+        var body = new FitPlanBody("Workout", "Starter", null, null, ["Push", "Pull"], null, null, null, null, null, null, t, null, null, tpl.Id, [Ex(1, 1), Ex(7, 2)]);
+        Assert.Equal(403, Assert.Throws<FitValidationException>(() => FitPlans.Assign(other, body, "ram", t)).Status);
+        var p1 = FitPlans.Assign(m, body, "ram", t);
+        var p2 = FitPlans.Assign(m, body with { Name = "Next" }, "ram", t);
+        Assert.Equal(["Active", "Ended"], FitPlans.ForMember(m).Select(p => p.Status));
+        Assert.Equal("Ended", FitPlans.End(p2.Id, t).Status);
+        Assert.Contains("Barbell Bench Press", FitPrint.Plan(FitPlans.Get(p1.Id), "9841000001"));
+
+        var goal = FitProgress.SaveGoal(m, 0, new FitGoalBody(1, 80, 75, "", "", ""), "ram", t);
+        var first = FitProgress.SaveMeasurement(m, 0, new FitMeasurementBody("", new() { ["1"] = 80, ["2"] = 180, ["3"] = 99 }, null), "ram", t);
+        Assert.Equal(24.7, first.Values[3]);                       // BMI worked out, the one sent ignored
+        Assert.Equal("Active", FitProgress.Goals(m).Single().Status);
+        FitProgress.SaveMeasurement(m, 0, new FitMeasurementBody("", new() { ["1"] = 74.5 }, null), "ram", t);   // same day: merged
+        var g = FitProgress.Goals(m).Single(x => x.Id == goal.Id);
+        Assert.Equal(("Achieved", 100), (g.Status, g.Progress));
+        Assert.Equal(23.0, FitProgress.Measurements(m).Single().Values[3]);
+
+        var photo = FitProgress.AddPhoto(m, "", "side", null, new MemoryStream(RotatedJpeg(2400, 1600)), "ram", t);
+        using (var img = System.Drawing.Image.FromStream(File.OpenRead(FitProgress.PhotoFile(photo.Id))))
+            Assert.Equal((800, 1200), (img.Width, img.Height));          // turned upright, then shrunk to 1200 px
+        Assert.Throws<FitValidationException>(() => FitProgress.AddPhoto(m, "", "Front", null, new MemoryStream([1, 2, 3]), "ram", t));
+        Assert.Single(FitProgress.Photos(m));
+    }
+
+    [Fact]
+    public async Task Class_booking_rules_waitlist_promotion_attendance_and_report()
+    {
+        TestData.FreshDb();
+        FitSms.SaveConfig(Gateway(standIn.Url + "/sms"));
+        var t = Master("trainers", """{"name":"Ram","active":true}""");
+        var yoga = Package("Yoga", 4);
+        var (a, b, c) = (Member("Asha", "9841000001"), Member("Bina", "9841000002"), Member("Chet", "9841000003"));
+        foreach (var x in new[] { a, b, c }) { Join(x, yoga); Receive(x, 6000); }
+        var gymOnly = Member("Dil", "9841000004");
+        Join(gymOnly, Package("Gym", 1));
+        var nobody = Member("Eka", "9841000005");
+        var k = FitClasses.SaveClass(0, new FitClassBody("Morning Yoga", 4, t, null, [0, 1, 2, 3, 4, 5, 6], "06:00", "07:00", 1, 1, "", null, null));
+        var tomorrow = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd");
+        var days = FitClasses.Sessions(Today, DateTime.Today.AddDays(10).ToString("yyyy-MM-dd"));
+        Assert.Equal(11, days.Count);
+        var s = days.Single(x => x.Date == tomorrow).Id;
+
+        Assert.Contains("Bookings open 7", Assert.Throws<FitValidationException>(() => FitClasses.Book(days[^1].Id, a, "desk")).Message);
+        Assert.Contains("No package", Assert.Throws<FitValidationException>(() => FitClasses.Book(s, nobody, "desk")).Message);
+        Assert.Contains("doesn't include Yoga", Assert.Throws<FitValidationException>(() => FitClasses.Book(s, gymOnly, "desk")).Message);
+        var first = FitClasses.Book(s, a, "desk");
+        Assert.Equal("Booked", first.Status);
+        Assert.Equal(("Waitlist", 1), (FitClasses.Book(s, b, "desk").Status, FitClasses.Roster(s).Single(x => x.MemberId == b).Position));
+        Assert.Contains("waitlist are full", Assert.Throws<FitValidationException>(() => FitClasses.Book(s, c, "desk")).Message);
+        Assert.False(FitClasses.Cancel(first.Id, "desk").LateCancel);
+        Assert.Equal("Booked", FitClasses.Roster(s).Single(x => x.MemberId == b).Status);   // moved up
+        await FitSms.ProcessQueueAsync();
+        Assert.StartsWith("Good news Bina!", FitSms.List(null, null, "Sent").Single(x => x.RefKind == "class-promo").Text);
+
+        // today's class, changed to run all day so it can be marked now
+        var today = FitClasses.UpdateSession(days[0].Id, new FitSessionBody(t, 5, null, "00:00", "23:59", null));
+        foreach (var x in new[] { a, b, c }) FitClasses.Book(today.Id, x, "desk");
+        Assert.Equal(403, Assert.Throws<FitValidationException>(() => FitClasses.MarkAll(today.Id, "Attended", false, "x", t + 1)).Status);
+        Assert.Equal("No-show", FitClasses.Mark(FitClasses.Roster(today.Id).Single(x => x.MemberId == c).Id, "no-show", "ram", t).Status);
+        Assert.Equal(2, FitClasses.MarkAll(today.Id, "Attended", false, "ram", t));
+        FitClasses.SaveRules(new FitClassRules(7, 72, 1, true, true));
+        Assert.Contains("paused", Assert.Throws<FitValidationException>(() => FitClasses.Book(s, c, "desk")).Message);
+        Assert.Equal("Waitlist", FitClasses.Book(s, c, "desk", force: true).Status);   // a manager passes the rules, not the capacity
+        Assert.True(FitClasses.Cancel(FitClasses.Roster(s).Single(x => x.MemberId == b).Id, "desk").LateCancel);
+        Assert.Equal("Booked", FitClasses.Roster(s).Single(x => x.MemberId == c).Status);
+
+        var r = FitClasses.Report(Today, tomorrow).Single();
+        Assert.Equal((1, 5, 3, 2, 1, 66.7), (r.Sessions, r.Places, r.Booked, r.Attended, r.NoShow, r.AttendancePct));
+    }
 }
