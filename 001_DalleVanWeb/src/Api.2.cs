@@ -42,7 +42,7 @@ public static partial class Api
             // A missing or empty date means today on the server's local clock.
             var day = string.IsNullOrEmpty(date) ? DateOnly.FromDateTime(DateTime.Today) : Date(date, "date");
             var prev = day.AddDays(-1);
-            var employees = Repo.Employees();
+            var employees = Repo.Employees(activeOnly: true);
             // One Compute call over prev..day serves both the day's figures and the trend.
             // yestWorked holds rows dated day, and prevWorked holds the day before.
             var all = AttendanceEngine.Compute(prev, day, employees);
@@ -97,7 +97,7 @@ public static partial class Api
         attendance.MapGet("/daily", (string? date, long? dept) =>
         {
             var day = Date(date, "date");
-            var employees = Repo.Employees(departmentId: dept);
+            var employees = Repo.Employees(activeOnly: true, departmentId: dept);
             var records = AttendanceEngine.Compute(day, day, employees);
             // ToLookup tolerates several leaves per employee on one day; only the first is used in
             // the notes.
@@ -264,7 +264,7 @@ public static partial class Api
         attendance.MapGet("/reports/{kind}", (string kind, string? from, string? to, long? dept, long? emp, string? label, string? months, string? format) =>
         {
             // Parsing ignores case. An unknown kind answers 404 rather than 400.
-            if (!Enum.TryParse<ReportKind>(kind, true, out var k)) throw new ApiException("Unknown report.", 404);
+            if (!Enum.TryParse<ReportKind>(kind, true, out var k) || !Enum.IsDefined(k)) throw new ApiException("Unknown report.", 404);
             var a = Date(from, "from"); var b = Date(to, "to");
             // A reversed report range is swapped rather than rejected, unlike the ledger and
             // unassigned-pins endpoints.

@@ -19,7 +19,7 @@ public static class FitBilling
 {
     // ---------------- fee structure (shared by billing and collections) ----------------
 
-    /// <param name="FineType">None / Flat / Daily.</param>
+    /// <param name="FineType">None / Flat / Per day.</param>
     /// <param name="FineAfterDays">Grace days after the due date before any fine starts.</param>
     public sealed record FeeRules(bool Installments, int MaxInstallments, string FineType, double FineAmount, int FineAfterDays)
     {

@@ -1,5 +1,10 @@
+using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using DalleVan.Data;
+using DalleVan.Services;
+using DalleVan.Web;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Xunit;
 
 // The services keep process-wide state (Db's connection string, AppPaths, settings), so tests run one at a time.
@@ -25,5 +30,34 @@ static class TestData
         var file = Path.Combine(Root, $"test-{Guid.NewGuid():N}.db");
         Db.Init(file);
         return file;
+    }
+
+    /// <summary>
+    /// The program's own services and routes on a fresh database, composed without the licence gate (the jobs
+    /// behind it are tried from behind it), started on a free 127.0.0.1 port.
+    /// </summary>
+    public static async Task<WebApplication> UngatedHost()
+    {
+        FreshDb();
+        AuthService.EnsureDefaultAdmin();
+        AppSettings.Current = AppSettings.Load();
+        FiscalYears.EnsureDefaults();
+        AppSettings.Current.ApplyFormatting();
+        var b = WebApplication.CreateBuilder();
+        Program.AddServices(b);
+        b.WebHost.UseUrls("http://127.0.0.1:0");
+        var app = b.Build();
+        Program.UseFront(app);
+        Program.MapRoutes(app);
+        await app.StartAsync();
+        return app;
+    }
+
+    /// <summary>A cookie-keeping client of <paramref name="app"/>, signed in as the given user.</summary>
+    public static async Task<HttpClient> SignedIn(WebApplication app, string user = "admin", string password = "admin")
+    {
+        var c = new HttpClient(new HttpClientHandler { CookieContainer = new() }) { BaseAddress = new Uri(app.Urls.First()) };
+        (await c.PostAsJsonAsync("/api/auth/login", new { username = user, password, remember = false })).EnsureSuccessStatusCode();
+        return c;
     }
 }

@@ -41,19 +41,8 @@ public class WebTests
     [Fact]
     public async Task Without_the_gate_admin_reaches_attendance_and_admin_routes_and_a_viewer_is_refused_admin_ones()
     {
-        TestData.FreshDb();
-        AuthService.EnsureDefaultAdmin();
-        AppSettings.Current = AppSettings.Load();
-        var b = WebApplication.CreateBuilder();
-        Program.AddServices(b);
-        b.WebHost.UseUrls("http://127.0.0.1:0");
-        await using var app = b.Build();
-        Program.UseFront(app);
-        Program.MapRoutes(app);
-        await app.StartAsync();
-
-        using var admin = Client(app);
-        await Login(admin, "admin", "admin");
+        await using var app = await TestData.UngatedHost();
+        using var admin = await TestData.SignedIn(app);
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/daily?date=2026-01-05")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync("/api/users",
             new { username = "clerk", fullName = "Clerk", role = "viewer", active = true, password = "pass1234" })).StatusCode);
