@@ -4,9 +4,7 @@ using System.Text.Json;
 using Dapper;
 using DalleVan.Data;
 using DalleVan.Services;
-using DalleVan.Web;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Xunit;
 
 namespace DalleVan.Tests;
@@ -37,17 +35,8 @@ public class AttendanceTests
     /// <summary>The server's routes without the licence gate, signed in as the default admin.</summary>
     static async Task<(WebApplication App, HttpClient C)> Host()
     {
-        AuthService.EnsureDefaultAdmin();
-        var b = WebApplication.CreateBuilder();
-        Program.AddServices(b);
-        b.WebHost.UseUrls("http://127.0.0.1:0");
-        var app = b.Build();
-        Program.UseFront(app);
-        Program.MapRoutes(app);
-        await app.StartAsync();
-        var c = new HttpClient(new HttpClientHandler { CookieContainer = new() }) { BaseAddress = new Uri(app.Urls.First()) };
-        Assert.Equal(HttpStatusCode.OK, (await c.PostAsJsonAsync("/api/auth/login", new { username = "admin", password = "admin", remember = false })).StatusCode);
-        return (app, c);
+        var app = await TestData.Serve();
+        return (app, await TestData.SignedIn(app));
     }
 
     [Fact]

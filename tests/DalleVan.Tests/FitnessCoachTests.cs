@@ -37,7 +37,7 @@ public class FitnessCoachTests(StandInCloud standIn) : IClassFixture<StandInClou
         Receive(a, 5000);
         var pt = Master("packages", """{"name":"PT","durationValue":1,"durationUnit":"Month","category":"Individual","members":1,"timing":"Any time","price":2000,"typeIds":[11],"active":true}""");
         var b = Member("Gita", "9841000002");
-        Join(b, pt, t);
+        var msB = Join(b, pt, t);
         Receive(b, 2000);
         FitTrainers.Log(0, new FitPtBody(b, t, "", "07:00", 60, "Legs", "", null!), "ram", t);
 
@@ -62,6 +62,11 @@ public class FitnessCoachTests(StandInCloud standIn) : IClassFixture<StandInClou
         FitTrainers.DeletePayout((long)bank.id);
         Assert.Single(FitExpenses.List(Today, Today));
         Assert.Equal(500, FitTrainers.Commission(Today, Today).Single().Balance);
+
+        var perf = FitTrainers.Performance(Today, Today).Single();
+        Assert.Equal((2, 2, 1, 1100.0), (perf.ActiveMembers, perf.NewMembers, perf.PtSessions, perf.Commission));
+        FitTrainers.SetTrainer(msB.Id, null);
+        Assert.Equal("Sita", FitTrainers.MyMembers(t).Single().Name);
     }
 
     static FitSmsConfig Gateway(string url, string from = "00:00", string to = "23:59") =>
@@ -112,11 +117,11 @@ public class FitnessCoachTests(StandInCloud standIn) : IClassFixture<StandInClou
     public void Expenses_are_numbered_voided_and_summed_by_month_and_group_in_the_pnl()
     {
         TestData.FreshDb();
-        var first = DateTime.Today.AddDays(1 - DateTime.Today.Day).AddMonths(-1).ToString("yyyy-MM-dd");
-        var rent = FitExpenses.Save(0, new FitExpenseBody(first, 1, 30000, "cash", "Landlord", "", ""), "acc");
+        var first = DateTime.Today.AddDays(-40).ToString("yyyy-MM-dd");   // always another month, whichever calendar
         var power = FitExpenses.Save(0, new FitExpenseBody("", 2, 4000, "Bank Transfer", "NEA", "", ""), "acc");
         var sms = FitExpenses.Save(0, new FitExpenseBody("", 12, 999, "Cash", "", "", ""), "acc");
-        Assert.EndsWith("-0003", sms.VoucherNo);
+        var rent = FitExpenses.Save(0, new FitExpenseBody(first, 1, 30000, "cash", "Landlord", "", ""), "acc");
+        Assert.EndsWith("-0002", sms.VoucherNo);
         Assert.Equal(("Cash", rent.VoucherNo), (rent.Mode, FitExpenses.Save(rent.Id, new FitExpenseBody(first, 1, 25000, "Cash", "", "", ""), "acc").VoucherNo));
         Assert.Throws<FitValidationException>(() => FitExpenses.Void(sms.Id, " ", "boss"));
         Assert.Equal("Void", FitExpenses.Void(sms.Id, "typo", "boss").Status);
@@ -127,7 +132,7 @@ public class FitnessCoachTests(StandInCloud standIn) : IClassFixture<StandInClou
         var pnl = JsonSerializer.SerializeToElement(FitExpenses.Pnl(first, Today));
         Assert.Equal((6000.0, 29000.0, -23000.0), (pnl.GetProperty("collected").GetDouble(), pnl.GetProperty("expenses").GetDouble(), pnl.GetProperty("net").GetDouble()));
         var months = pnl.GetProperty("months").EnumerateArray().Select(x => (x.GetProperty("Income").GetDouble(), x.GetProperty("Expenses").GetDouble())).ToList();
-        Assert.Equal([(0.0, 25000.0), (6000.0, 4000.0)], months);
+        Assert.Equal([(0.0, 25000.0), (6000.0, 4000.0)], [months[0], months[^1]]);
         Assert.Equal(29000, pnl.GetProperty("byGroup").EnumerateArray().Single(g => g.GetProperty("Name").GetString() == "Premises").GetProperty("Amount").GetDouble());
 
         FitExpenses.SetDoc(power.Id, new MemoryStream("%PDF-1.4 bill"u8.ToArray()));

@@ -39,6 +39,12 @@ static class TestData
     public static async Task<WebApplication> UngatedHost()
     {
         FreshDb();
+        return await Serve();
+    }
+
+    /// <summary>The same host over the database already open, seeded as the program's start seeds it.</summary>
+    public static async Task<WebApplication> Serve()
+    {
         AuthService.EnsureDefaultAdmin();
         AppSettings.Current = AppSettings.Load();
         FiscalYears.EnsureDefaults();
