@@ -218,12 +218,7 @@ public static partial class Api
                 // Reopen the restored database and re-seed anything the backup might
                 // not contain, so the admin isn't locked out by their own restore.
                 Db.Init(AppPaths.DatabaseFile);
-                AuthService.EnsureDefaultAdmin();
-                AppSettings.Current = AppSettings.Load();
-                FiscalYears.EnsureDefaults();
-                AppSettings.Current.ApplyFormatting();
-                FitBilling.EnsureMembershipInvoices();
-                FitExpenses.EnsureCommissionExpenses();
+                Program.Seed();
                 AppLog.Info("Database restored via web by " + ctx.User.Identity?.Name);
             }
             catch (InvalidOperationException ex) { throw new ApiException(ex.Message); }

@@ -26,13 +26,7 @@ public static class Program
         AppPaths.Ensure();
         Db.Init(AppPaths.DatabaseFile);
         if (args.Contains("--reset-admin")) { AuthService.ResetAdmin(); return null; }
-        // The same sequence the restore handler runs after swapping the database.
-        AuthService.EnsureDefaultAdmin();
-        AppSettings.Current = AppSettings.Load();
-        FiscalYears.EnsureDefaults();
-        AppSettings.Current.ApplyFormatting();
-        FitBilling.EnsureMembershipInvoices();
-        FitExpenses.EnsureCommissionExpenses();
+        Seed();
         if (OperatingSystem.IsWindows()) DataDirSecurity.Lock(AppPaths.DataDir);
 
         var b = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, WebRootPath = AppPaths.WebRoot });
@@ -47,6 +41,19 @@ public static class Program
         app.UseMiddleware<LicenseGateMiddleware>();
         MapRoutes(app);
         return app;
+    }
+
+    /// <summary>
+    /// Seeds what the open database may lack and loads its settings: run at start and again after a restore.
+    /// </summary>
+    public static void Seed()
+    {
+        AuthService.EnsureDefaultAdmin();
+        AppSettings.Current = AppSettings.Load();
+        FiscalYears.EnsureDefaults();
+        AppSettings.Current.ApplyFormatting();
+        FitBilling.EnsureMembershipInvoices();
+        FitExpenses.EnsureCommissionExpenses();
     }
 
     /// <summary>Sign-in schemes, the policies the routes name, JSON enums by name and the background jobs.</summary>

@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using DalleVan.Data;
-using DalleVan.Services;
 using DalleVan.Web;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -45,10 +44,7 @@ static class TestData
     /// <summary>The same host over the database already open, seeded as the program's start seeds it.</summary>
     public static async Task<WebApplication> Serve()
     {
-        AuthService.EnsureDefaultAdmin();
-        AppSettings.Current = AppSettings.Load();
-        FiscalYears.EnsureDefaults();
-        AppSettings.Current.ApplyFormatting();
+        Program.Seed();
         var b = WebApplication.CreateBuilder();
         Program.AddServices(b);
         b.WebHost.UseUrls("http://127.0.0.1:0");
