@@ -50,7 +50,7 @@ public static partial class FitnessApi
                     trainerName = x.TrainerId is { } t ? trainers.GetValueOrDefault(t) : null,
                     batchName = x.BatchId is { } b ? batches.GetValueOrDefault(b) : null,
                     x.Fee, x.AdmissionFee, x.DiscountName, x.DiscountAmount, x.NetAmount,
-                    x.Status, x.Notes, x.CreatedBy, x.CreatedAt,
+                    x.Notes, x.CreatedBy, x.CreatedAt,
                     days = x.End.DayNumber - x.Start.DayNumber + 1,
                     x.PreviousId, x.EndedReason,
                     freezes = freezes[x.Id],

@@ -104,6 +104,7 @@ public static class Program
                     ApiException a => (a.Status, a.Message),
                     FitValidationException f => (f.Status, f.Message),
                     BadHttpRequestException r => (r.StatusCode, r.Message),
+                    InvalidOperationException d => (400, d.Message),
                     _ => (500, "Something went wrong on the server. It has been logged."),
                 };
                 if (status == 500) AppLog.Error($"{ctx.Request.Method} {ctx.Request.Path} failed", ex);

@@ -111,7 +111,7 @@ public static class AccessAutoSend
             return;
         }
 
-        // Stays empty if the failure comes before the callback runs, hence the DueRows fallback
+        // Stays empty if the failure comes before the callback runs, hence the DueRows fallbacks
         // below.
         List<AccessRepo.PendingRow> rows = new();
         try
@@ -122,7 +122,7 @@ public static class AccessAutoSend
             // while waiting for the reader is sent too.
             var report = await AccessSync.RunAsync(d, "Auto Send", by,
                 async dev => await ApplyAsync(dev, d.Id, rows = DueRows()));
-            Finish(rows, report);
+            Finish(rows.Count > 0 ? rows : DueRows(), report);
         }
         catch (FitValidationException ex)
         {

@@ -77,8 +77,10 @@ public static class LeaveService
         if (type.CarryForward)
         {
             // The day before this year's start finds the previous year from whichever source
-            // covers that date.
+            // covers that date; where that reaches into this year, the year of the same length
+            // ending the day before is used.
             var prevYear = LeaveYear(year.From.AddDays(-1));
+            if (prevYear.To >= year.From) prevYear = (year.From.AddDays(year.From.DayNumber - year.To.DayNumber - 1), year.From.AddDays(-1));
             // An unknown join date counts as employed last year. Carry is the unused part floored
             // at 0: 18 allowed and 5 used carries 13; 20 used carries 0.
             if (emp.Joined == null || emp.Joined <= prevYear.To)

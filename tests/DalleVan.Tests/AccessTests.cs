@@ -55,5 +55,15 @@ public class AccessTests
         Assert.True((await Ok(c.PostAsync($"/api/access/devices/{d.Id}/restore", null))).GetProperty("ok").GetBoolean());
         Assert.Equal(1, await DeviceService.RunAsync(d, async s => (await s.GetUserAccessAsync(1001)).data!.groupNo));
         Assert.Null(AccessRepo.Backup(d.Id));
+
+        // A reader that answers on its port but refuses the SDK connection fails its row and counts a try.
+        var off = Seed(14378, """{ "online": false }""");
+        using var offPort = Reachable(off);
+        await Ok(c.PostAsJsonAsync("/api/access/assign", new { employeeIds = new[] { ram.Id }, groupNo = 2 }));
+        await Ok(c.PostAsync("/api/access/pending/retry", null));
+        await AccessAutoSend.RunAsync();
+        var failed = AccessRepo.Pending().Single();
+        Assert.Equal((off.Id, 1L), (failed.DeviceId, failed.Tries));
+        Assert.Contains("failed", failed.Error);
     }
 }

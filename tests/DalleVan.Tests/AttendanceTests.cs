@@ -82,6 +82,14 @@ public class AttendanceTests
         Assert.Null(LeaveService.Validate(half));
         Repo.Save(half);
         Assert.Equal(0.5, LeaveService.Balance(ram, earned, new DateOnly(2026, 11, 30))!.Remaining);
+
+        // Only this fiscal year is defined: last year is the year of the same length before it, with nothing used.
+        Repo.Save(new FiscalYear { Name = "2083/84", FromDate = "2026-07-17", ToDate = "2027-07-16" });
+        var home = new LeaveType { Name = "Home", Code = "HL", DaysPerYear = 5, OnlyOnBalance = true, CarryForward = true };
+        Repo.Save(home);
+        Repo.Save(L("2026-11-25", "2026-11-26", home));
+        var carried = LeaveService.Balance(ram, home, new DateOnly(2026, 11, 30))!;
+        Assert.Equal((5.0, 8.0), (carried.CarriedForward, carried.Remaining));
     }
 
     [Fact]

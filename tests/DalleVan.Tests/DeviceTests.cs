@@ -81,6 +81,12 @@ public class DeviceTests(StandInCloud cloud) : IClassFixture<StandInCloud>
         Assert.Contains("not compatible", await add.Content.ReadAsStringAsync());
         await Ok(c.DeleteAsync($"/api/devices/{d.Id}"));
         Assert.Equal(0, (await Ok(c.GetAsync("/api/devices"))).GetArrayLength());
+
+        var off = Seed(14379, """{ "online": false }""");
+        using var offPort = Reachable(off);
+        using var refused = await c.PostAsync($"/api/devices/{off.Id}/test", null);
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Contains("failed (code", await refused.Content.ReadAsStringAsync());
     }
 
     [Fact]
