@@ -282,13 +282,13 @@ public static partial class Api
         admin.MapPost("/users/{id:long}/reset-password", (long id) =>
         {
             var user = Found(Repo.UserById(id), "User");
-            AuthService.Reset(user);
+            var temp = AuthService.Reset(user);
             AppLog.Info("Password reset for " + user.Username);
-            return Results.Ok(new { user.Username, temp = "123456", created = false });
+            return Results.Ok(new { user.Username, temp, created = false });
         });
 
-        // Staff logins use the device PIN as the username and start on the shared
-        // starter password. Creates the login on demand.
+        // Staff logins use the device PIN as the username and start on a random
+        // temporary password. Creates the login on demand.
         admin.MapPost("/employees/{id:long}/reset-password", (long id) =>
         {
             var emp = Found(Repo.Employees(false).FirstOrDefault(x => x.Id == id), "Staff");
@@ -314,9 +314,9 @@ public static partial class Api
                     created = true;
                 }
             }
-            AuthService.Reset(user);
+            var temp = AuthService.Reset(user);
             AppLog.Info($"Password reset for staff {emp.Name} (login {user.Username}{(created ? ", created" : "")})");
-            return Results.Ok(new { user.Username, temp = "123456", created });
+            return Results.Ok(new { user.Username, temp, created });
         });
 
         admin.MapDelete("/users/{id:long}", (long id, HttpContext ctx) =>

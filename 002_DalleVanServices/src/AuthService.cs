@@ -13,8 +13,6 @@ public static class AuthService
     /// </summary>
     public const string DefaultUsername = "admin";
     public const string DefaultPassword = "admin";
-    /// <summary>What a reset sets; the person must change it at their next login.</summary>
-    public const string ResetPassword = "123456";
     private const int Iterations = 100_000;
 
     // ---- super (developer) account --------------------------------------------
@@ -103,14 +101,17 @@ public static class AuthService
         return true;
     }
 
-    /// <summary>Reset: sets the temporary password and forces a change at the next login.</summary>
-    public static void Reset(AppUser user)
+    /// <summary>Reset: sets a random temporary password, returned to be handed on, and forces a
+    /// change at the next login.</summary>
+    public static string Reset(AppUser user)
     {
         // Guarded on the name, so any case or spacing of the super name is refused.
         if (IsSuper(user.Username)) throw new FitValidationException(SuperIsFixed, 400);
-        user.PasswordHash = Hash(ResetPassword);
+        var temp = RandomNumberGenerator.GetInt32(100_000_000).ToString("D8");
+        user.PasswordHash = Hash(temp);
         user.MustChange = true;
         Repo.Save(user);
+        return temp;
     }
 
     /// <summary>Personal change: sets the new password and clears MustChange.

@@ -44,11 +44,17 @@ public class WebTests
         await using var app = await TestData.UngatedHost();
         using var admin = await TestData.SignedIn(app);
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/daily?date=2026-01-05")).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync("/api/users",
-            new { username = "clerk", fullName = "Clerk", role = "viewer", active = true, password = "pass1234" })).StatusCode);
+        var added = await admin.PostAsJsonAsync("/api/users",
+            new { username = "clerk", fullName = "Clerk", role = "viewer", active = true, password = "pass1234" });
+        Assert.Equal(HttpStatusCode.OK, added.StatusCode);
         using var viewer = Client(app);
         Assert.Equal(HttpStatusCode.OK, (await Login(viewer, "clerk", "pass1234")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await viewer.GetAsync("/api/users")).StatusCode);
+        // A reset hands out a temporary password of its own, not a shared one.
+        var id = (await added.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetInt64();
+        var temp = (await (await admin.PostAsync($"/api/users/{id}/reset-password", null)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("temp").GetString()!;
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Login(Client(app), "clerk", "123456")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Login(Client(app), "clerk", temp)).StatusCode);
         await app.StopAsync();
     }
 }
