@@ -182,7 +182,7 @@ public static partial class Api
 
             var employees = Repo.Employees(onlyActive: true, departmentId: device.DepartmentId);
             var r = await DeviceService.SyncUsersAsync(device, employees);
-            Repo.SetDevicePushed(id);
+            if (r.Ok) Repo.SetDevicePushed(id);
 
             return Ok(new
             {
@@ -202,7 +202,7 @@ public static partial class Api
 
             var employees = Repo.Employees(onlyActive: true, departmentId: null);
             var r = await DeviceService.SyncUsersAsync(device, employees);
-            Repo.SetDevicePushed(id);
+            if (r.Ok) Repo.SetDevicePushed(id);
 
             return Ok(new
             {
@@ -479,7 +479,9 @@ public static partial class Api
 
             var users = await DeviceService.GetUsersAsync(device);
             var existing = Repo.Employees(onlyActive: false).Where(e => e.DevicePin is not null)
-                .ToDictionary(e => (long)e.DevicePin!, e => e.Name, EqualityComparer<long>.Default);
+                .GroupBy(e => (long)e.DevicePin!)
+                .ToDictionary(g => g.Key, g => g.OrderByDescending(e => e.AreaId == device.AreaId).First().Name,
+                    EqualityComparer<long>.Default);
 
             var rows = users.Select(u => new
             {
@@ -844,8 +846,8 @@ public static partial class Api
             var suspended = ind == "1" || period == "0000-00-00";
 
             var message = !hasJson ? $"Could not reach the Fitness app ({FitClient.Base})."
-                : el.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String
-                    ? m.GetString()!
+                : el.ValueKind == JsonValueKind.String
+                    ? el.GetString()!
                     : "";
 
             var outcome = message switch
