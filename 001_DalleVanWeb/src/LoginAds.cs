@@ -82,7 +82,7 @@ public static partial class LoginAds
         var autoplay = root.TryGetProperty("adSlideAutoplay", out var ap) && ap.ValueKind == JsonValueKind.True;
         // Out-of-range values are clamped, e.g. 1 becomes 2 and 45 becomes 30. A missing or
         // non-integer value gives 5.
-        var interval = root.TryGetProperty("adSlideInterval", out var iv) && iv.TryGetInt32(out var i) ? Math.Clamp(i, 2, 30) : 5;
+        var interval = root.TryGetProperty("adSlideInterval", out var iv) && iv.ValueKind == JsonValueKind.Number && iv.TryGetInt32(out var i) ? Math.Clamp(i, 2, 30) : 5;
         return new AdSet(images, autoplay, interval);
     }
 
