@@ -205,7 +205,7 @@ WHERE mode='ADMS' AND active=1 AND (last_seen_at IS NULL OR last_seen_at < @cut)
             }
             else if (up.StartsWith("FP"))                        // "FP PIN=…" / "FPTMP PIN=…"
             {
-                if (SaveTemplate(c, d, KeyValues(line.StartsWith("FP ") ? line[3..] : line, '\t'))) fps++;
+                if (SaveTemplate(c, d, KeyValues(line.StartsWith("FP ") ? line[3..] : up.StartsWith("FPTMP ") ? line[6..] : line, '\t'))) fps++;
             }
             else if (up.StartsWith("BIODATA") || up.StartsWith("BIOPHOTO"))
             {

@@ -40,11 +40,12 @@ public class AdmsTests
 
         Assert.Equal("OK: 2", await Post(dev, "/iclock/cdata?SN=TSN1&table=ATTLOG&Stamp=100", "1001\t2025-01-05 09:01:22\t0\t1\t0\n1002\t2025-01-05 09:02:10\t0\t1\t0\n"));
         Assert.Equal("OK: 1", await Post(dev, "/iclock/cdata.aspx?SN=TSN1&table=ATTLOG&Stamp=101", "1001\t2025-01-05 09:01:22\t0\t1\t0\n"));
-        await Post(dev, "/iclock/cdata?SN=TSN1&table=OPERLOG", "USER PIN=1001\tName=Ram\tPri=0\tPasswd=\tCard=\nFP PIN=1001\tFID=6\tSize=4\tValid=1\tTMP=QUJDRA==\n");
+        await Post(dev, "/iclock/cdata?SN=TSN1&table=OPERLOG", "USER PIN=1001\tName=Ram\tPri=0\tPasswd=\tCard=\nFP PIN=1001\tFID=6\tSize=4\tValid=1\tTMP=QUJDRA==\nFPTMP PIN=1002\tFID=1\tSize=4\tValid=1\tTMP=RUZHSA==\n");
         using (var cn = Db.Open())
         {
             Assert.Equal(2, cn.ExecuteScalar<long>("SELECT COUNT(*) FROM punches WHERE device_id=@Id AND source='device'", d));
             Assert.Equal("QUJDRA==", cn.ExecuteScalar<string>("SELECT tmp FROM device_templates WHERE pin='1001' AND fid=6"));
+            Assert.Equal("RUZHSA==", cn.ExecuteScalar<string>("SELECT tmp FROM device_templates WHERE pin='1002' AND fid=1"));
         }
         Assert.Contains("ATTLOGStamp=101\r\n", await dev.GetStringAsync("/iclock/cdata?SN=TSN1&options=all"));
         Assert.Equal("Ram", (await Ok(admin.GetAsync($"/api/adms/users?deviceId={d.Id}")))[0].GetProperty("name").GetString());
