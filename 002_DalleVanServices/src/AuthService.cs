@@ -39,7 +39,7 @@ public static class AuthService
     {
         if (Repo.UserCount() == 0)
         {
-            Repo.Save(new AppUser { Username = DefaultUsername, PasswordHash = Hash(DefaultPassword), FullName = "Administrator", MustChange = false });
+            Repo.Save(new AppUser { Username = DefaultUsername, PasswordHash = Hash(DefaultPassword), FullName = "Administrator", MustChange = true });
             AppLog.Info("Created the default admin user");
         }
         EnsureSuper();
@@ -71,7 +71,7 @@ public static class AuthService
         var u = Repo.UserByName(DefaultUsername);
         if (u is null) { EnsureDefaultAdmin(); return; }
         u.PasswordHash = Hash(DefaultPassword);
-        u.MustChange = false; u.Active = true; u.Role = "admin";
+        u.MustChange = true; u.Active = true; u.Role = "admin";
         Repo.Save(u);
         AppLog.Info("Admin password reset via --reset-admin");
     }

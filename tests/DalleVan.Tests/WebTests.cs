@@ -29,7 +29,8 @@ public class WebTests
             using var c = Client(app);
             Assert.Equal(HttpStatusCode.Unauthorized, (await Login(c, "admin", "wrong")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await Login(c, "admin", "admin")).StatusCode);
-            Assert.Equal("admin", (await c.GetFromJsonAsync<JsonElement>("/api/auth/me")).GetProperty("username").GetString());
+            var me = await c.GetFromJsonAsync<JsonElement>("/api/auth/me");
+            Assert.Equal(("admin", true), (me.GetProperty("username").GetString(), me.GetProperty("mustChange").GetBoolean()));
             var gated = await c.GetAsync("/api/employees");
             Assert.Equal(HttpStatusCode.PaymentRequired, gated.StatusCode);
             Assert.False((await gated.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("license").GetProperty("valid").GetBoolean());
