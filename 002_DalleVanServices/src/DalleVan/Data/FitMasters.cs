@@ -223,9 +223,10 @@ public static class FitMasters
     {
         var m = Get(key);
         using var c = Db.Open();
-        // activeOnly assumes the table has an active column. The equipment table has none and uses
-        // status instead.
-        return c.ExecuteScalar<int>($"SELECT COUNT(*) FROM {m.Table}" + (activeOnly ? " WHERE active = 1" : ""));
+        // activeOnly applies only to tables with an active column. The equipment table has none and
+        // uses status instead, so all its rows are counted.
+        var filter = activeOnly && m.Cols.Any(x => x.Column == "active");
+        return c.ExecuteScalar<int>($"SELECT COUNT(*) FROM {m.Table}" + (filter ? " WHERE active = 1" : ""));
     }
 
     /// <summary>Insert (id = 0) or update one row from the form body.</summary>
