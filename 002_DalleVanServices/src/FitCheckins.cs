@@ -198,18 +198,18 @@ public static class FitCheckins
             // An unreadable setting starts again from 0.
             var after = long.TryParse(Repo.Setting("fit_last_punch_id", "0"), out var n) ? n : 0;
 
+            // The cursor moves to the highest punch id overall, so unmatched punches are passed
+            // over for good.
+            var maxId = conn.ExecuteScalar<long?>("SELECT MAX(id) FROM punches") ?? after;
+
             // The join keeps only PINs held by members, so staff punches never become visits.
             // Sorting by punch time makes each visit see the earlier ones when the gap is applied.
             var punches = conn.Query<(long Id, long DevicePin, string PunchTime, long? DeviceId, long MemberId)>(
                 """
                 SELECT p.id, p.device_pin, p.punch_time, p.device_id, m.id
                 FROM punches p JOIN fit_members m ON m.device_pin = p.device_pin
-                WHERE p.id > @after ORDER BY p.punch_time, p.id
-                """, new { after }).ToList();
-
-            // The cursor moves to the highest punch id overall, so unmatched punches are passed
-            // over for good.
-            var maxId = conn.ExecuteScalar<long?>("SELECT MAX(id) FROM punches") ?? after;
+                WHERE p.id > @after AND p.id <= @maxId ORDER BY p.punch_time, p.id
+                """, new { after, maxId }).ToList();
             var done = 0;
             foreach (var p in punches)
             {
@@ -332,7 +332,7 @@ public static class FitCheckins
             // This is the last device that backed up fingerprints. Take(firstIdx) then re-syncs
             // every device listed before it.
             var firstIdx = results.FindLastIndex(r => r.BackedUp > 0);
-            foreach (var d in sdk.Take(firstIdx).Where(x => firstOk.Contains(x.Name)))
+            foreach (var d in sdk.Take(firstIdx).Where(x => firstOk.Contains(x.Name) && !FitDeviceSync.IsEnrolling(x.Id)))
                 try
                 {
                     var r = await FitDeviceSync.SdkAsync(d, wanted, rules, today);
