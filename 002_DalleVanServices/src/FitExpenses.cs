@@ -156,19 +156,22 @@ public static class FitExpenses
         s.CopyTo(ms);
         var b = ms.ToArray();
         Directory.CreateDirectory(Dir);
-        // The existing scan is removed first, so a PDF replacing a PNG (or the reverse) leaves one
-        // file. DocFile would otherwise prefer the PDF.
+        // The existing scan is removed before the new one is written, so a PDF replacing a PNG (or
+        // the reverse) leaves one file. DocFile would otherwise prefer the PDF.
         var old = DocFile(id);
-        if (old != null) File.Delete(old);
         // A leading "%PDF" is kept as-is. Anything else must decode as an image and is re-encoded
         // as PNG.
         if (b.Length > 4 && b[0] == '%' && b[1] == 'P' && b[2] == 'D' && b[3] == 'F')
+        {
+            if (old != null) File.Delete(old);
             File.WriteAllBytes(Path.Combine(Dir, $"exp-{id}.pdf"), b);
+        }
         else
         {
             // CopyTo left the position at the end.
             ms.Position = 0;
             using var img = System.Drawing.Image.FromStream(ms);
+            if (old != null) File.Delete(old);
             img.Save(Path.Combine(Dir, $"exp-{id}.png"), System.Drawing.Imaging.ImageFormat.Png);
         }
     }

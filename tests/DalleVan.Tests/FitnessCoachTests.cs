@@ -140,6 +140,7 @@ public class FitnessCoachTests(StandInCloud standIn) : IClassFixture<StandInClou
         FitExpenses.SetDoc(power.Id, new MemoryStream(Jpeg(40, 30)));
         Assert.EndsWith(".png", FitExpenses.DocFile(power.Id));
         Assert.ThrowsAny<ArgumentException>(() => FitExpenses.SetDoc(power.Id, new MemoryStream("not a bill"u8.ToArray())));
+        Assert.EndsWith(".png", FitExpenses.DocFile(power.Id));         // a refused upload keeps the stored scan
     }
 
     /// <summary>A JPEG of w×h carrying EXIF orientation 6 (shot rotated 90° clockwise).</summary>
