@@ -309,8 +309,9 @@ public static class FitLockers
             using var c = Db.Open();
             using var tx = c.BeginTransaction();
             // deposit_action is stored as null when the rental had no deposit.
-            c.Execute("UPDATE fit_locker_rentals SET status='Returned', returned_on=@d, deposit_action=@action WHERE id=@rentalId",
-                new { rentalId, d = D(done), action }, tx);
+            if (c.Execute("UPDATE fit_locker_rentals SET status='Returned', returned_on=@d, deposit_action=@action WHERE id=@rentalId AND status='Active'",
+                new { rentalId, d = D(done), action }, tx) == 0)
+                throw new FitValidationException("This locker is already returned.");
             if (action == "Returned")
             {
                 // The deposit comes off the oldest open rental bill, so a multi-month rental keeps the deposit with its first bill.
