@@ -96,9 +96,10 @@ public static class FitPortal
         var key = (login ?? "").Trim();
         if (key.Length == 0 || string.IsNullOrEmpty(password))
             throw new FitValidationException("Enter your member no. (or mobile) and password.");
-        // The lock is checked before any lookup. It is keyed by the trimmed login text, so an
-        // unregistered number gets locked the same way.
-        if (Attempts.TryGetValue(key, out var lockout) && lockout.LockedUntil > DateTime.Now)
+        // The lock is checked before any lookup. It is keyed by the normalised mobile when the login
+        // reads as one, else by the trimmed login text, so an unregistered number gets locked the same way.
+        var attemptKey = FitSms.NormalizePhone(key) ?? key;
+        if (Attempts.TryGetValue(attemptKey, out var lockout) && lockout.LockedUntil > DateTime.Now)
             throw new FitValidationException($"Too many wrong passwords — try again after {lockout.LockedUntil:HH:mm}.", 429);
 
         using var db = Db.Open();
@@ -124,10 +125,14 @@ public static class FitPortal
             // already run out also restarts the count at 0. Any other entry keeps counting, so
             // five wrong passwords lock the login, and the first miss after the lock ends counts
             // as 1, not 6.
-            var f = Attempts.TryGetValue(key, out var l) && l.LockedUntil <= DateTime.Now && l.Fails >= MaxFails ? 0 : l.Fails;
+            var now = DateTime.Now;
             // LockedUntil stays MinValue until the fifth straight failure. Only that failure sets
             // a lock, ten minutes from now.
-            Attempts[key] = (f + 1, f + 1 >= MaxFails ? DateTime.Now.Add(LockFor) : DateTime.MinValue);
+            Attempts.AddOrUpdate(attemptKey, (1, DateTime.MinValue), (_, l) =>
+            {
+                var f = l.LockedUntil <= now && l.Fails >= MaxFails ? 0 : l.Fails;
+                return (f + 1, f + 1 >= MaxFails ? now.Add(LockFor) : DateTime.MinValue);
+            });
             // A member without portal access still has the failure counted before the message is
             // picked.
             if (account is not null && account.PortalHash is null)
@@ -135,7 +140,7 @@ public static class FitPortal
             throw new FitValidationException("Wrong member no. / mobile or password.", 401);
         }
 
-        Attempts.TryRemove(key, out _);
+        Attempts.TryRemove(attemptKey, out _);
         // Dapper reads @Id from the account object's Id property.
         db.Execute("UPDATE fit_members SET portal_last_login=datetime('now','localtime') WHERE id=@Id", account);
         return new FitPortalAccount(account.Id, account.MemberNo, account.Name, account.PortalStamp, account.PortalMustChange);

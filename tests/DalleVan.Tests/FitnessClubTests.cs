@@ -245,6 +245,8 @@ public class FitnessClubTests
         Assert.True(a.MustChange && FitPortal.Access(m).HasAccess);
         for (var i = 0; i < 5; i++) Assert.Equal(401, Assert.Throws<FitValidationException>(() => FitPortal.SignIn(no, "000000")).Status);
         Assert.Equal(429, Assert.Throws<FitValidationException>(() => FitPortal.SignIn(no, pin)).Status);   // locked even with the right PIN
+        for (var i = 0; i < 5; i++) Assert.Equal(401, Assert.Throws<FitValidationException>(() => FitPortal.SignIn(i % 2 == 0 ? "9841000003" : "+977 98410 00003", "000000")).Status);
+        Assert.Equal(429, Assert.Throws<FitValidationException>(() => FitPortal.SignIn("984-100-0003", pin)).Status);   // one lock however the mobile is written
 
         var stamp = FitPortal.ChangePassword(m, pin, "secret99");
         Assert.Null(FitPortal.Current(m, a.Stamp));                       // old sessions end
