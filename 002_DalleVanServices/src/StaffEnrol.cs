@@ -105,7 +105,7 @@ public static class StaffEnrol
             AdmsRow? cur0;
             using (var cn0 = Db.Open())
                 cur0 = cn0.QueryFirstOrDefault<AdmsRow>(
-                    "SELECT card, password, face_count AS FaceCount, name FROM device_users WHERE device_id=@Id AND pin=@p", new { d.Id, p = pin.ToString() });
+                    "SELECT card, password, face_count AS FaceCount, name, privilege FROM device_users WHERE device_id=@Id AND pin=@p", new { d.Id, p = pin.ToString() });
             // The data command carries the validity every other route to the user table
             // carries, so a card/PIN without a fingerprint cannot lapse either.
             string? newCard = kind == "Card" && !string.IsNullOrEmpty(card) ? card : cur0?.Card;
@@ -116,7 +116,7 @@ public static class StaffEnrol
             // changes card and password in the same table.
             string before = AdmsSig(d.Id, pin, kind, finger);
             AdmsService.Queue(d.Id,
-                "DATA UPDATE USERINFO " + AdmsService.UserLineWithValidity(pin.ToString(), name, 0, newPw, newCard, null),
+                "DATA UPDATE USERINFO " + AdmsService.UserLineWithValidity(pin.ToString(), name, cur0?.Privilege ?? 0, newPw, newCard, null),
                 $"Staff {pin}: {kind} from the software", user);
             // The local row mirrors the queued user line straight away. Templates and face_count
             // are left as they are, so the Finger/Face baseline keeps its meaning.
@@ -302,6 +302,7 @@ public static class StaffEnrol
         public string? Password { get; set; }
         public long? FaceCount { get; set; }
         public string? Name { get; set; }
+        public long? Privilege { get; set; }
     }
 
     /// <summary>
