@@ -118,19 +118,20 @@ public static class FitMembers
         s.CopyTo(ms);
         var bytes = ms.ToArray();
         Directory.CreateDirectory(Path.Combine(Dir, "documents"));
-        // The old scan is cleared first so that at most one of the pdf and png files exists. If
-        // the image below fails to load, the old scan is already gone.
-        ClearIdDoc(id);
+        // The old scan is cleared just before the new one is written, so that at most one of the pdf
+        // and png files exists. If the image below fails to load, the old scan stays.
         // Only the first four bytes are checked, and the input needs more than four bytes. A match
         // is stored untouched.
         if (bytes.Length > 4 && bytes[0] == '%' && bytes[1] == 'P' && bytes[2] == 'D' && bytes[3] == 'F')
         {
+            ClearIdDoc(id);
             File.WriteAllBytes(Path.Combine(Dir, "documents", $"member-{id}-id.pdf"), bytes);
             return;
         }
         // CopyTo left the stream at its end, so rewind it before decoding.
         ms.Position = 0;
         using var img = System.Drawing.Image.FromStream(ms);        // throws on anything not an image
+        ClearIdDoc(id);
         img.Save(Path.Combine(Dir, "documents", $"member-{id}-id.png"), System.Drawing.Imaging.ImageFormat.Png);
     }
 

@@ -60,6 +60,7 @@ public class FitnessDeskTests
         FitMembers.SetIdDoc(a.Id, new MemoryStream("%PDF-1.4 scan"u8.ToArray()));
         Assert.EndsWith(".pdf", FitMembers.IdDocFile(a.Id));
         Assert.Throws<ArgumentException>(() => FitMembers.SetIdDoc(a.Id, new MemoryStream("not an image"u8.ToArray())));
+        Assert.EndsWith(".pdf", FitMembers.IdDocFile(a.Id));            // a refused upload keeps the stored scan
         using (var db = Db.Open()) db.Execute("INSERT INTO employees(name, device_pin) VALUES ('Staff', 10001)");
         Assert.Throws<FitValidationException>(() => FitCheckins.SetPin(a.Id, 10001));
         Assert.Equal(10002, FitCheckins.AssignPin(a.Id));   // the first free PIN above the staff one
