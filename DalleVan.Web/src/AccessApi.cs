@@ -120,12 +120,12 @@ public static class AccessApi
         {
             var schedules = AccessRepo.Schedules();
             var groups = AccessRepo.Groups();
-            // Schedule numbers come from 2 to 50 (Range(2, 49)) and group numbers from 2 to 99, so
+            // Schedule numbers come from 2 to 50 and group numbers from 2 to 99, so
             // 1 is never handed out here. If schedules 2, 3 and 5 exist, the new pair gets 4 and
             // 6.
-            var free = Enumerable.Range(2, 49)
+            var free = Enumerable.Range(AccessRules.FirstSlot, AccessRules.LastSlot - AccessRules.FirstSlot + 1)
                 .Except(schedules.Select(x => x.Slot)).Take(2).ToList();
-            var group = Enumerable.Range(2, 98)
+            var group = Enumerable.Range(AccessRules.FirstGroup, AccessRules.LastGroup - AccessRules.FirstGroup + 1)
                 .Except(groups.Select(x => x.No)).FirstOrDefault();
             // FirstOrDefault gives 0 when every group number is taken, and 0 lies outside the
             // range, so 0 means "none free".
@@ -195,7 +195,7 @@ public static class AccessApi
             if (body.EmployeeIds is not { Count: > 0 })
                 throw new ApiException("Tick at least one staff member.");
             // 1 is all-open and always exists; anything else must already be made.
-            if (body.GroupNo is int no and not 1 &&
+            if (body.GroupNo is int no and not AccessRules.OpenGroup &&
                 AccessRepo.Groups().All(g => g.No != no))
                 throw new ApiException($"Group {no} does not exist.");
             AccessRepo.Assign(body.EmployeeIds, body.GroupNo, ctx.User.Identity?.Name);

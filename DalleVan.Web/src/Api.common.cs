@@ -44,11 +44,11 @@ public static partial class Api
             var prev = day.AddDays(-1);
             var employees = Repo.Employees(activeOnly: true);
             // One Compute call over prev..day serves both the day's figures and the trend.
-            // yestWorked holds rows dated day, and prevWorked holds the day before.
+            // dayWorked holds rows dated day, and prevWorked holds the day before.
             var all = AttendanceEngine.Compute(prev, day, employees);
-            var yestWorked = all.Where(r => r.Date == day && AttendanceEngine.Counts(r)).ToList();
+            var dayWorked = all.Where(r => r.Date == day && AttendanceEngine.Counts(r)).ToList();
             var prevWorked = all.Where(r => r.Date == prev && AttendanceEngine.Counts(r)).ToList();
-            var todayLeaves = Repo.Leaves(day, day);
+            var dayLeaves = Repo.Leaves(day, day);
             var devices = Repo.Devices();
             var (archivedPunches, oldestArchived) = Repo.PunchStats();
 
@@ -63,12 +63,12 @@ public static partial class Api
                     Modes = Employee.Modes.Select(m => new { Mode = m, Count = employees.Count(e => e.EmploymentMode == m) })
                         .Append(new { Mode = "Unspecified", Count = employees.Count(e => e.EmploymentMode is null) }),
                 },
-                Present = Tally(yestWorked.Where(r => r.Status == DayStatus.Present)),
-                Partial = Tally(yestWorked.Where(r => r.Status == DayStatus.PartialDay)),
-                Leave = Tally(yestWorked.Where(r => r.Status == DayStatus.Leave)),
-                Late = Tally(yestWorked.Where(r => r.IsLate)),
-                Absent = Tally(yestWorked.Where(r => r.Status is DayStatus.Absent or DayStatus.Holiday)),
-                TotalStaff = yestWorked.Count,
+                Present = Tally(dayWorked.Where(r => r.Status == DayStatus.Present)),
+                Partial = Tally(dayWorked.Where(r => r.Status == DayStatus.PartialDay)),
+                Leave = Tally(dayWorked.Where(r => r.Status == DayStatus.Leave)),
+                Late = Tally(dayWorked.Where(r => r.IsLate)),
+                Absent = Tally(dayWorked.Where(r => r.Status is DayStatus.Absent or DayStatus.Holiday)),
+                TotalStaff = dayWorked.Count,
                 Trend = new
                 {
                     Present = prevWorked.Count(r => r.Status == DayStatus.Present),
@@ -77,14 +77,14 @@ public static partial class Api
                     Late = prevWorked.Count(r => r.IsLate),
                     TotalStaff = prevWorked.Count,
                 },
-                LatestLate = yestWorked.Where(r => r.IsLate).OrderByDescending(r => r.LateMinutes)
+                LatestLate = dayWorked.Where(r => r.IsLate).OrderByDescending(r => r.LateMinutes)
                     .Select(r => new { r.Employee.Name, r.Employee.DevicePin, r.Employee.DepartmentName, InTime = Fmt.Time(r.In),
                         Shift = r.Shift is null ? null : r.Shift.StartTime + "-" + r.Shift.EndTime, LateBy = Fmt.Hm(r.LateMinutes) }),
-                AbsentList = yestWorked.Where(r => r.Status == DayStatus.Leave)
-                    .Select(r => { var l = todayLeaves.FirstOrDefault(x => x.EmployeeId == r.Employee.Id);
+                AbsentList = dayWorked.Where(r => r.Status == DayStatus.Leave)
+                    .Select(r => { var l = dayLeaves.FirstOrDefault(x => x.EmployeeId == r.Employee.Id);
                         // From and To are null when no leave row matches the employee on that day.
                         return new { r.Employee.Name, r.Employee.DepartmentName, Reason = r.StatusDetail, From = l?.FromDate, To = l?.ToDate }; }),
-                FieldList = yestWorked.Where(r => r.Status == DayStatus.PartialDay).Select(r => new { r.Employee.Name, r.Employee.DevicePin, r.Employee.DepartmentName, r.Employee.Phone }),
+                FieldList = dayWorked.Where(r => r.Status == DayStatus.PartialDay).Select(r => new { r.Employee.Name, r.Employee.DevicePin, r.Employee.DepartmentName, r.Employee.Phone }),
                 Holidays = Repo.Holidays(day, day.AddDays(365)).Take(6).Select(h => new { h.Date, h.ToDate, h.Name, h.Gender, h.Days, Np = NepaliDate.FromAd(h.Day)?.ToString(), In = Math.Max(0, h.Day.DayNumber - day.DayNumber) }),
                 Devices = devices.Count,
                 LastSync = devices.Max(d => d.LastSyncAt),
@@ -122,8 +122,8 @@ public static partial class Api
                     if (lv is not null) { notesList.Add(lv.LeaveTypeName ?? "Leave"); if (!string.IsNullOrWhiteSpace(lv.Reason)) notesList.Add(lv.Reason); }
                 }
                 // On a holiday, a punch-in turns the holiday detail into "Worked on ...".
-                if (r.Status == DayStatus.Holiday && r.StatusDetail is { } to1) notesList.Add(r.In is not null ? $"Worked on {to1}" : to1);
-                if (r.Status == DayStatus.Present && r.StatusDetail is { } to2) notesList.Add(to2);
+                if (r.Status == DayStatus.Holiday && r.StatusDetail is { } holidayDetail) notesList.Add(r.In is not null ? $"Worked on {holidayDetail}" : holidayDetail);
+                if (r.Status == DayStatus.Present && r.StatusDetail is { } presentDetail) notesList.Add(presentDetail);
                 if (r.HasManualPunch) notesList.Add("Manual punch");
                 // A single punch is flagged because it gives an in time without a matching out
                 // time.
@@ -134,7 +134,7 @@ public static partial class Api
                 {
                     Id = emp.Id, PIN = emp.DevicePin, Name = emp.Name, Gender = emp.Gender, Rank = emp.RankOrder,
                     Designation = emp.Designation, Department = emp.DepartmentName, CompanyBranch = emp.Branch,
-                    Role = role, DeptShort = emp.DepartmentId is { } did ? deptShort.GetValueOrDefault(did) : (string?)null,
+                    Role = role, DeptShort = emp.DepartmentId is { } did ? deptShort.GetValueOrDefault(did) : null,
                     Shift = r.Shift is null ? "" : r.Shift.StartTime + " - " + r.Shift.EndTime,
                     InTime = In(r.In), OutTime = Out(r.Out), Count = r.PunchCount,
                     Hours = Fmt.Hm(r.WorkedMinutes), Ot = r.OvertimeMinutes is > 0 ? Fmt.Hm(r.OvertimeMinutes) : "",
@@ -148,7 +148,7 @@ public static partial class Api
 
             // The counts below skip NotJoined and Upcoming rows, while Total counts every row, so
             // the status counts need not add up to Total.
-            var offResidual = records.Where(r => r.Status is not (DayStatus.NotJoined or DayStatus.Upcoming)).ToList();
+            var inService = records.Where(r => r.Status is not (DayStatus.NotJoined or DayStatus.Upcoming)).ToList();
             return Results.Ok(new
             {
                 Day = Fmt.ToDb(day), IsWeekend = AppSettings.Current.WeekendDays.Contains(day.DayOfWeek),
@@ -156,13 +156,13 @@ public static partial class Api
                 Counts = new
                 {
                     Total = rows.Count,
-                    Present = offResidual.Count(r => r.Status == DayStatus.Present),
-                    OnDuty = offResidual.Count(r => r.Status == DayStatus.PartialDay),
-                    Leave = offResidual.Count(r => r.Status == DayStatus.Leave),
-                    Absent = offResidual.Count(r => r.Status == DayStatus.Absent),
-                    Holiday2 = offResidual.Count(r => r.Status == DayStatus.Holiday),
-                    Late = offResidual.Count(r => r.IsLate),
-                    Early = offResidual.Count(r => r.IsEarlyOut),
+                    Present = inService.Count(r => r.Status == DayStatus.Present),
+                    OnDuty = inService.Count(r => r.Status == DayStatus.PartialDay),
+                    Leave = inService.Count(r => r.Status == DayStatus.Leave),
+                    Absent = inService.Count(r => r.Status == DayStatus.Absent),
+                    Holiday2 = inService.Count(r => r.Status == DayStatus.Holiday),
+                    Late = inService.Count(r => r.IsLate),
+                    Early = inService.Count(r => r.IsEarlyOut),
                 },
                 Rows = rows,
                 UnassignedPins = dept is null ? Repo.UnassignedPins(day, day) : [],
@@ -224,11 +224,11 @@ public static partial class Api
             var counted = records.Where(AttendanceEngine.Counts).ToList();
             var present = counted.Count(r => r.Status == DayStatus.Present);
             var partial = counted.Count(r => r.Status == DayStatus.PartialDay);
-            var offDays = counted.Count(r => r.Status == DayStatus.Leave);
+            var leaveDays = counted.Count(r => r.Status == DayStatus.Leave);
             // The percentage counts partial days in the total but not in the numerator. With 20
             // present, 2 partial and 3 on leave, total is 25 and the result is round(23 * 100 /
             // 25) = 92. With no counted days it is 0.
-            var total = present + partial + offDays;
+            var total = present + partial + leaveDays;
             var countedDays = counted.Select(r => Fmt.ToDb(r.Date)).ToHashSet();
             // Approved overtime is summed only on dates that counted toward the ledger, compared
             // as ToDb strings.
@@ -248,9 +248,9 @@ public static partial class Api
                     LateCount = counted.Count(r => r.IsLate), Early = Fmt.Hhmm(earlyOutMins), EarlyCount = counted.Count(r => r.IsEarlyOut),
                     AbsentMins = Fmt.Hhmm(lateMins + earlyOutMins), Ot = Fmt.Hhmm(counted.Sum(r => r.OvertimeMinutes ?? 0)), OtApproved = Fmt.Hhmm(otApproved),
                 },
-                Counts = new { Present = present, Partial = partial, OnLeave = offDays, Absent = counted.Count(r => r.Status == DayStatus.Absent),
+                Counts = new { Present = present, Partial = partial, OnLeave = leaveDays, Absent = counted.Count(r => r.Status == DayStatus.Absent),
                     Holiday = counted.Count(r => r.Status == DayStatus.Holiday), Late = counted.Count(r => r.IsLate), EarlyOut = counted.Count(r => r.IsEarlyOut),
-                    Percentage = total > 0 ? (int)Math.Round((present + offDays) * 100.0 / total) : 0,
+                    Percentage = total > 0 ? (int)Math.Round((present + leaveDays) * 100.0 / total) : 0,
                     Paid = counted.Count(r => r.Status == DayStatus.Leave && IsPaid(r)),
                     Unpaid = counted.Count(r => r.Status == DayStatus.Leave && !IsPaid(r)),
                     WorkedHours = Fmt.Hm(counted.Sum(r => r.WorkedMinutes ?? 0)),

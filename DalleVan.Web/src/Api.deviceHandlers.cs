@@ -23,7 +23,7 @@ public static partial class Api
         await Task.WhenAll(Repo.Devices()
             .Where(d => d.Active && !d.IsAdms)
             .ToList()
-            .Select(async d => { long id = d.Id; bool ok = await DeviceService.ProbeAsync(d); Repo.SetDeviceLink(id, ok); }));
+            .Select(async d => { bool ok = await DeviceService.ProbeAsync(d); Repo.SetDeviceLink(d.Id, ok); }));
         // The devices are read again so the response carries the link status just written.
         return Results.Ok(Repo.Devices().Select(DeviceView));
     }

@@ -59,12 +59,11 @@ public static partial class Api
       var type = Found(Repo.LeaveTypes().FirstOrDefault(x => x.Id == leaveTypeId), "Leave type");
       var f = Date(from, nameof(from)); var t = Date(to, nameof(to));
       var days = t < f ? 0 : LeaveService.CountDays(f, t, type, emp) * (halfDay == true ? 0.5 : 1);
-      var reduce = type.ReduceWeekend || type.ReduceHoliday;
       var b = LeaveService.Balance(emp, type, f, excludeId);
       return Results.Ok(new
       {
         days,
-        reduces = reduce,
+        reduces = type.ReduceWeekend || type.ReduceHoliday,
         balance = b is null ? null : new { b.Entitled, b.CarriedForward, b.Used, b.Total, b.Remaining },
         tracks = type.AppliesTo(emp),
       });

@@ -31,13 +31,13 @@ public static partial class FitnessApi {
             var rules = FitBilling.FeeRules.Load();
             var today = Today;
             // Every Unpaid or Partial bill is listed, whatever its due date.
-            var overdue = FitBilling.Invoices().Where(i => i.State is "Unpaid" or "Partial").ToList();
+            var unpaid = FitBilling.Invoices().Where(i => i.State is "Unpaid" or "Partial").ToList();
             // This holds the total of fine lines already applied to each unpaid or partial bill,
             // keyed by bill id, so FineDue can allow for fines already charged.
-            var fineLines = overdue.ToDictionary(i => i.Id, i => FitBilling.Lines(i.Id).Where(l => l.Kind == "Fine").Sum(l => l.Amount));
+            var fineLines = unpaid.ToDictionary(i => i.Id, i => FitBilling.Lines(i.Id).Where(l => l.Kind == "Fine").Sum(l => l.Amount));
             return Results.Ok(new {
                 feeRules = rules,
-                invoices = overdue.OrderBy(i => i.DueDate).Select(i => new {
+                invoices = unpaid.OrderBy(i => i.DueDate).Select(i => new {
                     i.Id, i.InvoiceNo, i.MemberId, i.MemberName, i.MemberNo, i.MemberPhone, i.Date, i.DueDate,
                     i.Total, i.Paid, i.Balance, i.State,
                     Overdue = Math.Max(0, today.DayNumber - DateOnly.Parse(i.DueDate).DayNumber),

@@ -13,7 +13,7 @@ namespace DalleVan.Web;
 
 public static partial class FitnessApi
 {
-    #region Payroll & trainers — architecture_rfc.md §8 (Fitness only)
+    #region Payroll & trainers (Fitness only)
 
     private static void MapTrainers(RouteGroupBuilder read, RouteGroupBuilder desk, RouteGroupBuilder setup, RouteGroupBuilder payroll)
     {
@@ -85,7 +85,7 @@ public static partial class FitnessApi
 
     #endregion
 
-    #region SMS — architecture_rfc.md §8
+    #region SMS
 
     private static void MapSms(RouteGroupBuilder desk, RouteGroupBuilder setup)
     {
@@ -171,7 +171,7 @@ public static partial class FitnessApi
 
     #endregion
 
-    #region Other expenses / P&L — architecture_rfc.md §8 (Fitness only)
+    #region Other expenses / P&L (Fitness only)
 
     // Money out that isn't equipment or salary. No delete (voidable, reason).
     private static void MapExpenses(RouteGroupBuilder payroll, RouteGroupBuilder setup)

@@ -96,8 +96,8 @@ public static partial class LoginAds
 
         // Operators may set a URL; browsers fetch it directly then.
         if (u.StartsWith("http://") || u.StartsWith("https://")) return Results.Redirect(u, permanent: false);
-        var semi = u.IndexOf(',');
-        if (!u.StartsWith("data:") || semi < 0) return Results.NotFound();
+        var comma = u.IndexOf(',');
+        if (!u.StartsWith("data:") || comma < 0) return Results.NotFound();
         // The table keys on string identity, not equality. A null result is stored too, so an
         // undecodable image isn't decoded again while its string lives.
         var sq = Squared.GetValue(u, Square);
@@ -108,15 +108,15 @@ public static partial class LoginAds
 
     private static Img? Square(string s)
     {
-        var semi = s.IndexOf(',');
+        var comma = s.IndexOf(',');
         // The slice skips the five-character "data:" prefix, so "data:image/jpeg;base64,…" gives
         // "image/jpeg".
-        var type = s[5..semi].Split(';')[0];
+        var type = s[5..comma].Split(';')[0];
         // A header like "data:;base64," carries no type, so PNG is assumed.
         if (string.IsNullOrEmpty(type)) type = "image/png";
         byte[] raw;
         // Invalid base64 yields null, which Image turns into 404.
-        try { raw = Convert.FromBase64String(s[(semi + 1)..]); } catch (FormatException) { return null; }
+        try { raw = Convert.FromBase64String(s[(comma + 1)..]); } catch (FormatException) { return null; }
         var squared = Branding.SquareOrSame(raw, type);
         return squared.HasValue ? new Img(squared.Value.Item1, squared.Value.Item2) : null;
     }

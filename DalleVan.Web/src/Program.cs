@@ -190,7 +190,7 @@ public static partial class FitnessApi
         {
             // A trainer login with no linked trainer is refused with 403 rather than falling back
             // to unscoped.
-            return FitTrainers.TrainerOf(User(ctx))?.Item1
+            return FitTrainers.TrainerOf(User(ctx))?.Id
                 ?? throw new FitValidationException("Your login isn't linked to a trainer yet (Master Setup → Trainers → Login).", 403);
         }
         throw new FitValidationException("Only the front desk or the trainer can log PT sessions.", 403);
