@@ -152,7 +152,7 @@ public static class AccessAutoSend
                 AccessRules.Validate(g, schedules);
             // groups was filtered from staff, so a person whose group is not here has a group
             // number that setup.Groups lacks entirely. Group 1 is exempt.
-            if (staff.FirstOrDefault(p => p.GroupNo != 1 && groups.All(g => g.No != p.GroupNo)) is { } gone)
+            if (staff.FirstOrDefault(p => p.GroupNo != AccessRules.OpenGroup && groups.All(g => g.No != p.GroupNo)) is { } gone)
                 throw new FitValidationException($"{gone.Name} is in group {gone.GroupNo}, which does not exist.", 400);
         }
         catch (FitValidationException ex)

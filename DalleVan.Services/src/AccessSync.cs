@@ -60,7 +60,7 @@ public static class AccessSync
             throw new FitValidationException("Create an access group first.", 400);
         foreach (AccessGroup g in setup.Groups) AccessRules.Validate(g, setup.Schedules);
         // Group 1 is the built-in "24-hour" group: assignable, like on the device.
-        AccessPerson? bad = setup.Staff.FirstOrDefault(p => p.GroupNo != 1 && setup.Groups.All(g => g.No != p.GroupNo));
+        AccessPerson? bad = setup.Staff.FirstOrDefault(p => p.GroupNo != AccessRules.OpenGroup && setup.Groups.All(g => g.No != p.GroupNo));
         if (bad != null)
             throw new FitValidationException($"{bad.Name} is in group {bad.GroupNo}, which does not exist.", 400);
         // The time is taken before the job starts. Retry marks added while this sync runs are then
@@ -195,7 +195,7 @@ public static class AccessSync
         // value read is the one already in the backup: only untouched ones are
         // saved, so a half-done sync still restores to the true original.
         // Group and time schedule 1 are read too: this sync rewrites them.
-        foreach (int slot in new[] { 1 }.Concat(setup.Schedules.Select(t => t.Slot)).Where(n => !backup.Schedules.ContainsKey(n)).ToList())
+        foreach (int slot in new[] { AccessRules.OpenSlot }.Concat(setup.Schedules.Select(t => t.Slot)).Where(n => !backup.Schedules.ContainsKey(n)).ToList())
         {
             string? line = await dev.ReadScheduleAsync(slot);
             if (line == null) return ReadFailed($"Time Schedule {slot}");
@@ -203,13 +203,13 @@ public static class AccessSync
         }
         // A group already in NewGroups is skipped as well. Otherwise a later run would read the
         // group this sync created and save it as if it were an original value.
-        foreach (int no in new[] { 1 }.Concat(setup.Groups.Select(g => g.No)).Where(n => !backup.Groups.ContainsKey(n) && !backup.NewGroups.Contains(n)).ToList())
+        foreach (int no in new[] { AccessRules.OpenGroup }.Concat(setup.Groups.Select(g => g.No)).Where(n => !backup.Groups.ContainsKey(n) && !backup.NewGroups.Contains(n)).ToList())
         {
             // Group 1 exists on every device; a group this software has no
             // entry for may simply not be there yet.
             GroupTimeZones? g = await dev.ReadGroupAsync(no);
             if (g != null) backup.Groups[no] = g;
-            else if (no != 1 && dev.LastError == GroupNotDefined) backup.NewGroups.Add(no);
+            else if (no != AccessRules.OpenGroup && dev.LastError == GroupNotDefined) backup.NewGroups.Add(no);
             else return ReadFailed($"Access Group {no}");
         }
         var combos = new SortedDictionary<int, int[]>();
@@ -326,26 +326,26 @@ public static class AccessSync
 
         foreach ((AccessPerson p, UserAccess before) in present)
         {
-            int slot = (int)p.Pin;
+            int pin = (int)p.Pin;
             // Success is only counted when the group reads back as written. A write that the
             // device accepts but does not keep still fails.
-            bool ok = await dev.WriteUserGroupAsync(slot, p.GroupNo);
-            if (ok) ok = (await dev.ReadUserAsync(slot))?.groupNo == p.GroupNo;
+            bool ok = await dev.WriteUserGroupAsync(pin, p.GroupNo);
+            if (ok) ok = (await dev.ReadUserAsync(pin))?.groupNo == p.GroupNo;
             if (!ok)
             {
                 // One user who cannot be moved does not stop the rest. The final count turns the
                 // whole report into a failure.
-                steps.Add(new($"User {slot}", "fail", $"{p.Name}: could not move to group {p.GroupNo} (code {dev.LastError})."));
+                steps.Add(new($"User {pin}", "fail", $"{p.Name}: could not move to group {p.GroupNo} (code {dev.LastError})."));
                 continue;
             }
             // A personal schedule takes the user off their group's hours.
             // Reported when it is seen, not cleared: it may be deliberate.
             if (before.usesGroupTime == false)
-                steps.Add(new($"User {slot}", "warn",
+                steps.Add(new($"User {pin}", "warn",
                     $"{p.Name} → group {p.GroupNo}, but this user has a personal time schedule on the device. " +
                     "Set them to use the group's time."));
             else
-                steps.Add(new($"User {slot}", "ok", $"{p.Name} → group {p.GroupNo}"));
+                steps.Add(new($"User {pin}", "ok", $"{p.Name} → group {p.GroupNo}"));
         }
 
         await dev.RefreshAsync();
@@ -377,11 +377,11 @@ public static class AccessSync
 
     /// <summary>Group uses time schedule 1 alone, with validHoliday 0.</summary>
     private static bool IsOpen(GroupTimeZones? g) =>
-        g != null && g.validHoliday == 0 && new[] { g.tz1, g.tz2, g.tz3 }.Where(t => t > 0).SequenceEqual([1]);
+        g != null && g.validHoliday == 0 && new[] { g.tz1, g.tz2, g.tz3 }.Where(t => t > 0).SequenceEqual([AccessRules.OpenSlot]);
 
     /// <summary>Whether time schedule 1 is set to all day. One device read.</summary>
     private static async Task<bool> IsOpenSlotAsync(IAccessDevice dev) =>
-        AccessRules.Normalize(await dev.ReadScheduleAsync(1)) == AccessRules.AllDay;
+        AccessRules.Normalize(await dev.ReadScheduleAsync(AccessRules.OpenSlot)) == AccessRules.AllDay;
 
     /// <summary>
     /// Sets the device's 24-hour group and time schedule 1 so nobody is
@@ -393,18 +393,18 @@ public static class AccessSync
         if (!await IsOpenSlotAsync(dev))
         {
             // The read-back check only runs when the write succeeded.
-            if (!await dev.WriteScheduleAsync(1, AccessRules.AllDay) || !await IsOpenSlotAsync(dev))
+            if (!await dev.WriteScheduleAsync(AccessRules.OpenSlot, AccessRules.AllDay) || !await IsOpenSlotAsync(dev))
                 return Fails("Time Schedule 1");
             changed = true;
         }
         // tz2/tz3 left 0, so only schedule 1 applies.
-        GroupTimeZones? g = await dev.ReadGroupAsync(1);
+        GroupTimeZones? g = await dev.ReadGroupAsync(AccessRules.OpenGroup);
         if (!IsOpen(g))
         {
             // tz2, tz3 and validHoliday stay 0. The group's existing verifyStyle is kept, or 0
             // when the group could not be read.
-            var value = new GroupTimeZones { tz1 = 1, verifyStyle = g?.verifyStyle ?? 0 };
-            if (!await dev.WriteGroupAsync(1, value) || !IsOpen(await dev.ReadGroupAsync(1)))
+            var value = new GroupTimeZones { tz1 = AccessRules.OpenSlot, verifyStyle = g?.verifyStyle ?? 0 };
+            if (!await dev.WriteGroupAsync(AccessRules.OpenGroup, value) || !IsOpen(await dev.ReadGroupAsync(AccessRules.OpenGroup)))
                 return Fails("Access Group 1");
             changed = true;
         }
@@ -417,7 +417,7 @@ public static class AccessSync
     {
         List<AccessStep> steps = Steps();
         // Group 1 is only read when Time Schedule 1 is open.
-        bool open = await IsOpenSlotAsync(dev) && IsOpen(await dev.ReadGroupAsync(1));
+        bool open = await IsOpenSlotAsync(dev) && IsOpen(await dev.ReadGroupAsync(AccessRules.OpenGroup));
         steps.Add(open
             ? new(OpenItem, "ok", "Group 1 is open 24 hours.")
             : new(OpenItem, "fail", "Group 1 or Time Schedule 1 on the device is not open 24 hours."));
@@ -473,7 +473,7 @@ public static class AccessSync
         {
             if (await dev.ReadUserAsync(pin) == null) { steps.Add(new($"User {pin}", "warn", "No longer on the device.")); continue; }
             // Nobody is restored into group 0. Such a value becomes group 1.
-            int back = group <= 0 ? 1 : group;      // older backups held 0
+            int back = group <= 0 ? AccessRules.OpenGroup : group;      // older backups held 0
             steps.Add(Step($"User {pin}", await dev.WriteUserGroupAsync(pin, back), $"Back to group {back}."));
         }
         foreach (var (n, value) in backup.Combinations.OrderBy(c => c.Key))
