@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace DalleVan.Services;
 
-/// <summary>Tool 30 — What the clock is set to allow, read plain to the eye.</summary>
+/// <summary>What the clock is set to allow, read plain to the eye.</summary>
 public sealed record AccessStep(string Item, string Status, string Detail, bool Missing = false);
 public sealed record AccessReport(bool Ok, string Message, List<AccessStep> Steps);
 public sealed record AccessPlanItem(string Item, string Detail);

@@ -6,8 +6,8 @@ using Microsoft.Data.Sqlite;
 namespace DalleVan.Services;
 
 /// <summary>
-/// Group classes (fit_design.md §6) — rules, the class catalogue, derived sessions, the roster, the waitlist,
-/// attendance and cancellation. A class belongs to a <b>fitness type</b> (§4.1), is timetabled <b>weekly</b>, and
+/// Group classes — rules, the class catalogue, derived sessions, the roster, the waitlist,
+/// attendance and cancellation. A class belongs to a <b>fitness type</b>, is timetabled <b>weekly</b>, and
 /// sessions are generated on demand for the dates asked for.
 /// </summary>
 public static class FitClasses
@@ -66,7 +66,7 @@ public static class FitClasses
             """).ToList();
     }
 
-    /// <summary>Validates a class (§6.1); a deleted fitness type / trainer record is <i>gone</i> — the edit is
+    /// <summary>Validates a class; a deleted fitness type / trainer record is <i>gone</i> — the edit is
     /// refused rather than saving a dangling id (a stale picker hands back last open's list, whose tag may have
     /// been deleted in another window). Existing sessions are then <b>re-synced</b> to the new schedule
     /// (see <see cref="Resync"/>).</summary>
@@ -115,7 +115,7 @@ public static class FitClasses
         return Classes().First(k => k.Id == id);
     }
 
-    /// <summary>A class with <i>any</i> booking is removed via Inactive (§6.5) — history stays intact.</summary>
+    /// <summary>A class with <i>any</i> booking is removed via Inactive — history stays intact.</summary>
     public static void DeleteClass(long id)
     {
         using var c = Db.Open();
@@ -126,9 +126,9 @@ public static class FitClasses
         c.Execute("DELETE FROM fit_classes WHERE id=@id", new { id });
     }
 
-    /// <summary>Re-syncs the class's sessions from today on (§6.3) — past days keep their history. A day the
+    /// <summary>Re-syncs the class's sessions from today on — past days keep their history. A day the
     /// schedule no longer covers is removed when nobody holds a live booking on it, otherwise left for the manager
-    /// to review. A day that still runs and wasn't edited by hand (§7a.11.18) follows the new
+    /// to review. A day that still runs and wasn't edited by hand follows the new
     /// times/trainer/room/capacity, and the waitlist moves up into any room that opened.</summary>
     private static void Resync(SqliteConnection c, long classId)
     {
@@ -152,7 +152,7 @@ public static class FitClasses
                 if (live == 0) c.Execute("DELETE FROM fit_class_sessions WHERE id=@Id", new { Id = sid });
                 continue;
             }
-            // capacity never drops below the places already taken — a place some member already holds stays hers (§6.3)
+            // capacity never drops below the places already taken — a place some member already holds stays hers
             c.Execute("""
                 UPDATE fit_class_sessions SET start_time=@StartTime, end_time=@EndTime, trainer_id=@TrainerId, room=@Room, capacity=MAX(@Capacity,
                     (SELECT COUNT(*) FROM fit_bookings b WHERE b.session_id = fit_class_sessions.id AND b.status IN ('Booked','Attended','No-show')))
@@ -169,7 +169,7 @@ public static class FitClasses
 
     // ---- sessions ----
     /// <summary>Generate missing session rows for every class-day in the range (idempotent — re-cancelled days stay
-    /// cancelled). Up to two months per call (§6.3).</summary>
+    /// cancelled). Up to two months per call.</summary>
     public static void EnsureSessions(DateOnly from, DateOnly to)
     {
         // DayNumber difference ≤ 62, so at most 63 days inclusive. Because Sessions calls this, a
@@ -229,7 +229,7 @@ public static class FitClasses
         return list;
     }
 
-    /// <summary>A member's own bookings — the trail that shows what a taken or lost place is a result of (§6.9).
+    /// <summary>A member's own bookings — the trail that shows what a taken or lost place is a result of.
     /// Only the last 60 days, up to 200 rows.</summary>
     public static List<FitBooking> MemberBookings(long memberId)
     {
@@ -244,8 +244,8 @@ public static class FitClasses
     }
 
     // ---- booking ----
-    /// <summary>The desk's booking (§6.3): not already on this class and not over a class time <i>she</i> already
-    /// holds (§7a.11.30). Unless <paramref name="force"/> is set (a manager), the class must also be inside the
+    /// <summary>The desk's booking: not already on this class and not over a class time <i>she</i> already
+    /// holds. Unless <paramref name="force"/> is set (a manager), the class must also be inside the
     /// booking window, the member must pass the check-in gate, her package must include the class's type if types
     /// matter, and she must be under the no-show limit. Class full → waitlist (if room), else refused.</summary>
     public static FitBooking Book(long sessionId, long memberId, string user, bool force = false)
@@ -287,7 +287,7 @@ public static class FitClasses
                     if (bad >= rules.NoShowLimit) throw new FitValidationException($"{mem.Name} has {bad} no-shows / late cancels in the last 30 days — bookings are paused (a manager can still book).");
                 }
             }
-            // already has an ACTIVE booking on a class overlapping this time (§7a.11.30) — cancelled ones don't count
+            // already has an ACTIVE booking on a class overlapping this time — cancelled ones don't count
             var clash = c.QueryFirstOrDefault<string?>("""
                 SELECT k.name FROM fit_bookings b JOIN fit_class_sessions x ON x.id = b.session_id JOIN fit_classes k ON k.id = x.class_id
                 WHERE b.member_id=@memberId AND b.status IN ('Booked','Waitlist') AND x.status='Scheduled' AND x.date=@d AND x.id<>@sessionId
@@ -317,7 +317,7 @@ public static class FitClasses
 
     // ---- cancel / promote ----
     /// <summary>Cancels a booking; if a <b>Booked</b> seat freed, the next waitlisted (by position) is promoted,
-    /// SMS'd, and takes the free place. Inside the cut-off window it's allowed and flagged as a late cancel (§6.6).</summary>
+    /// SMS'd, and takes the free place. Inside the cut-off window it's allowed and flagged as a late cancel.</summary>
     public static FitBooking Cancel(long bookingId, string user)
     {
         var rules = FitClassRules.Load();
@@ -343,7 +343,7 @@ public static class FitClasses
         }
     }
 
-    /// <summary>Moves waitlisted bookings, oldest first, into the seats the session has free now (§6.2) — a seat is
+    /// <summary>Moves waitlisted bookings, oldest first, into the seats the session has free now — a seat is
     /// never created, only filled. It only runs while the class is still open (scheduled, not yet started), and each
     /// promoted member is sent one SMS.</summary>
     private static void Promote(SqliteConnection c, long sessionId, string? user)
@@ -429,7 +429,7 @@ public static class FitClasses
 
     // ---- session edits: cancel / restore / tweak one day ----
     /// <summary>Capacity can never drop below what's already taken; cancelled sessions can't be edited (restore first).
-    /// Editing a day <b>marks it manual</b> — the pattern resync won't overwrite it any more (§7a.11.18).</summary>
+    /// Editing a day <b>marks it manual</b> — the pattern resync won't overwrite it any more.</summary>
     public static FitClassSession UpdateSession(long id, FitSessionBody b)
     {
         lock (Gate)
@@ -452,7 +452,7 @@ public static class FitClasses
         }
     }
 
-    /// <summary>Cancels one day's class with a reason; its bookings and waitlist are cancelled and the people told (§6.5).</summary>
+    /// <summary>Cancels one day's class with a reason; its bookings and waitlist are cancelled and the people told.</summary>
     public static FitClassSession CancelSession(long id, string reason, string user)
     {
         if (string.IsNullOrWhiteSpace(reason)) throw new FitValidationException("Give a reason (members are told).");
@@ -491,7 +491,7 @@ public static class FitClasses
 
     // ---- report ----
     /// <summary>Per class for the range: sessions, cancels, fill rate %, booked / attended / no-show / late cancels /
-    /// waitlisted, attend rate % (§6.9). Counts skip cancelled class-days where stated.</summary>
+    /// waitlisted, attend rate %. Counts skip cancelled class-days where stated.</summary>
     public static List<FitClassReportRow> Report(string from, string to)
     {
         var df = Date(from, "From");

@@ -12,7 +12,7 @@ using Microsoft.Data.Sqlite;
 
 namespace DalleVan.Services;
 
-/// <summary>Phase 16 — marketing &amp; growth: loyalty points, anniversary wishes, bulk campaigns (SMS / WhatsApp / email), promo codes and member surveys.</summary>
+/// <summary>Marketing &amp; growth: loyalty points, anniversary wishes, bulk campaigns (SMS / WhatsApp / email), promo codes and member surveys.</summary>
 public static class FitMarketing
 {
     private static readonly object Gate = new();

@@ -1,6 +1,6 @@
 namespace DalleVan.Data;
 /// <summary>
-/// Schema เดียวขับ “หน้าอัปเดต/แก้ไข” (Flexi-Master Editor) — เพิ่มตาราง/ฟิลด์ = เพิ่มแถว ไม่แก้โค้ด
+/// One schema drives the update/edit screen (Flexi-Master Editor) — a new table or field is a new row, not new code.
 /// </summary>
 public sealed record FitCol(string Column, string Label, FitKind Kind = FitKind.Text, bool Required = false, string[]? Options = null, bool Upper = false);
 
