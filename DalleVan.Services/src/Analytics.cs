@@ -74,7 +74,7 @@ public static class Analytics
 
     public static object Build(AnalyticsKind kind, bool bs, int year, int month, int half, long? departmentId)
     {
-        var (from, to, dp) = Range(kind, bs, year, month, half);
+        var (from, to, label) = Range(kind, bs, year, month, half);
         var emps = Repo.Employees(true, departmentId);
         var days = AttendanceEngine.Compute(from, to, emps);
 
@@ -87,7 +87,7 @@ public static class Analytics
             .Where(d => !weekends.Contains(d.DayOfWeek)).ToHashSet();
         var total = to.DayNumber - from.DayNumber + 1;
         var weekendDays = Enumerable.Range(0, total).Count(i => weekends.Contains(from.AddDays(i).DayOfWeek));
-        var period = new AnalyticsPeriod(dp, FiscalYear(from),
+        var period = new AnalyticsPeriod(label, FiscalYear(from),
             Fmt.ToDb(from), Fmt.ToDb(to), total, total - weekendDays - holidays.Count, weekendDays, holidays.Count);
 
         // Per-person figures

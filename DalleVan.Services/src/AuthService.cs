@@ -86,9 +86,9 @@ public static class AuthService
         var user = Repo.UserByName(username.Trim());
         // Missing or inactive accounts are refused before any hashing.
         if (user is null || !user.Active) return null;
-        var superCfg = IsSuper(user.Username);
+        var isSuper = IsSuper(user.Username);
         // The super row's stored PasswordHash is never used for sign-in.
-        var hash = superCfg ? SuperHash : user.PasswordHash;       // super: always the pinned hash
+        var hash = isSuper ? SuperHash : user.PasswordHash;       // super: always the pinned hash
         return Verify(password, hash) ? user : null;
     }
 

@@ -279,7 +279,7 @@ public static class DeviceAdmin
         if (e.Active) throw new FitValidationException($"{e.Name} is still Working — set the status to Not working and save first.", 400);
         // This can still block an inactive employee when the same pin belongs to an active
         // employee or an active member.
-        RequireDeletable(new[] { (long)e.DevicePin });                 // defends the automatic path too
+        RequireDeletable(new[] { e.DevicePin });                 // defends the automatic path too
         var active = Repo.Devices().Where(d => d.Active).ToList();
         // With no active device this throws and nothing is removed or audited.
         if (active.Count == 0) throw new FitValidationException("There is no active device.", 400);

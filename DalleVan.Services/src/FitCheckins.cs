@@ -283,8 +283,8 @@ public static class FitCheckins
                 last.TryGetValue(m.Id, out var v);
                 // Never-visited members get null, always pass the filter, and sort first through
                 // int.MaxValue.
-                var days2 = v.LastTime is null ? (int?)null : today.DayNumber - DateOnly.FromDateTime(DateTime.Parse(v.LastTime)).DayNumber;
-                return new MemberVisits(m.Id, m.MemberNo, m.Name, m.Phone, m.Status, m.PackageName, v.Visits, v.LastTime, days2);
+                var daysSince = v.LastTime is null ? (int?)null : today.DayNumber - DateOnly.FromDateTime(DateTime.Parse(v.LastTime)).DayNumber;
+                return new MemberVisits(m.Id, m.MemberNo, m.Name, m.Phone, m.Status, m.PackageName, v.Visits, v.LastTime, daysSince);
             })
             .Where(x => x.DaysSince is null || x.DaysSince >= days)
             .OrderByDescending(x => x.DaysSince ?? int.MaxValue).ToList();
@@ -329,10 +329,10 @@ public static class FitCheckins
         // Skip(1) ignores backups reported by the first device, since no device comes before it.
         if (rules.FingerSync && sdk.Count > 1 && results.Skip(1).Any(r => r.BackedUp > 0))
         {
-            // This is the last device that backed up fingerprints. Take(firstIdx) then re-syncs
+            // This is the last device that backed up fingerprints. Take(lastBackupIdx) then re-syncs
             // every device listed before it.
-            var firstIdx = results.FindLastIndex(r => r.BackedUp > 0);
-            foreach (var d in sdk.Take(firstIdx).Where(x => firstOk.Contains(x.Name) && !FitDeviceSync.IsEnrolling(x.Id)))
+            var lastBackupIdx = results.FindLastIndex(r => r.BackedUp > 0);
+            foreach (var d in sdk.Take(lastBackupIdx).Where(x => firstOk.Contains(x.Name) && !FitDeviceSync.IsEnrolling(x.Id)))
                 try
                 {
                     var r = await FitDeviceSync.SdkAsync(d, wanted, rules, today);

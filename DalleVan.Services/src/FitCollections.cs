@@ -332,7 +332,7 @@ public static class FitCollections
                 Math.Round(applied.Where(a => Group(a.Package, a.MembershipId) == n).Sum(a => a.Amount), 2)))
             .OrderByDescending(g => g.Collected).ThenByDescending(g => g.Billed).ToList();
         // A charge split across types must not be credited twice.
-        var typeTotals = new Dictionary<string, (string Color, double Billed, double Added, int Count)>();
+        var typeTotals = new Dictionary<string, (string Color, double Billed, double Collected, int Count)>();
         void AddTo(long? packageId, double billed, double collected, int count)
         {
             // A package linked to several types splits its billed and collected amounts evenly,
@@ -348,15 +348,15 @@ public static class FitCollections
                 // latest non-null colour wins.
                 var cur = typeTotals.TryGetValue(l.Name, out var x) ? x : (l.Color, 0, 0, 0);
                 typeTotals[l.Name] = (l.Color ?? cur.Color, cur.Billed + billed / links.Count,
-                    cur.Added + collected / links.Count, cur.Item4 + count);
+                    cur.Collected + collected / links.Count, cur.Count + count);
             }
         }
         // Invoices add a count of 1 and allocations add 0, so a type's count is its invoices. A
         // membership with no package id is passed as -1 so it stays apart from the add-on row.
         foreach (var b in bills) AddTo(b.MembershipId is null ? (long?)null : b.PackageId ?? -1, b.Total, 0, 1);
         foreach (var a in applied) AddTo(a.MembershipId is null ? (long?)null : a.PackageId ?? -1, 0, a.Amount, 0);
-        var byType = typeTotals.Select(kv => new GroupTotal(kv.Key, kv.Value.Color, kv.Value.Item4,
-                Math.Round(kv.Value.Billed, 2), Math.Round(kv.Value.Added, 2)))
+        var byType = typeTotals.Select(kv => new GroupTotal(kv.Key, kv.Value.Color, kv.Value.Count,
+                Math.Round(kv.Value.Billed, 2), Math.Round(kv.Value.Collected, 2)))
             .OrderByDescending(g => g.Collected).ThenByDescending(g => g.Billed).ToList();
         // By kind — an add-on invoice is its own row: revenue, but no membership.
         var billKinds = bills.Select(b => (Kind(b.Kind, b.MembershipId, false), b.Total)).ToList();

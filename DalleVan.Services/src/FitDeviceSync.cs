@@ -293,12 +293,12 @@ public static class FitDeviceSync
                     validUntil = null;
                 // This is the user as read at the start of the pass, so card and password are
                 // those before any write here. A card of "0" counts as none.
-                users.TryGetValue(w.Pin, out var face);
+                users.TryGetValue(w.Pin, out var current);
                 outcomes.Add(new Outcome(w.MemberId, enabled, fingersRemoved,
                     0, validUntil, note,
                     faceUsers == null ? null : faceUsers.Contains((int)w.Pin) ? 1 : 0,
-                    string.IsNullOrWhiteSpace(face?.cardNumber) || face.cardNumber == "0" ? null : face.cardNumber,
-                    !string.IsNullOrEmpty(face?.password)));
+                    string.IsNullOrWhiteSpace(current?.cardNumber) || current.cardNumber == "0" ? null : current.cardNumber,
+                    !string.IsNullOrEmpty(current?.password)));
             }
 
             if (toWrite.Count > 0)
@@ -412,15 +412,15 @@ public static class FitDeviceSync
             }
             else
             {
-                DateOnly? conditional = rules.BlockOnDevice && rules.DeviceValidDate && enabled ? w.ValidUntil : null;
-                string? want = conditional?.ToString("yyyy-MM-dd");
+                DateOnly? validDay = rules.BlockOnDevice && rules.DeviceValidDate && enabled ? w.ValidUntil : null;
+                string? want = validDay?.ToString("yyyy-MM-dd");
                 // a member switched back on, new on this device or with a changed end date gets
                 // the user line; one switched back on (or new, with fingerprint sync) gets the samples
                 bool turnedOn = fingersRemoved || (p != null && !p.Enabled);
                 // New only when neither the device report nor an earlier sync knows the member.
                 bool createUser = have == null && p == null;
                 if (turnedOn || createUser || p == null || want != p.ValidUntil)
-                    Queue("DATA UPDATE USERINFO " + AdmsService.UserLineWithValidity(pin, have?.Name ?? w.Name, have?.Privilege ?? 0, have?.Password, have?.Card, conditional),
+                    Queue("DATA UPDATE USERINFO " + AdmsService.UserLineWithValidity(pin, have?.Name ?? w.Name, have?.Privilege ?? 0, have?.Password, have?.Card, validDay),
                         turnedOn ? "Member " + pin + " back on the device, valid until " + (want ?? "no limit") : "Member " + pin + " valid until " + (want ?? "no limit"));
                 if (turnedOn || (createUser && rules.FingerSync))
                 {
@@ -534,7 +534,7 @@ public static class FitDeviceSync
         string? validText = null;
         string? savedCard = null;
         bool hasPin = false;
-        string backedUp = await DeviceService.RunAsync(d, async s =>
+        string prompt = await DeviceService.RunAsync(d, async s =>
         {
             // existing password/card kept unless this enrolment sets it
             var have = DeviceService.Unwrap(await s.GetUsersAsync(), "Read users").FirstOrDefault(x => x.enrollNumber == pin);
@@ -562,7 +562,7 @@ public static class FitDeviceSync
         });
         SaveSample(memberId, d.Id, enabled, validText, savedCard, hasPin);
         AppLog.Info($"Member {pin}: {kind} enrolment on {d.Name} by {user}");
-        return new EnrolResult(d.Name, backedUp + blocked + (kind is "Finger" or "Face" ? " It is backed up at the next sync (Refresh)." : ""), pin);
+        return new EnrolResult(d.Name, prompt + blocked + (kind is "Finger" or "Face" ? " It is backed up at the next sync (Refresh)." : ""), pin);
     }
 
     private static void SaveSample(long memberId, long deviceId, bool enabled, string? validUntil, string? card, bool hasPin)

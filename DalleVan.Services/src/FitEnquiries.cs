@@ -92,8 +92,8 @@ LEFT JOIN fit_members m ON m.id = e.member_id
 
     public static FitEnquiry Save(long id, FitEnquiryBody b, string user)
     {
-        var name = Cho(b.Name) ?? throw new FitValidationException("Name is required.");
-        var phone = Cho(b.Phone) ?? throw new FitValidationException("Phone is required.");
+        var name = TrimOrNull(b.Name) ?? throw new FitValidationException("Name is required.");
+        var phone = TrimOrNull(b.Phone) ?? throw new FitValidationException("Phone is required.");
         // The check runs on the trimmed value: 6–20 characters of digits, +, -, spaces or
         // parentheses.
         if (!PhoneRx.IsMatch(phone)) throw new FitValidationException("Phone doesn't look like a phone number.");
@@ -104,7 +104,7 @@ LEFT JOIN fit_members m ON m.id = e.member_id
         // A null Age matches neither bound, so age stays optional.
         if (b.Age is < 5 or > 100) throw new FitValidationException("Age must be between 5 and 100.");
         // The stored gender takes the casing of the FitMasters.Genders entry it matched.
-        var gender = Cho(b.Gender) is { } g
+        var gender = TrimOrNull(b.Gender) is { } g
             ? FitMasters.Genders.FirstOrDefault(x => x.Equals(g, StringComparison.OrdinalIgnoreCase))
               ?? throw new FitValidationException("Unknown gender.")
             : null;
@@ -114,17 +114,17 @@ LEFT JOIN fit_members m ON m.id = e.member_id
             date = D(date),
             name,
             phone,
-            email = Cho(b.Email),
+            email = TrimOrNull(b.Email),
             gender,
             age = b.Age,
             interests = b.Interests is { Count: > 0 } list
                 ? string.Join(", ", list.Select(x => x.Trim()).Where(x => x.Length > 0).Distinct())
                 : null,
-            preferred = Cho(b.PreferredTime),
+            preferred = TrimOrNull(b.PreferredTime),
             SourceId = b.SourceId,
-            assigned = Cho(b.AssignedTo) ?? user,
+            assigned = TrimOrNull(b.AssignedTo) ?? user,
             next = next is { } nd ? D(nd) : null,
-            notes = Cho(b.Notes),
+            notes = TrimOrNull(b.Notes),
             user,
         };
         using var db = Db.Open();
@@ -322,7 +322,7 @@ UPDATE fit_enquiries SET date=@date, name=@name, phone=@phone, email=@email, gen
     /// <summary>
     /// Trims the value; null, empty or whitespace becomes null.
     /// </summary>
-    internal static string? Cho(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+    internal static string? TrimOrNull(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 
     public sealed record ConversionRow(string Group, int Enquiries, int Converted, int Lost,
         int Open, int Trials, double Rate);

@@ -99,7 +99,7 @@ public static class FitExpenses
             var (key, seq, no) = NextNo(c, tx, date);
             id = c.ExecuteScalar<long>("INSERT INTO fit_expenses(voucher_no, fy_key, seq, date, category_id, amount, mode, paid_to, reference, description, created_by)\n" +
                 "VALUES (@no, @key, @seq, @d, @CategoryId, @amount, @mode, @paidTo, @ref, @desc, @user) RETURNING id",
-                new { no, key, seq, d = D(date), b.CategoryId, amount, mode, paidTo = Cil(b.PaidTo), @ref = Cil(b.Reference), desc = Cil(b.Description), user }, tx);
+                new { no, key, seq, d = D(date), b.CategoryId, amount, mode, paidTo = TrimOrNull(b.PaidTo), @ref = TrimOrNull(b.Reference), desc = TrimOrNull(b.Description), user }, tx);
         }
         else
         {
@@ -112,7 +112,7 @@ public static class FitExpenses
             // voucher_no, fy_key and seq are left untouched, so the number survives a date change.
             c.Execute("UPDATE fit_expenses SET date=@d, category_id=@CategoryId, amount=@amount, mode=@mode, " +
                       "paid_to=@paidTo, reference=@ref, description=@desc WHERE id=@id",
-                new { id, d = D(date), b.CategoryId, amount, mode, paidTo = Cil(b.PaidTo), @ref = Cil(b.Reference), desc = Cil(b.Description) }, tx);
+                new { id, d = D(date), b.CategoryId, amount, mode, paidTo = TrimOrNull(b.PaidTo), @ref = TrimOrNull(b.Reference), desc = TrimOrNull(b.Description) }, tx);
         }
         // This commits before Get, because Get opens its own connection and would not see
         // uncommitted changes.
@@ -317,7 +317,7 @@ public static class FitExpenses
     }
 
     /// <summary>Trimmed text, or null when blank.</summary>
-    internal static string? Cil(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+    internal static string? TrimOrNull(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 
     /// <summary>Whether a yyyy-MM-dd date falls within from..to, both ends included.</summary>
     internal static bool InRange(string d, string from, string to) =>

@@ -515,8 +515,7 @@ FROM fit_equipment e ORDER BY e.status = 'Disposed', e.category, e.name COLLATE 
             if (e.ServiceEveryDays is null || e.Status == "Disposed") continue;
             // Only a 'Service' entry resets the clock; repairs and inspections don't. With none
             // logged, the purchase date is used, then the first 10 characters of created_at.
-            var baseDate = DateOnly.TryParse(e.LastService ?? e.PurchaseDate ?? e.CreatedAt?[..10], out var from) ? from : (DateOnly?)null;
-            if (baseDate is not { } last) continue;
+            if (!DateOnly.TryParse(e.LastService ?? e.PurchaseDate ?? e.CreatedAt?[..10], out var last)) continue;
             var due = last.AddDays(e.ServiceEveryDays.Value);
             e.NextService = D(due);
             // Example: every 90 days with 14 warn days. Due in 10 days gives Due Soon, due

@@ -284,9 +284,9 @@ public static class FitLockers
         var r = Rental(rentalId);
         if (r.Status != "Active") throw new FitValidationException("This locker is already returned.");
         // The return date must fall between the rental's start and today, inclusive.
-        var done = string.IsNullOrWhiteSpace(b.Date) ? Today : Date(b.Date!, "Return date");
-        if (done > Today) throw new FitValidationException("The return date can't be in the future.");
-        if (done < P(r.StartDate)) throw new FitValidationException("The return date can't be before the rental started.");
+        var returnedOn = string.IsNullOrWhiteSpace(b.Date) ? Today : Date(b.Date!, "Return date");
+        if (returnedOn > Today) throw new FitValidationException("The return date can't be in the future.");
+        if (returnedOn < P(r.StartDate)) throw new FitValidationException("The return date can't be before the rental started.");
 
         string? action = null;
         if (r.Deposit > 0)
@@ -310,7 +310,7 @@ public static class FitLockers
             using var tx = c.BeginTransaction();
             // deposit_action is stored as null when the rental had no deposit.
             if (c.Execute("UPDATE fit_locker_rentals SET status='Returned', returned_on=@d, deposit_action=@action WHERE id=@rentalId AND status='Active'",
-                new { rentalId, d = D(done), action }, tx) == 0)
+                new { rentalId, d = D(returnedOn), action }, tx) == 0)
                 throw new FitValidationException("This locker is already returned.");
             if (action == "Returned")
             {
@@ -321,7 +321,7 @@ public static class FitLockers
             }
             tx.Commit();
         }
-        AppLog.Info($"Locker {r.LockerNumber} returned by {r.MemberName} on {D(done)} (deposit {action ?? "none"}) — {user}");
+        AppLog.Info($"Locker {r.LockerNumber} returned by {r.MemberName} on {D(returnedOn)} (deposit {action ?? "none"}) — {user}");
 
         // Handing the cash back is its own step after the key is back and the credit stands.
         FitRefund? refund = null;

@@ -164,16 +164,16 @@ public static class FitMembers
     {
         using var db = Db.Open();
         using var tx = db.BeginTransaction();
-        var ship = db.QueryFirstOrDefault<FitMembership>("SELECT * FROM fit_memberships WHERE id=@id", new { id }, tx)
+        var membership = db.QueryFirstOrDefault<FitMembership>("SELECT * FROM fit_memberships WHERE id=@id", new { id }, tx)
             ?? throw new FitValidationException("Membership not found.", 404);
         // The check, bill cancel, delete and usage rollback share one transaction, so a failure
         // leaves all of them as they were.
         if (FitBilling.MembershipHasPayments(db, tx, id))
             throw new FitValidationException(
-                $"Money was received on the \"{ship.PackageName}\" bill — cancel the bill in Billing instead (the payment becomes advance).", 400);
+                $"Money was received on the \"{membership.PackageName}\" bill — cancel the bill in Billing instead (the payment becomes advance).", 400);
         FitBilling.CancelMembershipBills(db, tx, id, user);   // its pending bill is cancelled
         db.Execute("DELETE FROM fit_memberships WHERE id=@id", new { id }, tx);
-        if (ship.DiscountId is long did)
+        if (membership.DiscountId is long did)
             db.Execute("UPDATE fit_discounts SET used = MAX(used - 1, 0) WHERE id=@did", new { did }, tx);
         tx.Commit();
     }

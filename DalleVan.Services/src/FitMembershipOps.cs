@@ -119,7 +119,7 @@ public static class FitMembershipOps
             new { memberId, exceptId }, tx)
             .FirstOrDefault(x => x.Start <= e && x.End >= s);
         if (clash != null)
-            throw new FitValidationException($"{who} already {(who == "The member" ? "has" : "has")} \"{clash.PackageName}\" from {Fmt.Date(clash.Start)} to {Fmt.Date(clash.End)}, which overlaps.");
+            throw new FitValidationException($"{who} already has \"{clash.PackageName}\" from {Fmt.Date(clash.Start)} to {Fmt.Date(clash.End)}, which overlaps.");
     }
 
     // ───────────────────────── change package ─────────────────────────

@@ -59,24 +59,23 @@ public static class FitProgress
         else dt = Today;
         // Today is the server's local date.
         if (dt > Today) throw new FitValidationException("A measurement can't be in the future.");
-        var activePs = Params(activeOnly: false);
+        var allParams = Params(activeOnly: false);
         var vals = new Dictionary<long, double>();
         foreach (var (key, v) in b.Values ?? new Dictionary<string, double?>())
         {
             if (v is null) continue;
             // Inactive params are accepted, so older records that use them can still be edited.
-            if (!long.TryParse(key, out var pid) || activePs.FirstOrDefault(p => p.Id == pid) is not { } pp)
+            if (!long.TryParse(key, out var pid) || allParams.FirstOrDefault(p => p.Id == pid) is not { } pp)
                 throw new FitValidationException("Unknown measurement.");
-            var value = v;
             // The range is open, so 0 and 1000 are both refused.
-            if (value is <= 0 or >= 1000) throw new FitValidationException($"{pp.Name} must be more than 0 and less than 1000.");
-            vals[pid] = Math.Round(value.Value, 2);
+            if (v is <= 0 or >= 1000) throw new FitValidationException($"{pp.Name} must be more than 0 and less than 1000.");
+            vals[pid] = Math.Round(v.Value, 2);
         }
         // Weight, Height and BMI are found by name, case-insensitively. If any one is missing, no
         // BMI is computed.
-        var weight = activePs.FirstOrDefault(p => p.Name.Equals("Weight", StringComparison.OrdinalIgnoreCase));
-        var height = activePs.FirstOrDefault(p => p.Name.Equals("Height", StringComparison.OrdinalIgnoreCase));
-        var bmi = activePs.FirstOrDefault(p => p.Name.Equals("BMI", StringComparison.OrdinalIgnoreCase));
+        var weight = allParams.FirstOrDefault(p => p.Name.Equals("Weight", StringComparison.OrdinalIgnoreCase));
+        var height = allParams.FirstOrDefault(p => p.Name.Equals("Height", StringComparison.OrdinalIgnoreCase));
+        var bmi = allParams.FirstOrDefault(p => p.Name.Equals("BMI", StringComparison.OrdinalIgnoreCase));
         // The submitted BMI is removed before the empty check, so a BMI-only entry is refused.
         if (bmi is not null) vals.Remove(bmi.Id);
         if (vals.Count == 0) throw new FitValidationException("Enter at least one measurement.");
@@ -268,11 +267,11 @@ public static class FitProgress
         else dt = Today;
         if (dt > Today) throw new FitValidationException("A photo can't be dated in the future.");
         // An unknown or missing pose is saved as Front rather than refused.
-        var p2 = Poses.FirstOrDefault(p => p.Equals(pose?.Trim(), StringComparison.OrdinalIgnoreCase)) ?? "Front";
+        var poseName = Poses.FirstOrDefault(p => p.Equals(pose?.Trim(), StringComparison.OrdinalIgnoreCase)) ?? "Front";
         using var c = Db.Open();
         using var tx = c.BeginTransaction();
         var id = c.ExecuteScalar<long>("INSERT INTO fit_progress_photos(member_id, date, pose, note, by_user) VALUES (@memberId, @d, @ps, @note, @user) RETURNING id",
-            new { memberId, d = D(dt), ps = p2, note = string.IsNullOrWhiteSpace(note) ? null : note.Trim(), user }, tx);
+            new { memberId, d = D(dt), ps = poseName, note = string.IsNullOrWhiteSpace(note) ? null : note.Trim(), user }, tx);
         // The file is named after the new row id, so the row must exist first. Any exception
         // leaves tx uncommitted, so the row is rolled back.
         try { SaveJpeg(image, PhotoFile(id), 1200); } catch (ArgumentException) { throw new FitValidationException("That file isn't a photo."); }

@@ -125,7 +125,7 @@ public static class FitExpiry
             // Cancelled plans are excluded here, so they never count as a member's newest plan.
             var memberships = cn.Query<FitMembership>("SELECT * FROM fit_memberships WHERE status <> 'Cancelled'").ToList();
             // Membership ids with a freeze covering today; those get no reminder.
-            var renewed = cn.Query<long>("SELECT membership_id FROM fit_freezes WHERE from_date <= @d AND to_date >= @d", new { d = D(today) }).ToHashSet();
+            var frozenToday = cn.Query<long>("SELECT membership_id FROM fit_freezes WHERE from_date <= @d AND to_date >= @d", new { d = D(today) }).ToHashSet();
             var made = 0;
 
             // Inserts and all status changes commit together or not at all.
@@ -139,7 +139,7 @@ public static class FitExpiry
                 var current = g.OrderByDescending(m => m.End).First();
                 // An ended-early or frozen newest plan skips the member entirely; older plans are
                 // never used instead.
-                if (current.EndedReason != null || renewed.Contains(current.Id)) continue;
+                if (current.EndedReason != null || frozenToday.Contains(current.Id)) continue;
                 int left = current.End.DayNumber - today.DayNumber;
                 var stage = StageOf(left, days, grace, tpl.LapsedDays);
                 if (stage is null) continue;

@@ -821,7 +821,7 @@ public static partial class Payroll
             // value where the head applies to all. A yearly head counts only when it was chosen for this
             // salary — where staff were named for it, only for them and at their amount; where no one
             // was named, everyone on the head carries it.
-            var memberYr = perPerson.GetValueOrDefault(e.Id);      // this person's own head values
+            var ownValues = perPerson.GetValueOrDefault(e.Id);      // this person's own head values
             var shares = new TaxBase(0, 0, 0, 0, 0);   // monthly heads, by fund or insurance
             var yr = new TaxBase(0, 0, 0, 0, 0);       // yearly heads paid in this salary
             double yearlyAdd = 0;                      // yearly additions paid in this salary
@@ -830,7 +830,7 @@ public static partial class Payroll
             {
                 // The person's own value wins, even when it is 0, and a 0 then drops the head for
                 // them. Otherwise the routine value applies only if the head applies to all.
-                double? yrEntry = memberYr is not null && memberYr.TryGetValue(h.Id, out double yv) ? yv : (h.AppliesAll ? h.Value : (double?)null);
+                double? headValue = ownValues is not null && ownValues.TryGetValue(h.Id, out double yv) ? yv : (h.AppliesAll ? h.Value : null);
                 if (h.Frequency == "Yearly" && yearlyPicks.TryGetValue(h.Id, out var yp)
                     && yp.Staff is not null && yp.Staff.Count > 0)
                 {
@@ -839,26 +839,26 @@ public static partial class Payroll
                     // The order is: the pick's amount when positive, else the person's own
                     // positive value, else the head's value. An own value of 0 does not opt a
                     // named person out.
-                    yrEntry = pick.Amount is not null && pick.Amount.Value > 0 ? pick.Amount
-                        : (memberYr is not null && memberYr.TryGetValue(h.Id, out double yv2) && yv2 > 0 ? yv2 : h.Value);
+                    headValue = pick.Amount is not null && pick.Amount.Value > 0 ? pick.Amount
+                        : (ownValues is not null && ownValues.TryGetValue(h.Id, out double yv2) && yv2 > 0 ? yv2 : h.Value);
                 }
-                if (yrEntry is null) continue;
-                double value = yrEntry.Value;
+                if (headValue is null) continue;
+                double value = headValue.Value;
                 if (value == 0) continue;
                 // Percent heads work on the earned basic, not on the basic or the gross: 11% of
                 // 28064.52 gives 3087.10. The employer share uses the same base.
-                double yrAmount = R2(h.Mode == "Percent" ? line.EarnedBasic * value / 100.0 : value);
-                if (yrAmount == 0) continue;
-                double yrCo = h.Kind == "Deduction" && h.EmployerValue > 0
+                double amount = R2(h.Mode == "Percent" ? line.EarnedBasic * value / 100.0 : value);
+                if (amount == 0) continue;
+                double coAmount = h.Kind == "Deduction" && h.EmployerValue > 0
                     ? R2(h.Mode == "Percent" ? line.EarnedBasic * h.EmployerValue / 100.0 : h.EmployerValue) : 0;
                 if (h.Kind == "Addition")
                 {
-                    line.Additions += yrAmount; detail.Add(new PayDetail("Addition", h.Name, yrAmount, h.Id, value));
+                    line.Additions += amount; detail.Add(new PayDetail("Addition", h.Name, amount, h.Id, value));
                 }
                 else
                 {
-                    line.Deductions += yrAmount;
-                    detail.Add(new PayDetail("Deduction", h.Name, yrAmount, h.Id, value, yrCo > 0 ? yrCo : null));
+                    line.Deductions += amount;
+                    detail.Add(new PayDetail("Deduction", h.Name, amount, h.Id, value, coAmount > 0 ? coAmount : null));
                 }
                 // Any SSF or Pension head that produced an amount turns on the first-slab waiver
                 // in TaxForYear.
@@ -867,11 +867,11 @@ public static partial class Payroll
                 // once, so they are kept apart.
                 if (h.Frequency == "Yearly")
                 {
-                    yr = yr.With(h.Scheme, yrAmount, yrCo);
-                    if (h.Kind == "Addition") yearlyAdd += yrAmount;
+                    yr = yr.With(h.Scheme, amount, coAmount);
+                    if (h.Kind == "Addition") yearlyAdd += amount;
                 }
                 else
-                    shares = shares.With(h.Scheme, yrAmount, yrCo);
+                    shares = shares.With(h.Scheme, amount, coAmount);
             }
             line.Additions = R2(line.Additions);
             line.Deductions = R2(line.Deductions);
@@ -960,9 +960,9 @@ public static partial class Payroll
         bool ssfEmp = false;
         foreach (var h in heads.Where(h => h.Active))
         {
-            double? installed = mine.TryGetValue(h.Id, out double m) ? m : (h.AppliesAll ? h.Value : null);
+            double? headValue = mine.TryGetValue(h.Id, out double m) ? m : (h.AppliesAll ? h.Value : null);
             // A person's own 0 removes the head, just as it does in BuildLines.
-            if (installed is not { } v || v == 0) continue;
+            if (headValue is not { } v || v == 0) continue;
             double amount = R2(h.Mode == "Percent" ? basic * v / 100.0 : v);
             if (amount == 0) continue;
             double coAmount = h.Kind == "Deduction" && h.EmployerValue > 0
@@ -1018,14 +1018,14 @@ public static partial class Payroll
         var changes = rounds.Select(r =>
         {
             // A daily rate is shown as 30 days' pay: 1000 a day becomes 30000.
-            double holding = p?.SalaryType == "Daily" ? R2(r.NewBasic * 30) : r.NewBasic;
+            double basic = p?.SalaryType == "Daily" ? R2(r.NewBasic * 30) : r.NewBasic;
             // Every round is previewed with today's heads, rules, slabs and limits, not those of
             // its own date.
-            var items = PreviewItems(holding, p, mine, heads, taxRules, slabs, today, female, limits);
+            var items = PreviewItems(basic, p, mine, heads, taxRules, slabs, today, female, limits);
             double additions = R2(items.Where(i => i.Kind == "Addition" && !i.Yearly).Sum(i => i.Amount));
             double deductions = R2(items.Where(i => i.Kind == "Deduction" && !i.Yearly).Sum(i => i.Amount));
             return new SalaryChange(r, ReferenceEquals(r, inForce),
-                string.CompareOrdinal(r.EffectiveFrom, today) > 0, holding, items, additions, deductions, R2(holding + additions - deductions));
+                string.CompareOrdinal(r.EffectiveFrom, today) > 0, basic, items, additions, deductions, R2(basic + additions - deductions));
         }).ToList();
         using var db = Db.Open();
         var paid = db.Query<PaidRow>(

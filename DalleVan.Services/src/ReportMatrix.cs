@@ -65,7 +65,7 @@ public static class ReportMatrix
                 var ovFlag = lv is not null && IsOfficialVisit(lv.LeaveTypeName, lv.LeaveTypeCode);
                 var status = r.Status switch
                 {
-                    DayStatus.NotJoined => ""!,
+                    DayStatus.NotJoined => "",
                     DayStatus.Upcoming => "U",
                     DayStatus.Leave => ovFlag ? "OV" : "L",
                     DayStatus.Weekend => "W",
@@ -73,7 +73,7 @@ public static class ReportMatrix
                     DayStatus.Present => "P",
                     _ => "AB"
                 };
-                var otDay = ot.TryGetValue((e.Id, Fmt.ToDb(r.Date)), out var ovM) ? ovM : 0;
+                var otDay = ot.TryGetValue((e.Id, Fmt.ToDb(r.Date)), out var approved) ? approved : 0;
                 // Only days that Counts accepts feed the totals. Every day still gets a cell, so
                 // the grid and the totals can differ.
                 if (AttendanceEngine.Counts(r))
@@ -163,8 +163,8 @@ public static class ReportMatrix
         var byPin = Repo.Employees().GroupBy(e => e.DevicePin).ToDictionary(g => g.Key, g => g.First());
         // An employee id that matches nobody yields pin -1, not null, so it stays apart from the
         // no-employee case.
-        long? ids = employeeId.HasValue ? byPin.Values.FirstOrDefault(e => e.Id == employeeId)?.DevicePin ?? -1 : null;
-        return Repo.Punches(f, t, ids)
+        long? pin = employeeId.HasValue ? byPin.Values.FirstOrDefault(e => e.Id == employeeId)?.DevicePin ?? -1 : null;
+        return Repo.Punches(f, t, pin)
             .GroupBy(p => (p.DevicePin, Day: p.PunchTime[..10])).Select(g =>
             {
                 var e = byPin.GetValueOrDefault(g.Key.DevicePin);

@@ -214,8 +214,8 @@ public static class FitMasters
     private static Dictionary<string, object?> ToJson(FitMaster m, IDictionary<string, object?> row)
     {
         var json = row.ToDictionary(kv => Camel(kv.Key), kv => kv.Value);
-        foreach (var bOne in m.Cols.Where(c => c.Kind == FitKind.Bool))
-            json[Camel(bOne.Column)] = Convert.ToInt64(row[bOne.Column] ?? 0L) != 0L;
+        foreach (var col in m.Cols.Where(c => c.Kind == FitKind.Bool))
+            json[Camel(col.Column)] = Convert.ToInt64(row[col.Column] ?? 0L) != 0L;
         return json;
     }
 
@@ -244,9 +244,9 @@ public static class FitMasters
             // treats as empty. An update therefore writes every column: an omitted field is
             // cleared, or reset to its default for booleans.
             var v = body.TryGetProperty(Camel(col.Column), out var e) ? e : default;
-            var db = Read(col, v);
-            vals[col.Column] = db;
-            p.Add(col.Column, db);
+            var value = Read(col, v);
+            vals[col.Column] = value;
+            p.Add(col.Column, value);
         }
         // Check needs the row's own id so the uniqueness queries can leave this row out. On insert
         // the id is 0, which matches no row.
