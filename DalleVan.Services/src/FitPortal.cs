@@ -121,8 +121,8 @@ public static class FitPortal
         // through the same counting path.
         if (account is null || account.PortalHash is null || !account.Active || !AuthService.Verify(password, account.PortalHash))
         {
-            // A missing entry reads as (0, MinValue), so the count starts at 0. A lock that has
-            // already run out also restarts the count at 0. Any other entry keeps counting, so
+            // A first miss is stored as (1, MinValue). A lock that has already run out restarts
+            // the count at 0. Any other entry keeps counting, so
             // five wrong passwords lock the login, and the first miss after the lock ends counts
             // as 1, not 6.
             var now = DateTime.Now;
