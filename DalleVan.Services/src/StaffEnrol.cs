@@ -284,9 +284,14 @@ public static class StaffEnrol
             "Finger" => cn.QueryFirstOrDefault<string>(
                 "SELECT tmp FROM device_templates WHERE device_id=@deviceId AND pin=@p AND fid=@finger",
                 new { deviceId, p = pin.ToString(), finger }) ?? "",
-            "Face" => cn.QueryFirstOrDefault<long?>(
+            // The count says a face is held; the posted face data says which, so a face taken
+            // over a stored one still counts as new.
+            "Face" => (cn.QueryFirstOrDefault<long?>(
                 "SELECT face_count FROM device_users WHERE device_id=@deviceId AND pin=@p",
-                new { deviceId, p = pin.ToString() }) is > 0 and var faces ? faces.ToString() : "",
+                new { deviceId, p = pin.ToString() }) is > 0 and var faces ? faces.ToString() : "")
+                + cn.QueryFirstOrDefault<string>(
+                "SELECT group_concat(data, '|') FROM device_biodata WHERE device_id=@deviceId AND pin=@p AND type IN (2, 9)",
+                new { deviceId, p = pin.ToString() }),
             "Card" => cn.QueryFirstOrDefault<string>(
                 "SELECT card FROM device_users WHERE device_id=@deviceId AND pin=@p",
                 new { deviceId, p = pin.ToString() }) ?? "",

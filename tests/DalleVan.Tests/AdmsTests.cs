@@ -54,6 +54,21 @@ public class AdmsTests
     }
 
     [Fact]
+    public async Task A_face_enrolment_on_an_adms_device_is_done_when_a_new_face_is_posted_even_over_a_stored_one()
+    {
+        var (app, admin, dev, d) = await Host();
+        await using var _ = app;
+        var e = new Employee { DevicePin = 1001, Name = "Ram" };
+        Repo.Save(e);
+        await Post(dev, "/iclock/cdata?SN=TSN1&table=BIODATA", "BIODATA Pin=1001\tNo=0\tIndex=0\tType=9\tTmp=QUJDRA==\n");
+        Assert.True((await Ok(admin.PostAsJsonAsync($"/api/employees/{e.Id}/device-enrol", new { deviceId = d.Id, kind = "Face" }))).GetProperty("live").GetBoolean());
+        var status = $"/api/employees/{e.Id}/enrol-status?deviceId={d.Id}&kind=Face&finger=0";
+        Assert.Equal("waiting", (await Ok(admin.GetAsync(status))).GetProperty("state").GetString());
+        await Post(dev, "/iclock/cdata?SN=TSN1&table=BIODATA", "BIODATA Pin=1001\tNo=0\tIndex=0\tType=9\tTmp=RUZHSA==\n");
+        Assert.Equal("done", (await Ok(admin.GetAsync(status))).GetProperty("state").GetString());
+    }
+
+    [Fact]
     public async Task A_queued_command_goes_out_once_the_device_result_closes_it_the_rest_cancel_and_silence_marks_offline()
     {
         var (app, admin, dev, d) = await Host();
